@@ -1,0 +1,35 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+
+namespace EltaRen
+{
+    public class Plugin
+    {
+        [DllImport("LuaApi.dll", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern IntPtr GetString(byte[] lpPath);
+
+
+        public static string GetString(string strPath)
+        {
+            // The path is sent as ASCII bytes; the returned text is read up to the first zero byte
+            // and decoded as UTF-8.
+            var p1 = GetString(Encoding.ASCII.GetBytes(strPath));
+            int len = 0;
+            // Counts bytes up to the zero terminator; a zero pointer throws here, which the caller
+            // catches.
+            while (Marshal.ReadByte(p1 + len) != 0)
+            {
+                len++;
+            }
+            byte[] buffer = new byte[len];
+            --len;
+            while (len >= 0)
+            {
+                buffer[len] = Marshal.ReadByte(p1 + len);
+                --len;
+            }
+            return Encoding.UTF8.GetString(buffer);
+        }
+    }
+}
