@@ -1,4 +1,4 @@
-using Updater.Files;
+using updater.Files;
 using System;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -129,18 +129,18 @@ namespace Mail
             MimeMessage oMessage = new MimeMessage();
 
             // The login name doubles as the From address. SendEx takes a separate sender instead.
-            oMessage.From.Add(new MailboxAddress(strUid));
+            oMessage.From.Add(new MailboxAddress("", strUid));
             try
             {
                 // A value that is not a JSON array falls back to being read as a single address. A
                 // JSON array whose items are not strings also lands in the fallback.
                 var arrJsonTo = JArray.Parse(strTo);
                 foreach (var js in arrJsonTo)
-                    oMessage.To.Add(new MailboxAddress((string)js));
+                    oMessage.To.Add(new MailboxAddress("", (string)js));
             }
             catch (Exception)
             {
-                oMessage.To.Add(new MailboxAddress(strTo));
+                oMessage.To.Add(new MailboxAddress("", strTo));
             }
             if (!string.IsNullOrEmpty(strCc))
             {
@@ -148,11 +148,11 @@ namespace Mail
                 {
                     var arrJsonCc = JArray.Parse(strCc);
                     foreach (var js in arrJsonCc)
-                        oMessage.Cc.Add(new MailboxAddress((string)js));
+                        oMessage.Cc.Add(new MailboxAddress("", (string)js));
                 }
                 catch (Exception)
                 {
-                    oMessage.Cc.Add(new MailboxAddress(strCc));
+                    oMessage.Cc.Add(new MailboxAddress("", strCc));
                 }
             }
             oMessage.Subject = strTitle;
@@ -256,16 +256,16 @@ namespace Mail
             }
             MimeMessage oMessage = new MimeMessage();
             // The From address comes from strSender, while authentication still uses strUid.
-            oMessage.From.Add(new MailboxAddress(strSender));
+            oMessage.From.Add(new MailboxAddress("", strSender));
             try
             {
                 var arrJsonTo = JArray.Parse(strTo);
                 foreach (var js in arrJsonTo)
-                    oMessage.To.Add(new MailboxAddress((string)js));
+                    oMessage.To.Add(new MailboxAddress("", (string)js));
             }
             catch (Exception)
             {
-                oMessage.To.Add(new MailboxAddress(strTo));
+                oMessage.To.Add(new MailboxAddress("", strTo));
             }
             if (!string.IsNullOrEmpty(strCc))
             {
@@ -273,11 +273,11 @@ namespace Mail
                 {
                     var arrJsonCc = JArray.Parse(strCc);
                     foreach (var js in arrJsonCc)
-                        oMessage.Cc.Add(new MailboxAddress((string)js));
+                        oMessage.Cc.Add(new MailboxAddress("", (string)js));
                 }
                 catch (Exception)
                 {
-                    oMessage.Cc.Add(new MailboxAddress(strCc));
+                    oMessage.Cc.Add(new MailboxAddress("", strCc));
                 }
             }
             oMessage.Subject = strTitle;

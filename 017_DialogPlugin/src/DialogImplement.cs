@@ -92,9 +92,13 @@ namespace DialogPlugin
             if (iTimeOut > 0)
             {
                 // Creating fParent installed the Windows Forms synchronization context on this
-                // thread. The continuation therefore closes the owner on this thread, which ends
-                // the message box.
-                Task.Delay(TimeSpan.FromMilliseconds(iTimeOut)).ContinueWith((t) => fParent.Close(), TaskScheduler.FromCurrentSynchronizationContext());
+                // thread. The continuation therefore closes the message box and its owner on this
+                // thread, which ends the message box.
+                Task.Delay(TimeSpan.FromMilliseconds(iTimeOut)).ContinueWith((t) =>
+                {
+                    foreach (Form owned in fParent.OwnedForms) owned.Close();
+                    fParent.Close();
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             fParent.Show();
             var nResult = MessageBox.Show(fParent, strText, strTitle, _style, _style_ico);

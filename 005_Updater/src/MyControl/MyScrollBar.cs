@@ -95,6 +95,7 @@ namespace updater.MyControl
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
+            this.ValueChanged += (sender, e) => this.vScrollBar1_Scroll(sender, null);
         }
 
         #endregion

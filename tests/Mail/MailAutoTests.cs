@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using Mail;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Mail
+{
+    /// <summary>
+    /// Against the local Postfix (SMTP with AUTH, 127.0.0.1:2525) and Dovecot (POP3, 127.0.0.1:1110)
+    /// that .ci/mail-servers starts over one mailbox.
+    /// </summary>
+    public class MailAutoTests
+    {
+        private const string Server = "127.0.0.1";
+        private const string User = "robot@localhost";
+        private const string Password = "secret";
+        private const int SmtpPort = 2525;
+        private const int PopPort = 1110;
+
+        private readonly MailAuto _mail = new MailAuto();
+
+        private JObject FindMail(int handle, string subject)
+        {
+            return _mail.GetMailList(handle, 0).Cast<JObject>().Single(m => (string)m["Subject"] == subject);
+        }
+
+        [Fact]
+        public void SentMailIsReadBackWithItsParts()
+        {
+            string subject = "report " + Guid.NewGuid();
+            string attachment = Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid() + ".txt");
+            File.WriteAllText(attachment, "figures");
+            Assert.True(_mail.Send(Server, User, Password, "[\"robot@localhost\"]", subject, "plain body",
+                "[\"" + attachment + "\"]", SmtpPort, false, "robot@localhost"));
+
+            int handle = _mail.Connect(Server, User, Password, "POP3", PopPort);
+            JObject listed = FindMail(handle, subject);
+            Assert.Equal("robot@localhost", (string)listed["From"]);
+            Assert.Equal(new[] { "robot@localhost" }, listed["To"].Values<string>());
+            Assert.Equal(new[] { "robot@localhost" }, listed["CC"].Values<string>());
+            Assert.Equal(new[] { Path.GetFileName(attachment) }, listed["Attachments"].Values<string>());
+            Assert.Equal("plain body", ((string)listed["Body"]).Trim());
+            Assert.Matches(@"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}$", (string)listed["Date"]);
+            Assert.Equal(DateTime.Now.ToString("dd.MM.yyyy") + " %", (string)_mail.GetMailList(handle, 1, "%d.%m.%Y %%")[0]["Date"]);
+
+            Assert.Equal(subject, _mail.GetTitle(handle, 1));
+            Assert.Equal("robot", _mail.GetName(handle, 1));
+            Assert.Equal("robot@localhost", _mail.GetAddress(handle, 1));
+            Assert.False(string.IsNullOrEmpty(_mail.GetDate(handle, 1)));
+            Assert.Equal("plain body", _mail.GetContent(handle, 1).Trim());
+
+            string folder = Path.Combine(Path.GetTempPath(), "attachments-" + Guid.NewGuid());
+            Assert.True(_mail.SaveAttachment(handle, folder, 1));
+            Assert.Equal("figures", File.ReadAllText(Path.Combine(folder, Path.GetFileName(attachment))));
+            string other = folder + "-2";
+            JArray saved = _mail.DownloadAttachment(handle, listed.ToString(), other);
+            Assert.Equal("figures", File.ReadAllText((string)saved.Single()));
+
+            _mail.Delete(handle, listed.ToString());
+            _mail.Disconnect(handle);
+            int again = _mail.Connect(Server, User, Password, "pop3", PopPort);
+            Assert.DoesNotContain(_mail.GetMailList(again, 0), m => (string)m["Subject"] == subject);
+            _mail.Disconnect(again);
+        }
+
+        [Fact]
+        public void SendExUsesItsOwnSenderAndHtml()
+        {
+            string subject = "notice " + Guid.NewGuid();
+            Assert.True(_mail.SendEx(Server, SmtpPort, false, User, Password, "office@localhost",
+                "robot@localhost", "", subject, "<p>hello</p>"));
+            int handle = _mail.Connect(Server, User, Password, "pop3", PopPort);
+            JObject listed = FindMail(handle, subject);
+            Assert.Equal("office@localhost", (string)listed["From"]);
+            Assert.Equal("<p>hello</p>", ((string)listed["Body"]).Trim());
+            _mail.Delete(handle, listed.ToString());
+            _mail.Disconnect(handle);
+        }
+
+        [Fact]
+        public void ArgumentsAreChecked()
+        {
+            Assert.Throws<ArgumentException>(() => _mail.Send("", User, Password, User, "t", "c"));
+            Assert.Throws<ArgumentException>(() => _mail.SendEx(Server, SmtpPort, false, User, Password, "", User, "", "t", "c"));
+            Assert.Throws<ArgumentException>(() => _mail.Send(Server, User, "wrong", User, "t", "c", "", SmtpPort));
+            Assert.Equal(0, _mail.Connect(Server, User, Password, "imap", PopPort));
+            Assert.Throws<ArgumentException>(() => _mail.GetTitle(12345, 1));
+            Assert.Throws<ArgumentException>(() => _mail.GetMailList(12345, 0));
+            Assert.Throws<ArgumentException>(() => _mail.Disconnect(12345));
+
+            int handle = _mail.Connect(Server, User, Password, "pop3", PopPort);
+            Assert.Throws<ArgumentException>(() => _mail.GetMailList(handle, -1));
+            Assert.Throws<ArgumentException>(() => _mail.GetContent(handle, 0));
+            Assert.Throws<ArgumentException>(() => _mail.Delete(handle, "{\"id\":\"no such mail\"}"));
+            Assert.Throws<ArgumentException>(() => _mail.SaveAttachment(handle, "", 1));
+            Assert.Throws<ArgumentException>(() => _mail.DownloadAttachment(handle, "", "folder"));
+            _mail.Disconnect(handle);
+        }
+    }
+}
