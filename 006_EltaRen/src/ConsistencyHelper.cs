@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 
@@ -6,6 +7,12 @@ namespace EltaRen
 {
     public static class ConsistencyHelper
     {
+        private static readonly Dictionary<char, string> Directives = new Dictionary<char, string>
+        {
+            { 'Y', "yyyy" }, { 'y', "yy" }, { 'm', "MM" }, { 'd', "dd" }, { 'H', "HH" }, { 'I', "hh" }, { 'M', "mm" },
+            { 'S', "ss" }, { 'p', "tt" }, { 'a', "ddd" }, { 'A', "dddd" }, { 'b', "MMM" }, { 'B', "MMMM" },
+        };
+
         /// <summary>
         /// Renders a date given as "yyyy.MM.dd.HH.mm.ss" with a strftime-style format, e.g.
         /// "%Y-%m-%d %H:%M:%S". Unknown directives are kept as they are.
@@ -22,25 +29,14 @@ namespace EltaRen
                     continue;
                 }
                 char c = format[++i];
-                switch (c)
-                {
-                    case 'Y': sb.Append(dt.ToString("yyyy", CultureInfo.InvariantCulture)); break;
-                    case 'y': sb.Append(dt.ToString("yy", CultureInfo.InvariantCulture)); break;
-                    case 'm': sb.Append(dt.ToString("MM", CultureInfo.InvariantCulture)); break;
-                    case 'd': sb.Append(dt.ToString("dd", CultureInfo.InvariantCulture)); break;
-                    case 'H': sb.Append(dt.ToString("HH", CultureInfo.InvariantCulture)); break;
-                    case 'I': sb.Append(dt.ToString("hh", CultureInfo.InvariantCulture)); break;
-                    case 'M': sb.Append(dt.ToString("mm", CultureInfo.InvariantCulture)); break;
-                    case 'S': sb.Append(dt.ToString("ss", CultureInfo.InvariantCulture)); break;
-                    case 'p': sb.Append(dt.ToString("tt", CultureInfo.InvariantCulture)); break;
-                    case 'a': sb.Append(dt.ToString("ddd", CultureInfo.InvariantCulture)); break;
-                    case 'A': sb.Append(dt.ToString("dddd", CultureInfo.InvariantCulture)); break;
-                    case 'b': sb.Append(dt.ToString("MMM", CultureInfo.InvariantCulture)); break;
-                    case 'B': sb.Append(dt.ToString("MMMM", CultureInfo.InvariantCulture)); break;
-                    case 'j': sb.Append(dt.DayOfYear.ToString("000")); break;
-                    case '%': sb.Append('%'); break;
-                    default: sb.Append('%').Append(c); break;
-                }
+                if (Directives.TryGetValue(c, out string pattern))
+                    sb.Append(dt.ToString(pattern, CultureInfo.InvariantCulture));
+                else if (c == 'j')
+                    sb.Append(dt.DayOfYear.ToString("000"));
+                else if (c == '%')
+                    sb.Append('%');
+                else
+                    sb.Append('%').Append(c);
             }
             return sb.ToString();
         }
