@@ -46,7 +46,7 @@ namespace NorraVio
         }
       }
       bool firstTime;
-      using (new Mutex(true, "ELTAREN_MSGHOT_V3_" + browser, out firstTime))
+      using (TakeHostLock("ELTAREN_MSGHOT_V3_" + browser, out firstTime))
       {
         if (!firstTime)
         {
@@ -256,6 +256,24 @@ namespace NorraVio
 
         WriteLog($"Process exited due to all {browser} closed");
       }
+    }
+
+    // Mono keeps a named Mutex inside its own process: on Unix the lock is a file lock in /dev/shm.
+    private static IDisposable TakeHostLock(string name, out bool firstTime)
+    {
+      if (Environment.OSVersion.Platform != PlatformID.Unix)
+        return new Mutex(true, name, out firstTime);
+      var lockFile = new FileStream(Path.Combine("/dev/shm", name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+      try
+      {
+        lockFile.Lock(0, 1);
+        firstTime = true;
+      }
+      catch (IOException)
+      {
+        firstTime = false;
+      }
+      return lockFile;
     }
 
     private static void CurrentDomain_ProcessExit(object sender, EventArgs e)

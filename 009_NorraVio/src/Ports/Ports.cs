@@ -100,7 +100,10 @@ namespace NorraVio.Ports
       var mapFileName = _namePrefix + "_PORT";
       var mutexName = mapFileName + "_MUTEX";
 
-      _mmf = MemoryMappedFile.CreateOrOpen(mapFileName, CAPACITY);
+      // Mono keeps a named map inside its own process: on Unix the map is a file of /dev/shm, shared by name.
+      _mmf = Environment.OSVersion.Platform == PlatformID.Unix
+        ? MemoryMappedFile.CreateFromFile(System.IO.Path.Combine("/dev/shm", mapFileName), System.IO.FileMode.OpenOrCreate, null, CAPACITY)
+        : MemoryMappedFile.CreateOrOpen(mapFileName, CAPACITY);
 
       if (!Mutex.TryOpenExisting(mutexName, out _mutex))
       {
