@@ -83,7 +83,10 @@ namespace JalmeLio
             string mmfName = _namePrefix + "_PORT";
             string mutexName = mmfName + "_MUTEX";
             // Any process using the same prefix opens the same mapping, whichever one created it.
-            _mmf = MemoryMappedFile.CreateOrOpen(mmfName, CAPACITY);
+            // Mono keeps a named map inside its own process: on Unix the map is a file of /dev/shm, shared by name.
+            _mmf = Environment.OSVersion.Platform == PlatformID.Unix
+                ? MemoryMappedFile.CreateFromFile(Path.Combine("/dev/shm", mmfName), FileMode.OpenOrCreate, null, CAPACITY)
+                : MemoryMappedFile.CreateOrOpen(mmfName, CAPACITY);
             // An existing mutex is reused; otherwise one is created without initial ownership. Its
             // name is derived from the mapping name, so every process locks the same object.
             if (!Mutex.TryOpenExisting(mutexName, out _mutex))

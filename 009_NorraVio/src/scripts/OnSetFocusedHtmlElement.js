@@ -1,0 +1,5 @@
+// SetFocusedHtmlElement {customId}: gives the element the focus.
+handlers.SetFocusedHtmlElement = onElement(function (element) {
+  element.focus();
+  return { retCode: 1 };
+});
