@@ -234,6 +234,13 @@ namespace CSharp
             SetLicenseID(LICENSEID);
             SetDelay(300); //300ms
 
+            callbackCaptureReady = new NotifyCallBack(OnCaptureReady);
+            callbackHighlightReady = new NotifyCallBack(OnHighlightReady);
+            callbackMouseMonitor = new NotifyCallBack(OnMouseMonitor);
+            SetCaptureReadyCallback(callbackCaptureReady);
+            SetHighlightReadyCallback(callbackHighlightReady);
+            SetMouseMonitorCallback(callbackMouseMonitor);
+
             bool bShow = false;
             string parentSenderID = "";
             string parentReceiverID= "";
@@ -297,6 +304,9 @@ namespace CSharp
         {
             // Prevent form closing (get valid handle) while the callback not removed.
             bGetWordUnloaded = true;
+            RemoveCaptureReadyCallback(callbackCaptureReady);
+            RemoveHighlightReadyCallback(callbackHighlightReady);
+            RemoveMouseMonitorCallback(callbackMouseMonitor);
 
             if (_workThread != null)
             {

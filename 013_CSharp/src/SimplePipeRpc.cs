@@ -41,11 +41,11 @@ namespace CSharp
                         break;
                     }
 
-                    // 验证前4字节最高是否为0x5EFE
+                    // 验证前4字节最高字节是否为0x5F
                     var packLengWithValidFlag = BitConverter.ToInt32(validLengData, 0);
-                    // Frames carry 0x5EFE in the top 16 bits; a mismatching header skips only
-                    // those 4 bytes and reads the next 4.
-                    if ((packLengWithValidFlag & 0x5EFE0000) != 0x5EFE0000)
+                    // Frames carry 0x5F in the top byte, as 007's SimplePipeRpc; a mismatching
+                    // header skips only those 4 bytes and reads the next 4.
+                    if ((packLengWithValidFlag & 0x5F000000) != 0x5F000000)
                     {
                         // 非法heardar包, 继续查找
                         continue;
@@ -79,6 +79,7 @@ namespace CSharp
                     {
                         var recPack = JObject.Parse(System.Text.Encoding.UTF8.GetString(data, 0, dataLength));
                         jData["uuid"] = recPack["uuid"];
+                        jData["method"] = recPack["method"];
 
                         // 调用指定方法
                         var instMethod = instType.GetMethod((string)recPack["method"]);
@@ -109,7 +110,7 @@ namespace CSharp
                         }
 
                         // Any failure here, including a null from an unknown method name, returns
-                        // {"uuid", "error"} instead of ending the server.
+                        // {"uuid", "method", "error"} instead of ending the server.
                         object result = instType.InvokeMember((string)recPack["method"],
                             BindingFlags.InvokeMethod, null, instObject, args.ToArray());
                         jData["result"] = JToken.FromObject(result);
@@ -122,9 +123,9 @@ namespace CSharp
 
                     // 返回结果
                     var sendPack = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(jData));
-                    // Reply header example: a 10-byte body gives 0x5EFE000A, written little-endian
+                    // Reply header example: a 10-byte body gives 0x5F00000A, written little-endian
                     // before the body.
-                    var sendLeng = BitConverter.GetBytes(sendPack.Length | 0x5EFE0000).Concat(sendPack).ToArray();
+                    var sendLeng = BitConverter.GetBytes(sendPack.Length | 0x5F000000).Concat(sendPack).ToArray();
                     receiverPipeClient.Write(sendLeng, 0, sendLeng.Length);
                     receiverPipeClient.Flush();
                 }
