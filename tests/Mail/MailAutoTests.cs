@@ -66,6 +66,26 @@ namespace Tests.Mail
         }
 
         [Fact]
+        public void TheHostSendsAMailAndReadsItBack()
+        {
+            string subject = "host " + Guid.NewGuid();
+            var sent = PluginHostRun.Run("Mail.dll", "Mail.MailAuto", "Send",
+                $"{{\"strServer\":\"{Server}\",\"iPort\":{SmtpPort},\"strUid\":\"{User}\",\"strPwd\":\"{Password}\",\"strTo\":\"{User}\",\"strTitle\":\"{subject}\",\"strContent\":\"hello\"}}");
+            Assert.Equal((0, "true"), (sent.ExitCode, sent.Output));
+
+            var read = PluginHostRun.Run("Mail.dll", "Mail.MailAuto",
+                "Connect", $"{{\"strServer\":\"{Server}\",\"iPort\":{PopPort},\"strUid\":\"{User}\",\"strPwd\":\"{Password}\"}}",
+                "GetMailList", "{\"iObjMail\":\"$1\",\"iCount\":0}",
+                "Disconnect", "{\"iObjMail\":\"$1\"}");
+            Assert.Equal(0, read.ExitCode);
+            JObject listed = JArray.Parse(read.Output.Split('\n')[1]).Cast<JObject>().Single(m => (string)m["Subject"] == subject);
+            Assert.Equal("hello", ((string)listed["Body"]).Trim());
+
+            var refused = PluginHostRun.Run("Mail.dll", "Mail.MailAuto", "Disconnect", "{\"iObjMail\":7}");
+            Assert.Equal((1, "ArgumentException:"), (refused.ExitCode, refused.Error));
+        }
+
+        [Fact]
         public void SendExUsesItsOwnSenderAndHtml()
         {
             string subject = "notice " + Guid.NewGuid();
