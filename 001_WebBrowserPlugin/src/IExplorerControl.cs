@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SystemAccessibleObject;
+using IServiceProvider = EltaRen.IServiceProvider;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -32,7 +32,7 @@ namespace WebBrowserPlugin
                 var ele = AutomationElement.FromHandle(hwnd);
                 var targetElem = ele.FindFirst(TreeScope.Subtree, new PropertyCondition(AutomationElement.ClassNameProperty, "Internet Explorer_Server"));
 
-                var accessobj = SystemAccessibleObject.SystemAccessibleObject.FromWindow((IntPtr)targetElem.Current.NativeWindowHandle, AccessibleObjectID.OBJID_WINDOW);
+                var accessobj = SystemAccessibleObject.FromWindow((IntPtr)targetElem.Current.NativeWindowHandle, AccessibleObjectID.OBJID_WINDOW);
 
                 object obj;
                 Guid SID_SWebBrowserApp = typeof(mshtml.IHTMLWindow2).GUID;

@@ -130,10 +130,17 @@ namespace EltaRen
             {
                 // The library is chosen by pointer size so that a 64-bit process loads the 64-bit
                 // build. A process cannot load a DLL built for the other bitness.
-                if (IntPtr.Size == 8)
-                    _hLib = LoadLibrary("IEPort_x64.dll");
-                else
-                    _hLib = LoadLibrary("IEPort.dll");
+                try
+                {
+                    if (IntPtr.Size == 8)
+                        _hLib = LoadLibrary("IEPort_x64.dll");
+                    else
+                        _hLib = LoadLibrary("IEPort.dll");
+                }
+                catch (TypeLoadException)
+                {
+                    // Off Windows kernel32 has no LoadLibrary: the library stays unloaded, as when it is missing.
+                }
             }
 
             /// <summary>
@@ -142,7 +149,8 @@ namespace EltaRen
             /// </summary>
             ~AANative()
             {
-                FreeLibrary(_hLib);
+                if (_hLib != IntPtr.Zero)
+                    FreeLibrary(_hLib);
             }
 
             public int AAElementFromPointStub(
@@ -581,7 +589,7 @@ namespace EltaRen
             return wndList;
         }
 
-        public static List<IntPtr> FindChildren(IntPtr hWnd, string className, string Name)
+        public static List<IntPtr> FindChildren(IntPtr hWnd, string className, string Name = null)
         {
             List<IntPtr> children = new List<IntPtr>();
             // An enabled popup owned by the window is counted first as a child, so dialogs owned
@@ -642,7 +650,7 @@ namespace EltaRen
         /// This breadth-first walk also descends into enabled popups, and each level adds the
         /// matching children of each visited node.
         /// </summary>
-        public static List<IntPtr> FindDescendants(IntPtr hWnd, string className, string Name)
+        public static List<IntPtr> FindDescendants(IntPtr hWnd, string className, string Name = null)
         {
             List<IntPtr> descendants = new List<IntPtr>();
             Queue<IntPtr> que = new Queue<IntPtr>();

@@ -21,6 +21,11 @@ namespace EltaRen
 			this._code = code;
 		}
 
+		public ReportableException(string msg, System.Exception innerException)
+			: this(msg, innerException, ErrorCode.Common_Exception)
+		{
+		}
+
 		public ReportableException(string msg, System.Exception innerException, ErrorCode code)
 			: base(msg, innerException)
 		{

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Drawing;
 using EltaRen;
-using EltaRen.Common;
+using static EltaRen.Common;
 using Point = System.Windows.Point;
 
 namespace UIRobotCore 

@@ -8,7 +8,7 @@ using System.Windows.Automation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using EltaRen;
-using EltaRen.Common;
+using static EltaRen.Common;
 
 namespace UIRobotCore {
     class UIRobotPluginTemplateElement : IUIRobotElement, IDisposable

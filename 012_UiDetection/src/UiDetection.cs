@@ -8,7 +8,7 @@ using EltaRen;
 using static EltaRen.User32;
 using UIRobotCore;
 using System.Windows.Forms;
-using EltaRen.Common;
+using static EltaRen.Common;
 using System.Linq;
 using System.Threading;
 
@@ -600,7 +600,7 @@ namespace UiDetection
                                         // 取前台窗口的线程信息
                                         IntPtr hFWnd = User32.GetForegroundWindow();
                                         int pid = 0;
-                                        int remoteThreadId = User32.GetWindowThreadProcessId(hFWnd, ref pid);
+                                        int remoteThreadId = User32.GetWindowThreadProcessId(hFWnd, out pid);
                                         GUITHREADINFO lGTI = new GUITHREADINFO();
                                         lGTI.cbSize = Marshal.SizeOf(lGTI);
                                         User32.GetGUIThreadInfo(remoteThreadId, ref lGTI);
@@ -728,7 +728,7 @@ namespace UiDetection
                                     User32.POINT oldPoint = new User32.POINT();
                                     // The cursor position is saved and restored after the click,
                                     // so the mouse appears to stay where it was.
-                                    User32.GetCursorPos(ref oldPoint);
+                                    User32.GetCursorPos(out oldPoint);
                                     UIRobot.MouseSimulateOrMessage((IntPtr)win.GetMainHandle(), rcSelect.X + rcSelect.Width / 2, rcSelect.Y + rcSelect.Height / 2,
                                         MouseButtonType.Left, MouseActionType.Click, new OptionalArgs(""));
                                     User32.SetCursorPos(oldPoint.x, oldPoint.y);

@@ -290,7 +290,7 @@ namespace ServerPlugins
                 // lets the restore take effect before the caller goes on.
                 Thread.Sleep(100);
             }
-            else if (User32.GetForegroundWindow() != (long)WindowHandle)
+            else if (User32.GetForegroundWindow() != WindowHandle)
             {
                 IntPtr topHandle = new IntPtr(-1);
                 IntPtr topMostHandle = new IntPtr(-2);
