@@ -2,9 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
-using System.Threading.Tasks;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using Xunit;
@@ -17,56 +14,12 @@ namespace Tests.NorraVio
     /// </summary>
     public class NorraVioHostTests : IDisposable
     {
-        private const int Wait = 20000;
-        private readonly Process _host = StartHost();
-
-        public NorraVioHostTests()
-        {
-            Assert.Equal("OnBridgeChanged", (string)ReadFrame()["commandName"]);
-        }
+        private const int Wait = MessageHost.Wait;
+        private readonly MessageHost _host = new MessageHost("chrome");
 
         public void Dispose()
         {
-            _host.StandardInput.Close();
-            if (!_host.WaitForExit(Wait))
-                _host.Kill();
-        }
-
-        private static Process StartHost()
-        {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorraVio.exe");
-            return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" chrome")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            });
-        }
-
-        private JObject ReadFrame()
-        {
-            Stream stdout = _host.StandardOutput.BaseStream;
-            var read = Task.Run(() => JObject.Parse(Encoding.UTF8.GetString(ReadBytes(stdout, BitConverter.ToInt32(ReadBytes(stdout, 4), 0)))));
-            Assert.True(read.Wait(Wait), "nothing came out on stdout");
-            return read.Result;
-        }
-
-        private static byte[] ReadBytes(Stream stream, int count)
-        {
-            var buffer = new byte[count];
-            for (int read = 0, chunk; read < count; read += chunk)
-                if ((chunk = stream.Read(buffer, read, count - read)) <= 0)
-                    throw new EndOfStreamException();
-            return buffer;
-        }
-
-        private void WriteFrame(object message)
-        {
-            byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message));
-            Stream stdin = _host.StandardInput.BaseStream;
-            stdin.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
-            stdin.Write(bytes, 0, bytes.Length);
-            stdin.Flush();
+            _host.Dispose();
         }
 
         /// <summary>A plugin's client, on the port that the host publishes in /dev/shm, tagged 0x5A5A0000.</summary>
@@ -96,15 +49,15 @@ namespace Tests.NorraVio
             using (WebSocket second = Connect(secondAnswers))
             {
                 first.Send("{\"uuid\":\"a-1\",\"commandName\":\"GetURL\",\"windowId\":3}");
-                JObject firstRequest = ReadFrame();
+                JObject firstRequest = _host.ReadFrame();
                 second.Send("{\"uuid\":\"b-1\",\"commandName\":\"GetTitle\",\"windowId\":4}");
-                JObject secondRequest = ReadFrame();
+                JObject secondRequest = _host.ReadFrame();
                 Assert.Equal(new[] { "GetURL", "GetTitle" }, new[] { (string)firstRequest["commandName"], (string)secondRequest["commandName"] });
                 Assert.Equal(3, (int)firstRequest["windowId"]);
                 Assert.NotEqual((int)firstRequest["requestId"], (int)secondRequest["requestId"]);
 
-                WriteFrame(new { returnId = (int)secondRequest["requestId"], title = "Second" });
-                WriteFrame(new { returnId = (int)firstRequest["requestId"], url = "http://first/" });
+                _host.WriteFrame(new { returnId = (int)secondRequest["requestId"], title = "Second" });
+                _host.WriteFrame(new { returnId = (int)firstRequest["requestId"], url = "http://first/" });
                 JObject firstAnswer = Receive(firstAnswers);
                 Assert.Equal("a-1", (string)firstAnswer["uuid"]);
                 Assert.Equal("GetURL", (string)firstAnswer["commandName"]);
@@ -127,20 +80,38 @@ namespace Tests.NorraVio
                 Assert.Equal(-1, (int)handle["handle"]);
 
                 client.Send("{\"uuid\":\"w-2\",\"commandName\":\"GetActiveTabId\",\"handle\":42}");
-                JObject request = ReadFrame();
+                JObject request = _host.ReadFrame();
                 Assert.Equal("GetActiveTabId", (string)request["commandName"]);
                 Assert.Equal(-1, (int)request["windowId"]);
                 Assert.Null(request["handle"]);
             }
 
-            WriteFrame(new { commandName = "UnregisterWindowId", windowId = 9, requestId = 7 });
-            Assert.Equal(7, (int)ReadFrame()["returnId"]);
+            _host.WriteFrame(new { commandName = "UnregisterWindowId", windowId = 9, requestId = 7 });
+            Assert.Equal(7, (int)_host.ReadFrame()["returnId"]);
+        }
+
+        [Fact]
+        public void LoadScriptsAnswersWithEveryScriptOfTheExtension()
+        {
+            _host.WriteFrame(new { commandName = "LoadScripts", requestId = 5 });
+            JObject scripts = _host.ReadFrame();
+            Assert.Equal(5, (int)scripts["returnId"]);
+            scripts.Remove("returnId");
+            Assert.Equal("200", (string)scripts["version"]);
+            scripts.Remove("version");
+            Assert.Equal(32, scripts.Count);
+            Assert.Contains("port.onMessage.addListener", (string)scripts["background"]);
+            Assert.Contains("chrome.runtime.onMessage.addListener", (string)scripts["content"]);
+            // Each On<Command>.js is the page's handler of the command that its name gives.
+            foreach (JProperty script in scripts.Properties())
+                if (script.Name.StartsWith("On"))
+                    Assert.Contains("handlers." + script.Name.Substring(2, script.Name.Length - 5) + " = ", (string)script.Value);
         }
 
         [Fact]
         public void SecondHostForTheSameBrowserSeesTheFirstAndExits()
         {
-            using (Process second = StartHost())
+            using (Process second = MessageHost.Start("chrome"))
             {
                 Assert.True(second.WaitForExit(Wait));
                 Assert.Equal(0, second.ExitCode);
