@@ -175,6 +175,7 @@ namespace EltaRen
     [Flags]
     public enum StateConstants
     {
+        STATE_SELECTED = 0x2,
         STATE_FOCUSED = 0x4,
         STATE_CHECKED = 0x10
     }

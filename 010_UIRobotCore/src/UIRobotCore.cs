@@ -12,6 +12,7 @@ using System.Threading;
 using System.Windows.Automation;
 using System.Windows.Forms;
 using EltaRen;
+using KeyBox;
 
 namespace UIRobotCore
 {
@@ -1430,6 +1431,75 @@ namespace UIRobotCore
                 throw innerEx;
             }
             return retResult;
+        }
+
+        /// <summary>
+        /// One search, null when nothing matches. "wnd" finds the window; a support module whose
+        /// selector field the selector carries and whose process filter names the window's process
+        /// takes the rest. Otherwise "ctrl" is followed step by step from the window, by MSAA when
+        /// its steps carry "role", else by UI Automation. With _bRestoreWindow the window is
+        /// restored and brought to the foreground.
+        /// </summary>
+        private IUIRobotElement FindElementOnce_(string sSelector)
+        {
+            JObject jSelector = JObject.Parse(sSelector);
+            IntPtr hWnd = DesktopUtils.MatchWindow(jSelector, _bRestoreWindow);
+            if (hWnd == IntPtr.Zero)
+                return null;
+            if (_bRestoreWindow)
+                SetForegroundInternal(User32.GetAncestor(hWnd, (uint)GetAncestorFlags.GetRoot));
+
+            User32.GetWindowThreadProcessId(hWnd, out int processId);
+            string processName = DesktopUtils.GetProcessName(processId);
+            SupportModule module = UIRobotPluginTemplateElement._pluginModules.FirstOrDefault(m => jSelector.ContainsKey(m.SelectorField) && m.ProcessFilter.Split(',').Contains(processName));
+            if (module != null)
+            {
+                try
+                {
+                    return new UIRobotPluginTemplateElement(module, hWnd, sSelector);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.D(CLASS_NAME, ex.Message);
+                    return null;
+                }
+            }
+
+            AutomationElement window = AutomationElement.FromHandle(hWnd);
+            JArray ctrls = jSelector["ctrl"] as JArray;
+            if (ctrls == null || ctrls.Count == 0)
+                return new UIRobotElement(window);
+
+            if (ctrls[0]["role"] != null)
+            {
+                Accessibility.IAccessible acc = null;
+                object childId = null;
+                int x = 0, y = 0, w = 0, h = 0;
+                foreach (JToken ctrl in ctrls)
+                {
+                    DesktopUtils.AAElementFindByIdWapper(hWnd, acc, DesktopUtils.String2Role((string)ctrl["role"]), Common.Decode((string)ctrl["aid"]),
+                        Common.Decode((string)ctrl["name"]), (string)ctrl["text"], (int)(ctrl["idx"] ?? 0), out acc, out childId, out x, out y, out w, out h);
+                    if (acc == null)
+                        return null;
+                }
+                return new UIRobotElement(window, acc, childId, new System.Windows.Rect(x, y, w, h));
+            }
+
+            AutomationElement element = window;
+            foreach (JToken ctrl in ctrls)
+            {
+                int cid = (int)(ctrl["cid"] ?? 0);
+                string aid = Common.Decode((string)ctrl["aid"]);
+                string name = Common.Decode((string)ctrl["name"]);
+                int idx = (int)(ctrl["idx"] ?? 0);
+                List<AutomationElement> nodes = DesktopUtils.UIAControlFindChildren(element, cid, name, aid);
+                if (idx >= nodes.Count)
+                    nodes.AddRange(DesktopUtils.UIAControlFindDescendants(element, cid, name, aid));
+                if (idx >= nodes.Count)
+                    return null;
+                element = nodes[idx];
+            }
+            return new UIRobotElement(element);
         }
 
         public IUIRobotElement FindElement(string sSelector, int iTimeout = 10000)

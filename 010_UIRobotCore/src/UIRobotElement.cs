@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
-using UIAComWrapperInternal;
 using System.Windows.Automation;
 using System.Windows.Automation.Text;
 using EltaRen;
@@ -40,6 +39,22 @@ namespace UIRobotCore
         private SystemAccessibleObject _accObject;
 
         private Rect _accLocation;
+
+        private AutomationElement _uiaElement;
+
+        /// <summary>
+        /// The current handle is that of the element or of its nearest ancestor with a window, and
+        /// the main window is that window's root. The bounds are kept for when the element can no
+        /// longer be read.
+        /// </summary>
+        public UIRobotElement(AutomationElement ele)
+        {
+            _uiaElement = ele;
+            _uiaLocation = ele.Current.BoundingRectangle;
+            for (AutomationElement e = ele; e != null && _currentHandle == IntPtr.Zero; e = TreeWalker.RawViewWalker.GetParent(e))
+                _currentHandle = (IntPtr)e.Current.NativeWindowHandle;
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOT);
+        }
 
         /// <summary>
         /// The chained constructor runs first. For an MSAA-backed element, the location given here,
@@ -1244,6 +1259,85 @@ namespace UIRobotCore
         }
 
         /// <summary>
+        /// The selected items as names, or as indexes among the selectable items with sMode
+        /// "index". The items are the descendants with SelectionItemPattern, or for MSAA the list
+        /// items below the object.
+        /// </summary>
+        public virtual string UiElementGetSelect(string sMode = "text", string option = null)
+        {
+            OptionalArgs optArgs = new OptionalArgs(option);
+            Enum.TryParse(sMode, out Common.SelectionModel mode);
+
+            List<KeyValuePair<string, bool>> items = _accObject == null
+                ? SelectionItems().Select(e => new KeyValuePair<string, bool>(e.Current.Name, ((SelectionItemPattern)e.GetCurrentPattern(SelectionItemPattern.Pattern)).Current.IsSelected)).ToList()
+                : AccListItems().Select(a => new KeyValuePair<string, bool>(a.Name, (a.State & (int)StateConstants.STATE_SELECTED) != 0)).ToList();
+            JArray selected = new JArray();
+            for (int i = 0; i < items.Count; i++)
+            {
+                if (items[i].Value)
+                    selected.Add(mode == Common.SelectionModel.index ? (JToken)i : items[i].Key);
+            }
+            return JsonConvert.SerializeObject(selected);
+        }
+
+        /// <summary>
+        /// Selects the items that the JSON array arrItem names (wildcards allowed), or those at its
+        /// indexes with sMode "index": the first replaces the selection, the others are added to
+        /// it. An MSAA element hands the items to the native helper.
+        /// </summary>
+        public virtual void UiElementSetSelect(string arrItem, string sMode = "text", string option = null)
+        {
+            OptionalArgs optArgs = new OptionalArgs(option);
+            Enum.TryParse(sMode, out Common.SelectionModel mode);
+
+            if (_accObject != null)
+            {
+                DesktopUtils.AAElementSelectItemsWapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, arrItem, (int)mode);
+                return;
+            }
+
+            JArray wanted = JArray.Parse(arrItem);
+            List<AutomationElement> items = SelectionItems();
+            bool first = true;
+            for (int i = 0; i < items.Count; i++)
+            {
+                int index = i;
+                string name = items[i].Current.Name;
+                if (!wanted.Any(w => mode == Common.SelectionModel.index ? (int)w == index : Common.StringWildcardMatch((string)w, name)))
+                    continue;
+                SelectionItemPattern sip = (SelectionItemPattern)items[i].GetCurrentPattern(SelectionItemPattern.Pattern);
+                if (first)
+                    sip.Select();
+                else
+                    sip.AddToSelection();
+                first = false;
+            }
+        }
+
+        private List<AutomationElement> SelectionItems()
+        {
+            return _uiaElement.FindAll(TreeScope.Descendants, new PropertyCondition(AutomationElement.IsSelectionItemPatternAvailableProperty, true)).Cast<AutomationElement>().ToList();
+        }
+
+        private List<SystemAccessibleObject> AccListItems()
+        {
+            List<SystemAccessibleObject> items = new List<SystemAccessibleObject>();
+            Queue<SystemAccessibleObject> que = new Queue<SystemAccessibleObject>();
+            que.Enqueue(_accObject);
+            while (que.Any())
+            {
+                foreach (SystemAccessibleObject child in que.Dequeue().Children)
+                {
+                    if (child.RoleIndex == (int)AccRoles.ROLE_SYSTEM_LISTITEM)
+                        items.Add(child);
+                    if (child.ChildID == 0)
+                        que.Enqueue(child);
+                }
+            }
+            return items;
+        }
+
+        /// <summary>
         /// Get Element Attribute.
         /// </summary>
         public virtual string UiElementGetAttribute(string sAttribute, string option = null)
@@ -1483,6 +1577,25 @@ namespace UIRobotCore
             {
             }
             return makeUIASelector(_uiaEle, _accEle);
+        }
+
+        /// <summary>
+        /// The rows of the table that this element is, or of the first table below it: each row
+        /// the texts of its cells. The extraction metadata is not used for desktop tables.
+        /// </summary>
+        public virtual string UiElementDataScrap(string objExtractMetaData, string option = null)
+        {
+            OptionalArgs optArgs = new OptionalArgs(option);
+            AutomationElement table = _uiaElement.Current.ControlType == ControlType.Table ? _uiaElement
+                : _uiaElement.FindFirst(TreeScope.Descendants, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Table));
+
+            JArray rows = new JArray();
+            if (table != null)
+            {
+                foreach (AutomationElement row in table.FindAll(TreeScope.Children, Condition.TrueCondition))
+                    rows.Add(new JArray(row.FindAll(TreeScope.Children, Condition.TrueCondition).Cast<AutomationElement>().Select(GetElementText)));
+            }
+            return JsonConvert.SerializeObject(rows);
         }
 
         /// <summary>

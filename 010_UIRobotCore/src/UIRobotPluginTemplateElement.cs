@@ -16,7 +16,7 @@ namespace UIRobotCore {
         const string CLASS_NAME = "UIRobotPluginTemplateElement";
         const uint GA_ROOT = 2;
         #region Members
-        private PluginModule _module;
+        private SupportModule _module;
         private string _eleIdInfo;
         private JObject _eleSelector;
         private IntPtr _currentHandle;
@@ -25,10 +25,10 @@ namespace UIRobotCore {
         /// Loaded once, the first time this type is used, and shared by every element; the list
         /// never changes after that, so plugin folders added later are not seen in this process.
         /// </summary>
-        public static List<PluginModule> _pluginModules = LoadPluginModules();
+        public static List<SupportModule> _pluginModules = LoadPluginModules();
         #endregion
         #region Special
-        public UIRobotPluginTemplateElement(PluginModule mod, IntPtr hCurrent, string sel)
+        public UIRobotPluginTemplateElement(SupportModule mod, IntPtr hCurrent, string sel)
         {
             _currentHandle = hCurrent;
             _module = mod;
@@ -79,9 +79,9 @@ namespace UIRobotCore {
             return JsonConvert.SerializeObject(_eleSelector);
         }
 
-        private static List<PluginModule> LoadPluginModules()
+        private static List<SupportModule> LoadPluginModules()
         {
-            List<PluginModule> mods = new List<PluginModule>();
+            List<SupportModule> mods = new List<SupportModule>();
             // The path is relative, so it resolves against the process working directory, not the
             // executable's folder. With no such folder the list is simply empty.
             if (Directory.Exists(".\\support"))
@@ -133,15 +133,15 @@ namespace UIRobotCore {
                             // value is dropped without a message.
                             if ("stdc" == modLang)
                             {
-                                mods.Add(new PluginSTDCModule(keyClses.ToObject<List<string>>().ToArray(),
+                                mods.Add(new SupportSTDCModule(keyClses.ToObject<List<string>>().ToArray(),
                                 mixedModeClses.ToObject<List<string>>().ToArray(),
-                                proFilter, propSelField, pFileMod));
+                                proFilter, propSelField, pFolder.Name, pFileMod));
                             }
                             else if ("dotnet" == modLang)
                             {
-                                mods.Add(new PluginDotNetModule(keyClses.ToObject<List<string>>().ToArray(),
+                                mods.Add(new SupportDotNetModule(keyClses.ToObject<List<string>>().ToArray(),
                                 mixedModeClses.ToObject<List<string>>().ToArray(),
-                                proFilter, propSelField, pFileMod));
+                                proFilter, propSelField, pFolder.Name, pFileMod));
                             }
                         }
                         catch (Exception e)
@@ -385,7 +385,7 @@ namespace UIRobotCore {
         #region COMMON
         public void TextClick(string sText, string sRule = "instr", int iOccurrence = 1, string sButton = "left", string sType = "click", int iTimeOut = 30000, string option = null)
         {
-            TextMatchRule _sRule = TextMatchRule.INSTR;
+            TextMatchRule _sRule = TextMatchRule.instr;
             _= Enum.TryParse(sRule, out _sRule);
             MouseButtonType button = MouseButtonType.left;
             _=Enum.TryParse(sButton, out button);
@@ -436,7 +436,7 @@ namespace UIRobotCore {
 
         public void TextHover(string sText, string sRule = "instr", int iOccurrence = 1, int iTimeOut = 30000, string option = null)
         {
-            TextMatchRule _sRule = TextMatchRule.INSTR;
+            TextMatchRule _sRule = TextMatchRule.instr;
             _ = Enum.TryParse(sRule, out _sRule);
             OptionalArgs optArgs = new OptionalArgs(option);
             if (optArgs.bSetForeground)
@@ -476,7 +476,7 @@ namespace UIRobotCore {
 
         public string TextFind(string sText, string sRule = "instr", int iOccurrence = 1, int iTimeOut=30000, string option = null)
         {
-            TextMatchRule _sRule = TextMatchRule.INSTR;
+            TextMatchRule _sRule = TextMatchRule.instr;
             _ = Enum.TryParse(sRule, out _sRule);
             OptionalArgs optArgs = new OptionalArgs(option);
             int hit = 0;
@@ -511,7 +511,7 @@ namespace UIRobotCore {
         }
         public bool TextExists(string sText, string sRule = "instr", int iOccurrence = 1, int iTimeOut=30000, string option = null)
         {
-            TextMatchRule _sRule = TextMatchRule.INSTR;
+            TextMatchRule _sRule = TextMatchRule.instr;
             _ = Enum.TryParse(sRule, out _sRule);
             OptionalArgs optArgs = new OptionalArgs(option);
             int hit = 0;
@@ -635,7 +635,7 @@ namespace UIRobotCore {
         }
         public string UiElementGetSelect(string sMode = "text", string option = null)
         {
-            SelectionModel mode = SelectionModel.BYTEXT;
+            SelectionModel mode = SelectionModel.text;
             _ = Enum.TryParse(sMode, out mode);
             OptionalArgs optArgs = new OptionalArgs(option);
             try
@@ -658,7 +658,7 @@ namespace UIRobotCore {
         }
         public void UiElementSetSelect(string arrItem, string sMode = "text", string option = null)
         {
-            SelectionModel mode = SelectionModel.BYTEXT;
+            SelectionModel mode = SelectionModel.text;
             _ = Enum.TryParse(sMode, out mode);
             OptionalArgs optArgs = new OptionalArgs(option);
             try

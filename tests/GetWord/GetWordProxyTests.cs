@@ -35,7 +35,7 @@ namespace Tests.GetWord
         public void ServesItsMethodsInTheFramesOf007()
         {
             using (var form = new Form1())
-            using (var rpc = new InProcessRpc((sender, receiver) => CSharp.SimplePipeRpc.ServerForever(form, sender, receiver)))
+            using (var rpc = new InProcessRpc<IBM_Notes.SimplePipeRpc>((sender, receiver) => CSharp.SimplePipeRpc.ServerForever(form, sender, receiver)))
             {
                 Assert.Equal(form.ToString(), rpc.Client.Invoke<Form1>("ToString", null, 5000));
                 Assert.Throws<Exception>(() => rpc.Client.Invoke<Form1>("NoSuchMethod", null, 5000));

@@ -11,9 +11,9 @@ namespace Tests.IBMNotes
     /// </summary>
     public class IBMNotesTests
     {
-        static InProcessRpc Helper()
+        static InProcessRpc<SimplePipeRpc> Helper()
         {
-            return new InProcessRpc((sender, receiver) => SimplePipeRpc.ServerForever(new IBM_Notes.IBM_Notes(), sender, receiver));
+            return new InProcessRpc<SimplePipeRpc>((sender, receiver) => SimplePipeRpc.ServerForever(new IBM_Notes.IBM_Notes(), sender, receiver));
         }
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace Tests.IBMNotes
         public void CommandsReachTheHelperAndItsErrorsComeBack()
         {
             FieldInfo instance = typeof(SimplePipeRpc).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static);
-            using (InProcessRpc rpc = Helper())
+            using (var rpc = Helper())
             {
                 instance.SetValue(null, rpc.Client);
                 try
@@ -47,7 +47,7 @@ namespace Tests.IBMNotes
         [Fact]
         public void ResultsComeBackAndAnUnknownMethodIsAnError()
         {
-            using (InProcessRpc rpc = Helper())
+            using (var rpc = Helper())
             {
                 Assert.Equal("IBM_Notes.IBM_Notes", rpc.Client.Invoke<IBM_Notes.IBM_Notes>("ToString", null, 5000));
                 Assert.Throws<Exception>(() => rpc.Client.Invoke<IBM_Notes.IBM_Notes>("NoSuchMethod", null, 5000));

@@ -4,21 +4,20 @@ using System.IO.Pipes;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
-using IBM_Notes;
 
 namespace Tests.IBMNotes
 {
     /// <summary>
-    /// 007's SimplePipeRpc client joined to a server thread of this process over an anonymous pipe
-    /// pair, as a helper process can't be started with them on Mono. A timeout kills the stand-by
-    /// process in place of the helper.
+    /// A SimplePipeRpc client (007's, or 010's GetWordObject) joined to a server thread of this
+    /// process over an anonymous pipe pair, as a helper process can't be started with them on
+    /// Mono. A timeout kills the stand-by process in place of the helper.
     /// </summary>
-    sealed class InProcessRpc : IDisposable
+    sealed class InProcessRpc<TClient> : IDisposable
     {
         readonly AnonymousPipeServerStream _sender = new AnonymousPipeServerStream(PipeDirection.Out);
         readonly AnonymousPipeServerStream _receiver = new AnonymousPipeServerStream(PipeDirection.In);
         readonly Process _standBy = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false });
-        public readonly SimplePipeRpc Client = (SimplePipeRpc)FormatterServices.GetUninitializedObject(typeof(SimplePipeRpc));
+        public readonly TClient Client = (TClient)FormatterServices.GetUninitializedObject(typeof(TClient));
 
         public InProcessRpc(Action<string, string> serverForever)
         {
@@ -35,7 +34,7 @@ namespace Tests.IBMNotes
 
         void Set(string field, object value)
         {
-            typeof(SimplePipeRpc).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Client, value);
+            typeof(TClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Client, value);
         }
 
         /// <summary>
