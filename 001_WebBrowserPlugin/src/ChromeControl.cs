@@ -17,7 +17,7 @@ using Microsoft.Win32;
 
 namespace WebBrowserPlugin
 {
-    class ChromeControl
+    public class ChromeControl
     {
         private static readonly object _lock = new object();
         private static ChromeMessageClient mainClient = new ChromeMessageClient();
@@ -420,7 +420,7 @@ namespace WebBrowserPlugin
                 {
                     int iWinId = mainClient.GetWindowId(iActiveTabId);
                     mainClient.SetWindowState(iWinId, "normal");
-                    mainClient.SetWindowFocused(iWinId);
+                    mainClient.SetWindowFocused(iWinId, true);
                     return;
                 }
                 sErrInfo = sGetActiveTabIdFailed;
@@ -1651,7 +1651,7 @@ namespace WebBrowserPlugin
                         for (int i = 0; i < 3; i++ )
                         {
                             mainClient.ActiveTab(iActiveTabId);
-                            mainClient.SetWindowFocused(iWindowId);
+                            mainClient.SetWindowFocused(iWindowId, true);
                             Thread.Sleep(250);
                         }
 
@@ -1675,7 +1675,7 @@ namespace WebBrowserPlugin
                         // calls, so the browser's own window state wins over whichever window was
                         // raised last in the loop.
                         mainClient.ActiveTab(iActiveTabId);
-                        mainClient.SetWindowFocused(iWindowId);
+                        mainClient.SetWindowFocused(iWindowId, true);
 
                         // The capture uses screen coordinates, so it only shows the page if a
                         // browser window is in front. Any other foreground window aborts with its

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using JalmeLio;
 
 namespace WebBrowserPlugin
 {

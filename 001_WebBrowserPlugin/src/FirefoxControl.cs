@@ -16,7 +16,7 @@ using EltaRen;
 
 namespace WebBrowserPlugin
 {
-    internal class FirefoxControl
+    public class FirefoxControl
     {
         private static readonly object _lock = new object();
 
@@ -878,7 +878,7 @@ namespace WebBrowserPlugin
 
                                         if (element != null && outhtml == null)
                                         {
-                                            mainClient.AnalysisJToken(element, iTabId, out outhtml);
+                                            mainClient.AnalysisJToken(element, iTabId, ref outhtml);
                                             if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                             {
                                                 break;
@@ -951,7 +951,7 @@ namespace WebBrowserPlugin
                                             // not as found below.
                                             if (elements[i] != null && outhtml[i] == null)
                                             {
-                                                mainClient.AnalysisJToken(elements[i], iTabId, out outhtml[i]);
+                                                mainClient.AnalysisJToken(elements[i], iTabId, ref outhtml[i]);
                                                 if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                                 {
                                                     break;
@@ -1114,7 +1114,7 @@ namespace WebBrowserPlugin
 
                                     if (element != null && outhtml == null)
                                     {
-                                        mainClient.AnalysisJToken(element, iTabId, out outhtml);
+                                        mainClient.AnalysisJToken(element, iTabId, ref outhtml);
                                         if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                         {
                                             break;
@@ -1180,7 +1180,7 @@ namespace WebBrowserPlugin
                                     {
                                         if (elements[i] != null && outhtml[i] == null)
                                         {
-                                            mainClient.AnalysisJToken(elements[i], iTabId, out outhtml[i]);
+                                            mainClient.AnalysisJToken(elements[i], iTabId, ref outhtml[i]);
                                             if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                             {
                                                 break;

@@ -11,12 +11,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Automation;
 using mshtml;
+using SHDocVw;
 using UiElement;
 using EltaRen;
 
 namespace WebBrowserPlugin
 {
-    class IExplorerControl
+    public class IExplorerControl
     {
         /**
         * 根据窗口句柄onInspectorMessagehwnd,获取IE浏览器的ISHDocVw:IWebBrowser2接

@@ -14,7 +14,7 @@ using System.Text;
 
 namespace WebBrowserPlugin
 {
-    class InternalBrowserControl
+    public class InternalBrowserControl
     {
         static private readonly object _lock = new object();
         /// <summary>

@@ -12,6 +12,7 @@ namespace Tests.NorraVio
     /// NorraVio started as the browser starts its native-messaging host: the test plays the
     /// extension on its stdin/stdout and the plugins' clients over WebSocket on 127.0.0.1.
     /// </summary>
+    [Collection("NorraVio for Chrome")]
     public class NorraVioHostTests : IDisposable
     {
         private const int Wait = MessageHost.Wait;

@@ -6,7 +6,7 @@ namespace JalmeLio
     /// <summary>
     /// Firefox Msghost的配置信息（命名前缀、默认端口、版本），供共享内存保存和获取Port使用
     /// </summary>
-    struct FirefoxHost
+    public struct FirefoxHost
     {
         /// <summary>
         /// 命名前缀

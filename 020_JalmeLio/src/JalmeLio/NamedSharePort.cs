@@ -9,7 +9,7 @@ namespace JalmeLio
     /// <summary>
     /// 使用内存共享方式交换UiBot信息
     /// </summary>
-    class NamedSharePort<T> : IDisposable
+    public class NamedSharePort<T> : IDisposable
     {
         /// <summary>
         /// The tag sits in the upper 16 bits. A stored int counts as a port only when all of these

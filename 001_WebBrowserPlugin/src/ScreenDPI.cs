@@ -1,0 +1,12 @@
+using EltaRen;
+
+namespace WebBrowserPlugin
+{
+    static class ScreenDPI
+    {
+        public static int DpiX
+        {
+            get { return (int)Common.dpiX; }
+        }
+    }
+}
