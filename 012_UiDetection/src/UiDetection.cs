@@ -338,7 +338,7 @@ namespace UiDetection
             int iX, iY;
             switch (optArgs.sCursorPosition)
             {
-                case MouseCursorPosition.UpperLeft:
+                case MouseCursorPosition.TopLeft:
                     {
                         iX = (int)baseRect.TopLeft.X +
                             optArgs.iCursorOffsetX;
@@ -346,7 +346,7 @@ namespace UiDetection
                             optArgs.iCursorOffsetY;
                     }
                     break;
-                case MouseCursorPosition.UpperRight:
+                case MouseCursorPosition.TopRight:
                     {
                         iX = (int)baseRect.TopRight.X +
                             optArgs.iCursorOffsetX;
@@ -354,7 +354,7 @@ namespace UiDetection
                             optArgs.iCursorOffsetY;
                     }
                     break;
-                case MouseCursorPosition.LowerLeft:
+                case MouseCursorPosition.BottomLeft:
                     {
                         iX = (int)baseRect.BottomLeft.X +
                             optArgs.iCursorOffsetX;
@@ -362,7 +362,7 @@ namespace UiDetection
                             optArgs.iCursorOffsetY;
                     }
                     break;
-                case MouseCursorPosition.LowerRight:
+                case MouseCursorPosition.BottomRight:
                     {
                         iX = (int)baseRect.BottomRight.X +
                             optArgs.iCursorOffsetX;
@@ -730,7 +730,7 @@ namespace UiDetection
                                     // so the mouse appears to stay where it was.
                                     User32.GetCursorPos(out oldPoint);
                                     UIRobot.MouseSimulateOrMessage((IntPtr)win.GetMainHandle(), rcSelect.X + rcSelect.Width / 2, rcSelect.Y + rcSelect.Height / 2,
-                                        MouseButtonType.Left, MouseActionType.Click, new OptionalArgs(""));
+                                        MouseButtonType.left, MouseActionType.click, new OptionalArgs(""));
                                     User32.SetCursorPos(oldPoint.x, oldPoint.y);
                                     Thread.Sleep(75);
                                     // 如果需要先清空

@@ -12,7 +12,7 @@ namespace Window
 {
     [Guid("BE7E2327-1FB9-43B2-B190-B1FEB93D335C")]
     [ClassInterface(ClassInterfaceType.None)]
-    [ComSourceInterfaces(typeof(Window_Events))]
+    [ComSourceInterfaces(typeof(Window_Interface))]
     public class Window : Window_Interface
     {
         private static string windowNotFound = "Window/WindowNotFound";
