@@ -11,7 +11,7 @@ using EltaRen;
 using static EltaRen.Common;
 
 namespace UIRobotCore {
-    class UIRobotPluginTemplateElement : IUIRobotElement, IDisposable
+    public class UIRobotPluginTemplateElement : IUIRobotElement, IDisposable
     {
         const string CLASS_NAME = "UIRobotPluginTemplateElement";
         const uint GA_ROOT = 2;

@@ -27,6 +27,17 @@ namespace WpfGui
             CV_ALL = 2
         };
 
+        /// <summary>
+        /// cls_type values beside the detected kinds of _typesMap: a box still marked as the target,
+        /// a region of any kind, and no type at all (nothing selected).
+        /// </summary>
+        public enum ClsType
+        {
+            target = 0,
+            generic = 200,
+            undefined = 202
+        };
+
         private const string CLASS_NAME = "CVGuiWindow";
 
         public Action<ReportableException> OnCancel { get; set; }

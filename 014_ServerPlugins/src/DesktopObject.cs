@@ -135,7 +135,7 @@ namespace ServerPlugins
             }
 
             // Get IAccessible object
-            DesktopUtils.AAElementFromPointWapper(_currentHandle, ptScreen.x, ptScreen.y, iSearchMode, ref ac, ref child, ref x, ref y, ref w, ref h);
+            DesktopUtils.AAElementFromPointWapper(_currentHandle, ptScreen.x, ptScreen.y, iSearchMode, out ac, out child, out x, out y, out w, out h);
             // Rect rejects negative sizes, so a negative height is clamped to zero first.
             if (h < 0)
                 h = 0;
@@ -345,7 +345,7 @@ namespace ServerPlugins
                     Accessibility.IAccessible ac = null;
                     object ch = null;
 
-                    DesktopUtils.AAElementFindByIdWapper(_currentHandle, acc0, role, aid, name, text, idx, ref ac, ref ch, ref x, ref y, ref w, ref h);
+                    DesktopUtils.AAElementFindByIdWapper(_currentHandle, acc0, role, aid, name, text, idx, out ac, out ch, out x, out y, out w, out h);
 
                     if (ac != null)
                     {
@@ -517,7 +517,7 @@ namespace ServerPlugins
                     if (_accObject != null)
                     {
                         string itemArrayStr = null;
-                        DesktopUtils.AAElementGetAllItemsWapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, ref itemArrayStr);
+                        DesktopUtils.AAElementGetAllItemsWapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out itemArrayStr);
                         // The native call returns a JSON array as text. Strings of two characters
                         // or fewer, such as "[]", are not parsed.
                         if (!string.IsNullOrEmpty(itemArrayStr) && itemArrayStr.Length > 2)
@@ -958,11 +958,11 @@ namespace ServerPlugins
                     _accObject.IAccessible,
                     _accObject.ChildID,
                     0,
-                    ref role,
-                    ref aid,
-                    ref name,
-                    ref text,
-                    ref depth);
+                    out role,
+                    out aid,
+                    out name,
+                    out text,
+                    out depth);
                 // Element mode returns raw values without Common.Encode and ignores bGetAll.
                 jObj.Add("role", DesktopUtils.Role2String(role));
                 if (!string.IsNullOrEmpty(aid))
@@ -1093,7 +1093,7 @@ namespace ServerPlugins
                         int x, y, w, h;
                         x = y = w = h = 0;
 
-                        DesktopUtils.AAElementFindByIdWapper(parentWnd, acc0, role, aid, name, text, idx, ref ac, ref child, ref x, ref y, ref w, ref h);
+                        DesktopUtils.AAElementFindByIdWapper(parentWnd, acc0, role, aid, name, text, idx, out ac, out child, out x, out y, out w, out h);
 
                         if (ac != null)
                         {
@@ -1110,7 +1110,7 @@ namespace ServerPlugins
                 string accName = Common.Decode((string)jArray[jArray.Count - 1]["name"]);
                 string accText = (string)jArray[jArray.Count - 1]["text"];
                 int accIndex = -1;
-                DesktopUtils.AAElementGetIndexWapper(parentWnd, acc0, _accObject.IAccessible, _accObject.ChildID, accRole, accAid, accName, accText, ref accIndex);
+                DesktopUtils.AAElementGetIndexWapper(parentWnd, acc0, _accObject.IAccessible, _accObject.ChildID, accRole, accAid, accName, accText, out accIndex);
 
                 if (accIndex >= 0)
                 {
@@ -1150,7 +1150,7 @@ namespace ServerPlugins
                         object child = null;
                         int x, y, w, h;
                         x = y = w = h = 0;
-                        DesktopUtils.AAElementFindByIdWapper(currWindow, acc0, role, aid, name, text, idx, ref ac, ref child, ref x, ref y, ref w, ref h);
+                        DesktopUtils.AAElementFindByIdWapper(currWindow, acc0, role, aid, name, text, idx, out ac, out child, out x, out y, out w, out h);
 
                         if (ac != null)
                         {
@@ -1233,11 +1233,11 @@ namespace ServerPlugins
                     _accObject.IAccessible,
                     _accObject.ChildID,
                     0,
-                    ref role,
-                    ref aid,
-                    ref name,
-                    ref text,
-                    ref depth);
+                    out role,
+                    out aid,
+                    out name,
+                    out text,
+                    out depth);
 
                 SystemAccessibleObject acc = _accObject;
                 // These ids mark a column cell of a file row, so the row, its parent, supplies the

@@ -25,6 +25,7 @@ namespace ServerPlugins
         private IntPtr _currentHandle = System.IntPtr.Zero;
         private string _processName = "";
         private Int32 _processId = 0;
+        private AutomationElement _element;
 
         private int _X = 0;
         private int _Y = 0;
@@ -331,7 +332,7 @@ namespace ServerPlugins
                 //////////////////////////////////////////////////////////////////////////
                 //컨트롤(UIA-only)리스트
                 IntPtr currentWindow = IntPtr.Zero;
-                var ctrls = DesktopUtils.GetOldControlAttrList(_element, ref currentWindow);
+                var ctrls = DesktopUtils.GetOldControlAttrList(_element, out currentWindow);
                 // Control entries are reversed in the same way. cid is always written, while aid,
                 // name and idx are written only when set, so a missing idx reads back as 0.
                 for (int i = ctrls.Count - 1; i >= 0; i--)
