@@ -1,7 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Security.Cryptography;
-using System.Text;
+using Newtonsoft.Json.Linq;
+using ServerPlugins;
 using UIRobotCore;
 using Xunit;
 
@@ -10,22 +11,16 @@ namespace Tests.UIRobotCore
     public class UIRobotTests
     {
         /// <summary>
-        /// The value is made as 014's Utils.Encrypt makes it: AES in ECB mode with PKCS7 padding,
-        /// keyed by the MD5 of the selector with its keys sorted and html's title and url left out.
+        /// The value is made by 014's Utils.Encrypt, keyed by the selector that was recorded with
+        /// it; html's title and url are left out of the key on both sides.
         /// </summary>
         [Fact]
         public void GetStringFromSecTextDecryptsWithTheKeyOfTheSortedSelectorLessHtmlTitleAndUrl()
         {
-            byte[] key = new byte[24];
-            using (MD5 md5 = MD5.Create())
-                md5.ComputeHash(Encoding.UTF8.GetBytes("{\"html\":{\"tag\":\"INPUT\"},\"wnd\":[{\"app\":\"chrome\",\"cls\":\"Chrome_WidgetWin_1\"}]}")).CopyTo(key, 0);
-            byte[] plain = Encoding.UTF8.GetBytes("pass wörd");
-            string secret;
-            using (RijndaelManaged aes = new RijndaelManaged { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 })
-                secret = Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
+            string recorded = "{\"wnd\":[{\"cls\":\"Chrome_WidgetWin_1\",\"app\":\"chrome\"}],\"html\":{\"url\":\"https://example.com/\",\"tag\":\"INPUT\",\"title\":\"Sign in\"}}";
+            string secret = (string)Utils.Encrypt(new JArray("pass wörd", JObject.Parse(recorded.Replace("Sign in", "Home"))))["Value"];
 
             UIRobot robot = new UIRobot();
-            string recorded = "{\"wnd\":[{\"cls\":\"Chrome_WidgetWin_1\",\"app\":\"chrome\"}],\"html\":{\"url\":\"https://example.com/\",\"tag\":\"INPUT\",\"title\":\"Sign in\"}}";
             Assert.Equal("pass wörd", robot.GetStringFromSecText(recorded, secret));
             Assert.Equal("", robot.GetStringFromSecText(recorded, ""));
             Assert.Throws<CryptographicException>(() => robot.GetStringFromSecText("{\"wnd\":[]}", secret));
