@@ -76,10 +76,13 @@ namespace Tests.Mail
             var read = PluginHostRun.Run("Mail.dll", "Mail.MailAuto",
                 "Connect", $"{{\"strServer\":\"{Server}\",\"iPort\":{PopPort},\"strUid\":\"{User}\",\"strPwd\":\"{Password}\"}}",
                 "GetMailList", "{\"iObjMail\":\"$1\",\"iCount\":0}",
+                "GetContent", "{\"iObjMail\":\"$1\"}",
                 "Disconnect", "{\"iObjMail\":\"$1\"}");
             Assert.Equal(0, read.ExitCode);
-            JObject listed = JArray.Parse(read.Output.Split('\n')[1]).Cast<JObject>().Single(m => (string)m["Subject"] == subject);
+            string[] lines = read.Output.Split('\n');
+            JObject listed = JArray.Parse(lines[1]).Cast<JObject>().Single(m => (string)m["Subject"] == subject);
             Assert.Equal("hello", ((string)listed["Body"]).Trim());
+            Assert.Equal("hello", ((string)JToken.Parse(lines[2])).Trim());
 
             var refused = PluginHostRun.Run("Mail.dll", "Mail.MailAuto", "Disconnect", "{\"iObjMail\":7}");
             Assert.Equal((1, "ArgumentException:"), (refused.ExitCode, refused.Error));
