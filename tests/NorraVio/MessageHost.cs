@@ -34,7 +34,7 @@ namespace Tests.NorraVio
 
         public static Process Start(string arguments)
         {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NorraVio.exe");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EltaRenMsgHost.exe");
             return Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
             {
                 UseShellExecute = false,
