@@ -7,8 +7,6 @@ typedef unsigned short *BSTR;
 typedef int (*NotifyCallBack)(int wParam, int lParam);
 
 void SetLicenseID(BSTR license) { (void)license; }
-void SetNotifyWnd(int hWnd) { (void)hWnd; }
-void UnSetNotifyWnd(int hWnd) { (void)hWnd; }
 void SetDelay(int milliseconds) { (void)milliseconds; }
 
 int EnableCursorCapture(int enable) { (void)enable; return 0; }
@@ -20,12 +18,6 @@ int GetString(int x, int y, BSTR *str, int *cursorPos)
     (void)x; (void)y;
     *str = NULL; *cursorPos = -1;
     return 0;
-}
-
-int GetString2(int x, int y, BSTR *str, int *cursorPos, int *left, int *top, int *right, int *bottom)
-{
-    *left = *top = *right = *bottom = 0;
-    return GetString(x, y, str, cursorPos);
 }
 
 int FreeString(BSTR *str) { *str = NULL; return 1; }
@@ -44,23 +36,8 @@ int GetRectStringPairs(int hWnd, int left, int top, int right, int bottom, BSTR 
     return 0;
 }
 
-int GetPointStringPairs(int x, int y, BSTR *str, BSTR *rectList)
-{
-    return GetRectStringPairs(0, x, y, x, y, str, rectList);
-}
-
 int FreePairs(BSTR *str, BSTR *rectList) { *str = NULL; *rectList = NULL; return 1; }
 
-int GetPairItem(int totalCount, BSTR *str, BSTR *rectList, int index, BSTR *substr, int *substrLen,
-                int *left, int *top, int *right, int *bottom)
-{
-    (void)totalCount; (void)str; (void)rectList; (void)index;
-    *substr = NULL; *substrLen = 0;
-    *left = *top = *right = *bottom = 0;
-    return 0;
-}
-
-int GetHighlightText(int hWnd, BSTR *str) { (void)hWnd; *str = NULL; return 0; }
 int GetHighlightText2(int x, int y, BSTR *str) { (void)x; (void)y; *str = NULL; return 0; }
 
 int SetCaptureReadyCallback(NotifyCallBack callback) { (void)callback; return 0; }

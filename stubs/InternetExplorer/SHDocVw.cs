@@ -1,8 +1,10 @@
-// Stand-in for Internet Explorer's browser COM types (SHDocVw), which come with Windows' Internet
-// Explorer and no package serves. Internet Explorer is a host program and is not rebuilt: these
-// are plain declarations of the members that IExplorerControl.cs calls, compiled into
-// WebBrowserPlugin.dll. They carry none of the type library's GUIDs, dispatch ids or constant
-// values; creating InternetExplorerClass fails as COM fails for a class that is not registered.
+// Stand-in, off Windows only, for Internet Explorer's browser COM types (SHDocVw), which come with
+// Windows' Internet Explorer and no package serves. Internet Explorer is a host program and is not
+// rebuilt: these are plain declarations of the members that IExplorerControl.cs calls, compiled
+// into WebBrowserPlugin.dll when the build is not on Windows (there the build references the
+// registered Microsoft Internet Controls). They carry none of the type library's GUIDs, dispatch
+// ids or constant values; creating InternetExplorerClass fails as COM fails for a class that is
+// not registered.
 using System.Runtime.InteropServices;
 
 namespace SHDocVw

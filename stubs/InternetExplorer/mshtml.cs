@@ -1,7 +1,8 @@
-// Stand-in for Internet Explorer's HTML document COM types (mshtml), which come with Windows'
-// Internet Explorer and no package serves: plain declarations of the members that
-// IExplorerControl.cs calls, compiled into WebBrowserPlugin.dll, with none of the type library's
-// GUIDs or dispatch ids.
+// Stand-in, off Windows only, for Internet Explorer's HTML document COM types (mshtml), which come
+// with Windows' Internet Explorer and no package serves: plain declarations of the members that
+// IExplorerControl.cs calls, compiled into WebBrowserPlugin.dll when the build is not on Windows
+// (there the build references the registered Microsoft HTML Object Library), with none of the type
+// library's GUIDs or dispatch ids.
 namespace mshtml
 {
     public interface IHTMLWindow2
