@@ -7,8 +7,6 @@ using EltaRen;
 using static EltaRen.Common;
 using Point = System.Windows.Point;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
-
 namespace UIRobotCore 
 {
     internal class ElementUtils

@@ -79,7 +79,6 @@ namespace CSharp
                     {
                         var recPack = JObject.Parse(System.Text.Encoding.UTF8.GetString(data, 0, dataLength));
                         jData["uuid"] = recPack["uuid"];
-                        jData["method"] = recPack["method"];
 
                         // 调用指定方法
                         var instMethod = instType.GetMethod((string)recPack["method"]);
@@ -110,7 +109,7 @@ namespace CSharp
                         }
 
                         // Any failure here, including a null from an unknown method name, returns
-                        // {"uuid", "method", "error"} instead of ending the server.
+                        // {"uuid", "error"} instead of ending the server.
                         object result = instType.InvokeMember((string)recPack["method"],
                             BindingFlags.InvokeMethod, null, instObject, args.ToArray());
                         jData["result"] = JToken.FromObject(result);

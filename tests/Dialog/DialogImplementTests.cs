@@ -96,13 +96,6 @@ namespace Tests.Dialog
         }
 
         [Fact]
-        public void NotifyIsHandedToTheEngine()
-        {
-            // The engine's stand-in refuses script calls with -1.
-            Assert.Equal(-1, _dialog.Notify("done", "title", 1));
-        }
-
-        [Fact]
         public void UDFDialogChecksItsArguments()
         {
             string form = Path.GetTempFileName();

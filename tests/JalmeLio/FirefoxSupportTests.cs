@@ -15,6 +15,7 @@ namespace Tests.JalmeLio
     /// through 006's SupportDotNetModule, against NorraVio started for Firefox; the test plays the
     /// extension on the host's stdin/stdout.
     /// </summary>
+    [Collection("NorraVio for Firefox")]
     public class FirefoxSupportTests : IDisposable
     {
         private static readonly IntPtr Window = new IntPtr(5);
@@ -36,7 +37,7 @@ namespace Tests.JalmeLio
             return listener;
         }
 
-        private static SupportModule LoadModule()
+        internal static SupportModule LoadModule()
         {
             string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "support", "firefox");
             JObject config = JObject.Parse(File.ReadAllText(Path.Combine(folder, "config.json")));
