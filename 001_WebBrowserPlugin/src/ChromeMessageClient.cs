@@ -78,7 +78,14 @@ namespace WebBrowserPlugin
         {
             if (wsclient != null)
             {
-                wsclient.Close();
+                try
+                {
+                    wsclient.Close();
+                }
+                catch (Exception)
+                {
+                    // At process exit the socket, the console or the random source may be gone already.
+                }
                 wsclient = null;
             }
         }

@@ -346,10 +346,29 @@ namespace WebBrowserPlugin
         }
         public static void Show(string option)
         {
+            IWebBrowser2 it = GetActiveTab();
+            if (it != null)
+            {
+                User32.ShowWindow((IntPtr)it.HWND, NativeMethods.SW_SHOWNORMAL);
+                WindowHelper.SetForegroundWindow((IntPtr)it.HWND);
+            }
+            else
+            {
+                throw new Exception(sGetActiveTabFailed);
+            }
         }
 
         public static void Hide(string option)
         {
+            IWebBrowser2 it = GetActiveTab();
+            if (it != null)
+            {
+                User32.ShowWindow((IntPtr)it.HWND, NativeMethods.SW_MINIMIZE);
+            }
+            else
+            {
+                throw new Exception(sGetActiveTabFailed);
+            }
         }
 
         public static bool IsRunning(string option)

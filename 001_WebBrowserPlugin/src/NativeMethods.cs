@@ -11,6 +11,8 @@ namespace WebBrowserPlugin
     static class NativeMethods
     {
         public const int WS_VISIBLE = 0x10000000;
+        public const int SW_SHOWNORMAL = 1;
+        public const int SW_MINIMIZE = 6;
 
         public enum GWL
         {

@@ -24,6 +24,8 @@ namespace SHDocVw
 
         object Document { get; }
 
+        int HWND { get; }
+
         string LocationName { get; }
 
         string LocationURL { get; }

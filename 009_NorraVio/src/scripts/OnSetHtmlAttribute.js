@@ -1,8 +1,13 @@
 // SetHtmlAttribute {customId, attrName, attrValue}: sets the attribute; cookie, title and value
-// set the page's cookie, its title and a field's value.
+// set the page's cookie (an empty one expires each of its cookies), its title and a field's value.
 handlers.SetHtmlAttribute = onElement(function (element, command) {
   var name = String(command.attrName).toLowerCase();
-  if (name === "cookie") document.cookie = command.attrValue;
+  if (name === "cookie" && !command.attrValue) document.cookie.split(";").forEach(function (pair) {
+    location.pathname.split("/").forEach(function (part, i, parts) {
+      document.cookie = pair.split("=")[0].trim() + "=; expires=Thu, 01 Jan 1970 00:00:00 GMT; path=" + (parts.slice(0, i + 1).join("/") || "/");
+    });
+  });
+  else if (name === "cookie") document.cookie = command.attrValue;
   else if (name === "title") document.title = command.attrValue;
   else if (name === "value") element.value = command.attrValue;
   else element.setAttribute(command.attrName, command.attrValue);

@@ -43,7 +43,9 @@ function screenRect(rect) {
   };
 }
 
-// Attribute names that stand for what the page shows rather than for an HTML attribute.
+// Attribute names that stand for what the page shows rather than for an HTML attribute; those
+// of the page itself stand for it on the page's root element only.
+var pageAttributes = ["url", "title", "cookie"];
 var shownAttributes = {
   tag: function (element) { return element.tagName; },
   url: function () { return location.href; },
@@ -58,8 +60,8 @@ var shownAttributes = {
 };
 
 function attr(element, name) {
-  var shown = shownAttributes[String(name).toLowerCase()];
-  return shown ? shown(element) : element.getAttribute(name);
+  var key = String(name).toLowerCase(), shown = shownAttributes[key];
+  return shown && (pageAttributes.indexOf(key) < 0 || element === document.documentElement) ? shown(element) : element.getAttribute(name);
 }
 
 function attributes(element) {
