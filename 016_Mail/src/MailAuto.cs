@@ -17,8 +17,7 @@ namespace Mail
         private List<Pop3Client> m_listPop3Client = new List<Pop3Client> ();
 
         /// <summary>
-        /// Checks that the client exists and that the number lies in 1..message count. The count is
-        /// fetched from the server on every call.
+        /// Checks that the client exists and that the number lies in 1..message count.
         /// </summary>
         private void CheckParam(Pop3Client client, int iMessageNumber)
         {
@@ -425,7 +424,7 @@ namespace Mail
                 // value is empty.
                 jsonMail.Add("From", string.IsNullOrEmpty(message.Headers.From.Raw) ? message.Headers.From.Address : message.Headers.From.Raw);
                 jsonMail.Add("Subject", message.Headers.Subject);
-                jsonMail.Add("IsBodyHtml", !message.MessagePart.IsText);
+                jsonMail.Add("IsBodyHtml", message.FindFirstHtmlVersion() != null);
                 // The date is first rendered in a fixed dotted layout, then reformatted with the
                 // caller's strftime-style pattern.
                 jsonMail.Add("Date", EltaRen.ConsistencyHelper.DateTimeFormat(message.Headers.DateSent.ToString("yyyy.MM.dd.HH.mm.ss"), sDateFormat));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -32,7 +33,7 @@ namespace PluginHost
                 {
                     string name = args[i];
                     JObject given = i + 1 < args.Length && args[i + 1].StartsWith("{") ? JObject.Parse(args[++i]) : new JObject();
-                    foreach (JProperty p in given.Properties().Where(p => p.Value.Type == JTokenType.String && ((string)p.Value).StartsWith("$")).ToList())
+                    foreach (JProperty p in given.Properties().Where(p => p.Value.Type == JTokenType.String && Regex.IsMatch((string)p.Value, @"^\$[0-9]+\z")).ToList())
                         p.Value = results[int.Parse(((string)p.Value).Substring(1)) - 1];
                     MethodInfo method = type.GetMethods().FirstOrDefault(m => m.Name == name && Fits(m, given));
                     if (method == null)

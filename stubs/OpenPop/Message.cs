@@ -58,11 +58,6 @@ namespace OpenPop.Mime
             get { return _entity.ContentType.CharsetEncoding ?? Encoding.ASCII; }
         }
 
-        public bool IsText
-        {
-            get { return _entity.ContentType.IsMimeType("text", "*"); }
-        }
-
         public bool IsAttachment
         {
             get { return _entity.IsAttachment; }
@@ -75,7 +70,7 @@ namespace OpenPop.Mime
 
         public string FileName
         {
-            get { return (_entity as MimePart)?.FileName; }
+            get { return _entity.ContentDisposition?.FileName ?? _entity.ContentType.Name ?? "(no name)"; }
         }
 
         public string GetBodyAsText()
@@ -85,8 +80,11 @@ namespace OpenPop.Mime
 
         public void Save(FileInfo file)
         {
-            using (FileStream stream = file.Create())
-                ((MimePart)_entity).Content.DecodeTo(stream);
+            if (_entity is MimeKit.MessagePart rfc822)
+                rfc822.Message.WriteTo(file.FullName);
+            else
+                using (FileStream stream = file.Create())
+                    ((MimePart)_entity).Content.DecodeTo(stream);
         }
     }
 

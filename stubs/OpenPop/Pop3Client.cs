@@ -1,5 +1,6 @@
 // Stand-in for the OpenPop.NET POP3 client (not served by NuGet): only the members that
-// 016_Mail calls, handing on to MailKit's Pop3Client. Message numbers count from 1.
+// 016_Mail calls, handing on to MailKit's Pop3Client. Message numbers count from 1 and, as in
+// POP3, keep their number for the whole session: a deleted message leaves a gap.
 using System.Collections.Generic;
 using System.Threading;
 using MailKit;
@@ -17,6 +18,7 @@ namespace OpenPop.Pop3
     public class Pop3Client
     {
         private readonly MailKit.Net.Pop3.Pop3Client _client = new MailKit.Net.Pop3.Pop3Client();
+        private readonly HashSet<int> _deleted = new HashSet<int>();
 
         public void Connect(string hostname, int port, bool useSsl)
         {
@@ -30,16 +32,15 @@ namespace OpenPop.Pop3
 
         public int GetMessageCount()
         {
-            return _client.GetMessageCount();
+            return _client.Count;
         }
 
         public List<MessageInfo> GetMessageInfos()
         {
-            IList<string> uids = _client.GetMessageUids();
-            IList<int> sizes = _client.GetMessageSizes();
             List<MessageInfo> infos = new List<MessageInfo>();
-            for (int i = 0; i < uids.Count; i++)
-                infos.Add(new MessageInfo { Number = i + 1, Identifier = uids[i], Size = sizes[i] });
+            for (int i = 0; i < _client.Count; i++)
+                if (!_deleted.Contains(i + 1))
+                    infos.Add(new MessageInfo { Number = i + 1, Identifier = _client.GetMessageUid(i), Size = _client.GetMessageSize(i) });
             return infos;
         }
 
@@ -51,6 +52,7 @@ namespace OpenPop.Pop3
         public void DeleteMessage(int messageNumber)
         {
             _client.DeleteMessage(messageNumber - 1);
+            _deleted.Add(messageNumber);
         }
 
         public void Disconnect()

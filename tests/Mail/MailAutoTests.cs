@@ -41,6 +41,7 @@ namespace Tests.Mail
             Assert.Equal(new[] { "robot@localhost" }, listed["To"].Values<string>());
             Assert.Equal(new[] { "robot@localhost" }, listed["CC"].Values<string>());
             Assert.Equal(new[] { Path.GetFileName(attachment) }, listed["Attachments"].Values<string>());
+            Assert.False((bool)listed["IsBodyHtml"]);
             Assert.Equal("plain body", ((string)listed["Body"]).Trim());
             Assert.Matches(@"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}$", (string)listed["Date"]);
             Assert.Equal(DateTime.Now.ToString("dd.MM.yyyy") + " %", (string)_mail.GetMailList(handle, 1, "%d.%m.%Y %%")[0]["Date"]);
@@ -68,7 +69,7 @@ namespace Tests.Mail
         [Fact]
         public void TheHostSendsAMailAndReadsItBack()
         {
-            string subject = "host " + Guid.NewGuid();
+            string subject = "$1 host " + Guid.NewGuid();
             var sent = PluginHostRun.Run("Mail.dll", "Mail.MailAuto", "Send",
                 $"{{\"strServer\":\"{Server}\",\"iPort\":{SmtpPort},\"strUid\":\"{User}\",\"strPwd\":\"{Password}\",\"strTo\":\"{User}\",\"strTitle\":\"{subject}\",\"strContent\":\"hello\"}}");
             Assert.Equal((0, "true"), (sent.ExitCode, sent.Output));
@@ -89,6 +90,50 @@ namespace Tests.Mail
         }
 
         [Fact]
+        public void ASavedMailIsListedAndSavedWithTheFile()
+        {
+            string subject = "forward " + Guid.NewGuid();
+            string eml = Path.Combine(Path.GetTempPath(), "saved-" + Guid.NewGuid() + ".eml");
+            File.WriteAllText(eml, "From: office@localhost\r\nSubject: inner\r\n\r\nsaved text\r\n");
+            string binary = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid() + ".bin");
+            byte[] bytes = Enumerable.Range(0, 256).Select(b => (byte)b).ToArray();
+            File.WriteAllBytes(binary, bytes);
+            Assert.True(_mail.Send(Server, User, Password, User, subject, "see attached",
+                new JArray(eml, binary).ToString(), SmtpPort));
+
+            int handle = _mail.Connect(Server, User, Password, "pop3", PopPort);
+            JObject listed = FindMail(handle, subject);
+            Assert.Equal(new[] { Path.GetFileName(eml), Path.GetFileName(binary) }, listed["Attachments"].Values<string>());
+            JArray saved = _mail.DownloadAttachment(handle, listed.ToString(), Path.Combine(Path.GetTempPath(), "forward-" + Guid.NewGuid()));
+            Assert.Contains("Subject: inner", File.ReadAllText((string)saved[0]));
+            Assert.Equal(bytes, File.ReadAllBytes((string)saved[1]));
+            _mail.Delete(handle, listed.ToString());
+            _mail.Disconnect(handle);
+        }
+
+        [Fact]
+        public void TwoDeletesInOneSessionLeaveTheThird()
+        {
+            string tag = "batch " + Guid.NewGuid();
+            for (int i = 1; i <= 3; i++)
+                Assert.True(_mail.Send(Server, User, Password, User, tag + " " + i, "body", "", SmtpPort));
+            JObject[] Mine(int h) => _mail.GetMailList(h, 0).Cast<JObject>().Where(m => ((string)m["Subject"]).StartsWith(tag)).ToArray();
+
+            int handle = _mail.Connect(Server, User, Password, "pop3", PopPort);
+            JObject[] mine = Mine(handle);
+            _mail.Delete(handle, mine[2].ToString());
+            _mail.Delete(handle, mine[0].ToString());
+            Assert.Equal(new[] { mine[1].ToString() }, Mine(handle).Select(m => m.ToString()));
+            _mail.Disconnect(handle);
+
+            int again = _mail.Connect(Server, User, Password, "pop3", PopPort);
+            JObject left = Mine(again).Single();
+            Assert.Equal((string)mine[1]["id"], (string)left["id"]);
+            _mail.Delete(again, left.ToString());
+            _mail.Disconnect(again);
+        }
+
+        [Fact]
         public void SendExUsesItsOwnSenderAndHtml()
         {
             string subject = "notice " + Guid.NewGuid();
@@ -98,6 +143,7 @@ namespace Tests.Mail
             JObject listed = FindMail(handle, subject);
             Assert.Equal("office@localhost", (string)listed["From"]);
             Assert.Equal("<p>hello</p>", ((string)listed["Body"]).Trim());
+            Assert.True((bool)listed["IsBodyHtml"]);
             _mail.Delete(handle, listed.ToString());
             _mail.Disconnect(handle);
         }
