@@ -350,7 +350,7 @@ namespace WebBrowserPlugin
             if (it != null)
             {
                 User32.ShowWindow((IntPtr)it.HWND, NativeMethods.SW_SHOWNORMAL);
-                WindowHelper.SetForegroundWindow((IntPtr)it.HWND);
+                User32.SetForegroundWindow((IntPtr)it.HWND);
             }
             else
             {
