@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace WebBrowser
 {
     static class StringHelper
@@ -10,10 +8,7 @@ namespace WebBrowser
         /// </summary>
         public static bool SimpleMatch(string text, string pattern)
         {
-            if (text == null || pattern == null)
-                return false;
-            string expression = "^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
-            return Regex.IsMatch(text, expression, RegexOptions.Singleline);
+            return EltaRen.Common.StringWildcardMatch(pattern, text);
         }
     }
 }

@@ -313,11 +313,27 @@ namespace EltaRen
         [DllImport("user32.dll", SetLastError = true)]
         public static extern uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize);
 
-        [DllImport("user32.dll")]
-        public static extern int SendMessageTimeout(IntPtr hWnd, uint Msg, UIntPtr wParam, UIntPtr lParam, int fuFlags, int uTimeout, ref int lpdwResult);
+        public static int SendMessageTimeout(IntPtr hWnd, uint Msg, UIntPtr wParam, UIntPtr lParam, int fuFlags, int uTimeout, ref int lpdwResult)
+        {
+            IntPtr result = (IntPtr)lpdwResult;
+            int rc = SendMessageTimeout(hWnd, Msg, wParam, lParam, fuFlags, uTimeout, ref result);
+            lpdwResult = (int)(long)result;
+            return rc;
+        }
 
         [DllImport("user32.dll")]
-        public static extern int SendMessageTimeout(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam, SendMessageTimeoutFlags fuFlags, int uTimeout, ref int lpdwResult);
+        private static extern int SendMessageTimeout(IntPtr hWnd, uint Msg, UIntPtr wParam, UIntPtr lParam, int fuFlags, int uTimeout, ref IntPtr lpdwResult);
+
+        public static int SendMessageTimeout(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam, SendMessageTimeoutFlags fuFlags, int uTimeout, ref int lpdwResult)
+        {
+            IntPtr result = (IntPtr)lpdwResult;
+            int rc = SendMessageTimeout(hWnd, Msg, wParam, lParam, fuFlags, uTimeout, ref result);
+            lpdwResult = (int)(long)result;
+            return rc;
+        }
+
+        [DllImport("user32.dll")]
+        private static extern int SendMessageTimeout(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam, SendMessageTimeoutFlags fuFlags, int uTimeout, ref IntPtr lpdwResult);
 
         [DllImport("user32.dll")]
         public static extern IntPtr SetActiveWindow(IntPtr hWnd);

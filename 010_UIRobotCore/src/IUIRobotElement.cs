@@ -10,6 +10,7 @@ namespace UIRobotCore
     {
         int GetValidHandle();
         int GetMainHandle();
+        string GetSelector();
         void MouseAction(string sButton = "left", string sType = "click", int iTimeOut = 10000, string option = null);
         void MouseHover(int iTimeOut, string option = null);
         void TextClick(string sText, string sRule = "instr", int iOccurrence = 1, string sButton = "left", string sType = "click", int iTimeOut = 10000, string option = null);

@@ -45,7 +45,7 @@ namespace UIRobotCore
        [DllImport("BotScript.dll")]
         static extern bool IsStop();
 
-        private string _domain = "YOUR_KEY_PREFIX";
+        private string _domain = "awesome";
         public static bool InterruptibleDelay(int milliSeconds)
         {
             int mainSec = milliSeconds / 1000;
@@ -122,7 +122,7 @@ namespace UIRobotCore
         public IUIRobotElement UiElementFind(string objUiElement, string dictOption = null)
         {
             new OptionalArgs(dictOption);
-            return FindElementOnce_(objUiElement);
+            return TimeoutCheck(false, FindElementOnce_, objUiElement);
         }
 
         public IUIRobotElement[] UiElementFindAll(string arrElement, string dictOption = null)

@@ -281,6 +281,8 @@ namespace CSharp
                     this.Opacity = 1;
                 }));
             }
+            else
+                this.Opacity = 1;
 
             // The pipe server starts only when both IDs are present, and only once. ServerForever
             // blocks until shutdown, and the whole process then exits.

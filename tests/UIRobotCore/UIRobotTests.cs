@@ -12,7 +12,8 @@ namespace Tests.UIRobotCore
     {
         /// <summary>
         /// The value is made by 014's Utils.Encrypt, keyed by the selector that was recorded with
-        /// it; html's title and url are left out of the key on both sides.
+        /// it; html's title and url are left out of the key on both sides. Without a selector both
+        /// sides take the shared key.
         /// </summary>
         [Fact]
         public void GetStringFromSecTextDecryptsWithTheKeyOfTheSortedSelectorLessHtmlTitleAndUrl()
@@ -24,6 +25,7 @@ namespace Tests.UIRobotCore
             Assert.Equal("pass wörd", robot.GetStringFromSecText(recorded, secret));
             Assert.Equal("", robot.GetStringFromSecText(recorded, ""));
             Assert.Throws<CryptographicException>(() => robot.GetStringFromSecText("{\"wnd\":[]}", secret));
+            Assert.Equal("pass wörd", robot.GetStringFromSecText("", (string)Utils.Encrypt(new JArray("pass wörd"))["Value"]));
         }
 
         [Fact]

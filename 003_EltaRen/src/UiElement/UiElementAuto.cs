@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using UIRobotCore;
@@ -171,14 +172,32 @@ namespace UiElement
             [MarshalAs(UnmanagedType.BStr)] string strElementSelector,
             [MarshalAs(UnmanagedType.BStr)] string option = null)
         {
-            return "{}";
+            lock (UIRobot._globalLock)
+            {
+                using (var element = (new UIRobot()).UiElementFind(strElementSelector, option))
+                {
+                    return element == null ? "{}" : element.GetSelector();
+                }
+            }
         }
 
         public object FindAll(
             [MarshalAs(UnmanagedType.BStr)] string strElementSelector,
             [MarshalAs(UnmanagedType.BStr)] string option = null)
         {
-            return "[]";
+            lock (UIRobot._globalLock)
+            {
+                IUIRobotElement[] elements = (new UIRobot()).UiElementFindAll(strElementSelector, option) ?? new IUIRobotElement[0];
+                try
+                {
+                    return "[" + string.Join(",", elements.Where(e => e != null).Select(e => e.GetSelector())) + "]";
+                }
+                finally
+                {
+                    foreach (var element in elements)
+                        element?.Dispose();
+                }
+            }
         }
 
         /// <summary>
