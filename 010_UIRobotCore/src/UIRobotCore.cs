@@ -122,7 +122,7 @@ namespace UIRobotCore
         public IUIRobotElement UiElementFind(string objUiElement, string dictOption = null)
         {
             new OptionalArgs(dictOption);
-            return TimeoutCheck(false, FindElementOnce_, objUiElement);
+            return FindElementOnce_(objUiElement);
         }
 
         public IUIRobotElement[] UiElementFindAll(string arrElement, string dictOption = null)
