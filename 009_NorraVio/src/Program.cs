@@ -71,8 +71,9 @@ namespace NorraVio
               throw new NotSupportedException($"Browser {browser} not supported!");
           }
         }
-        catch (Exception)
+        catch (Exception e)
         {
+          WriteLog(e.ToString());
           return;
         }
           var pluginMessager = new PluginMessager();
@@ -106,6 +107,13 @@ namespace NorraVio
           svr.Start(socket =>
           {
             var connectionInfo = socket.ConnectionInfo;
+            // The plugins' clients send no Origin and the extension its own; a web page is refused.
+            var origin = connectionInfo.Origin;
+            if (!string.IsNullOrEmpty(origin) && !origin.StartsWith("chrome-extension://") && !origin.StartsWith("moz-extension://"))
+            {
+              socket.OnOpen = () => socket.Close();
+              return;
+            }
             socket.OnOpen = () =>
             {
               clientConnetions.TryAdd(connectionInfo.ClientPort, socket);
@@ -213,9 +221,9 @@ namespace NorraVio
                       messageHandler.HandleCommand(message);
                   }
               }
-              catch (Exception)
+              catch (Exception e)
               {
-
+                  WriteLog(e.ToString());
               }
           }
           lcoalEvent.Set();
@@ -231,6 +239,7 @@ namespace NorraVio
           catch (Exception e)
           {
             var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EltaRen", "Logs", "msghost.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             using (StreamWriter w = File.AppendText(filePath))
             {
               var log = e.ToString();
@@ -304,7 +313,7 @@ namespace NorraVio
       }
       catch (Exception ex)
       {
-        Console.WriteLine(ex);
+        Console.Error.WriteLine(ex);
         throw;
       }
       finally

@@ -9,6 +9,7 @@ namespace Fleck
     {
         string ClientIpAddress { get; }
         int ClientPort { get; }
+        string Origin { get; }
     }
 
     public interface IWebSocketConnection
@@ -24,24 +25,26 @@ namespace Fleck
 
     internal class WebSocketConnectionInfo : IWebSocketConnectionInfo
     {
-        public WebSocketConnectionInfo(IPEndPoint client)
+        public WebSocketConnectionInfo(IPEndPoint client, string origin)
         {
             ClientIpAddress = client.Address.ToString();
             ClientPort = client.Port;
+            Origin = origin;
         }
 
         public string ClientIpAddress { get; }
         public int ClientPort { get; }
+        public string Origin { get; }
     }
 
     internal class WebSocketConnection : IWebSocketConnection
     {
         private readonly WebSocketSession _session;
 
-        public WebSocketConnection(WebSocketSession session, IPEndPoint client)
+        public WebSocketConnection(WebSocketSession session, IPEndPoint client, string origin)
         {
             _session = session;
-            ConnectionInfo = new WebSocketConnectionInfo(client);
+            ConnectionInfo = new WebSocketConnectionInfo(client, origin);
         }
 
         public Action OnOpen { get; set; } = () => { };

@@ -50,7 +50,7 @@ namespace Fleck
 
         protected override void OnOpen()
         {
-            _connection = new WebSocketConnection(this, Context.UserEndPoint);
+            _connection = new WebSocketConnection(this, Context.UserEndPoint, Context.Origin);
             _config(_connection);
             _connection.OnOpen();
         }

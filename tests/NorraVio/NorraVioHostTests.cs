@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using Xunit;
@@ -24,12 +25,13 @@ namespace Tests.NorraVio
         }
 
         /// <summary>A plugin's client, on the port that the host publishes in /dev/shm, tagged 0x5A5A0000.</summary>
-        private static WebSocket Connect(BlockingCollection<JObject> received)
+        private static WebSocket Connect(BlockingCollection<JObject> received, string origin = null)
         {
             int port;
             using (var map = new FileStream("/dev/shm/ELTAREN_CHROME_PORT", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 port = new BinaryReader(map).ReadInt32() ^ 0x5A5A0000;
             var client = new WebSocket("ws://127.0.0.1:" + port);
+            client.Origin = origin;
             client.OnMessage += (sender, e) => received.Add(JObject.Parse(e.Data));
             client.Connect();
             return client;
@@ -67,6 +69,13 @@ namespace Tests.NorraVio
                 Assert.Equal("Second", (string)Receive(secondAnswers)["title"]);
                 Assert.Empty(firstAnswers);
             }
+        }
+
+        [Fact]
+        public void AWebPagesConnectionIsClosedBeforeItCanSendACommand()
+        {
+            using (WebSocket page = Connect(new BlockingCollection<JObject>(), "http://site.example"))
+                Assert.True(SpinWait.SpinUntil(() => page.ReadyState == WebSocketState.Closed, Wait), "the page's connection stayed open");
         }
 
         [Fact]
