@@ -23,7 +23,11 @@ namespace NorraVio
 
     private IList<int> GetChromeMainWindowHanles()
     {
-      return Process.GetProcessesByName("chrome").Where(p=>p.MainWindowHandle.ToInt32() > 0).Select(x=>x.MainWindowHandle.ToInt32()).ToList();
+      var processes = Process.GetProcessesByName("chrome");
+      var handles = processes.Where(p=>p.MainWindowHandle.ToInt32() > 0).Select(x=>x.MainWindowHandle.ToInt32()).ToList();
+      foreach (var process in processes)
+        process.Dispose();
+      return handles;
     }
 
     private int GetChromeMainHandle()
@@ -77,11 +81,13 @@ namespace NorraVio
             {
               CurrentWindowHandles.Add(windowId, unusedHandles[0]);
               _pluginMessager.SendResponse(JsonConvert.SerializeObject(new {handle = unusedHandles[0]}), commandContext.Value<int>("requestId"));
+              break;
             }
           }
           else
           {
             _pluginMessager.SendResponse(JsonConvert.SerializeObject(new {handle = CurrentWindowHandles[windowId]}), commandContext.Value<int>("requestId"));
+            break;
           }
           _pluginMessager.SendResponse("{}", commandContext.Value<int>("requestId"));
           break;
