@@ -729,22 +729,20 @@ namespace WebBrowserPlugin
                         }
 
                         // If the load did not finish before the deadline, the element wait is
-                        // skipped and the method returns 0. So when bWait is set, 0 means either a
-                        // timeout or no element was requested, and 1 or more means an element was
-                        // found.
+                        // skipped and the method returns 0. So when bWait is set, 0 means a
+                        // timeout, 1 a loaded page with no element requested, and 1 or more the
+                        // element found.
                         if (System.DateTime.Now.Subtract(dtStart).TotalMilliseconds < iTimeOut)
                         {
                             #region 等待出现元素
 
-                            // With no element to wait for, a successful load still returns 0, not
-                            // 1.
                             if (sElement == null)
                             {
-                                return 0;
+                                return 1;
                             }
                             else if (sElement.Length == 0)
                             {
-                                return 0;
+                                return 1;
                             }
 
                             #region 第三参数不为空
@@ -1020,11 +1018,11 @@ namespace WebBrowserPlugin
 
                         if (sElement == null)
                         {
-                            return 0;
+                            return 1;
                         }
                         else if (sElement.Length == 0)
                         {
-                            return 0;
+                            return 1;
                         }
 
                         #region 第三参数不为空
@@ -1158,7 +1156,7 @@ namespace WebBrowserPlugin
 
                                     for (int i = 0; i < jsArray.Count; i++)
                                     {
-                                        if (aUieProps[i] != null && asOutUniqueId[i] == null)
+                                        if (aUieProps[i] != null && string.IsNullOrEmpty(asOutUniqueId[i]))
                                         {
                                             mainClient.AnalysisJToken(aUieProps[i], iActiveTabId, ref asOutUniqueId[i]);
 
@@ -1452,12 +1450,11 @@ namespace WebBrowserPlugin
                         JObject res = new JObject();
 
                         // Each "name=value" pair separated by ';' becomes one property, with the
-                        // name trimmed. A pair whose value itself contains '=' splits into more
-                        // than two parts and is skipped, so such cookies are missing from the
-                        // result. A repeated name keeps the last value.
+                        // name trimmed. A pair is split at its first '=', so a value may itself
+                        // contain '='. A repeated name keeps the last value.
                         for(int i = 0; i < cookies.Length;i++)
                         {
-                            string[] cookie = cookies[i].Split('=');
+                            string[] cookie = cookies[i].Split(new char[] { '=' }, 2);
                             if(cookie!=null && cookie.Length == 2)
                             {
                                 // Only the key is trimmed. The value keeps any surrounding

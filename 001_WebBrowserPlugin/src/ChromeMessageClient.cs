@@ -1165,9 +1165,7 @@ namespace WebBrowserPlugin
                         // expects. For example idx 2 gives index 3. Without "idx" the index is 1.
                         inum = (int)_curItem["idx"] + 1;
                     }
-                    JObject it2 = _curItem;
-                    // This changes the caller's token in place. A second pass over the same array
-                    // would no longer find "idx" and would use index 1.
+                    JObject it2 = (JObject)_curItem.DeepClone();
                     it2.Remove("idx");
                     parentId = GetElementId(tabId, str1, it2, inum, -1, parentId);
                     _eles = parentId;

@@ -294,6 +294,7 @@ namespace WebBrowserPlugin
                 }
                 finally
                 {
+                    RemoveMessageHandler(req);
                     wait.Close();
                 }
             }
@@ -959,10 +960,11 @@ namespace WebBrowserPlugin
                         // becomes index 3.
                         _index = (int)obj["idx"] + 1;
                     }
-                    // "idx" is removed so it is not sent to the host as an attribute to match. The
-                    // path token is changed in place.
-                    obj.Remove("idx");
-                    parentId = GetElementId(tabId, _tabId, obj, _index, -1, parentId);
+                    // "idx" is removed from a copy so it is not sent to the host as an attribute
+                    // to match, and a later pass over the same path still finds it.
+                    JObject attrs = (JObject)obj.DeepClone();
+                    attrs.Remove("idx");
+                    parentId = GetElementId(tabId, _tabId, attrs, _index, -1, parentId);
                     _eles = parentId;
                     // The chain stops at the first step that fails. _eles then holds that step's
                     // null or empty result, not a partial id.

@@ -1178,7 +1178,7 @@ namespace WebBrowserPlugin
 
                                     for (int i = 0; i < jsonToken.Count; i++)
                                     {
-                                        if (elements[i] != null && outhtml[i] == null)
+                                        if (elements[i] != null && String.IsNullOrEmpty(outhtml[i]))
                                         {
                                             mainClient.AnalysisJToken(elements[i], iTabId, ref outhtml[i]);
                                             if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
@@ -1188,18 +1188,14 @@ namespace WebBrowserPlugin
                                         }
                                     }
 
-                                    // Unlike GoURL, an array here waits until every entry is
-                                    // non-empty, and returns 1 only when all of them were found.
-                                    waitall = false;
+                                    // An entry that answered with an empty string is unfound and
+                                    // queried again; the wait ends as soon as any entry is found.
+                                    waitall = true;
                                     for (int i = 0; i < jsonToken.Count; i++)
                                     {
-                                        // An entry that answered with an empty string stays
-                                        // unfound. Because the query loop skips entries whose slot
-                                        // is non-null, that entry is not queried again, so the
-                                        // wait runs until the timeout.
-                                        if (String.IsNullOrEmpty(outhtml[i]))
+                                        if (!String.IsNullOrEmpty(outhtml[i]))
                                         {
-                                            waitall = true;
+                                            waitall = false;
                                             break;
                                         }
                                     }
@@ -1210,13 +1206,13 @@ namespace WebBrowserPlugin
 
                                 for (int i = 0; i < jsonToken.Count; i++)
                                 {
-                                    if (String.IsNullOrEmpty(outhtml[i]))
+                                    if (!String.IsNullOrEmpty(outhtml[i]))
                                     {
-                                        return 0;
+                                        return i + 1;
                                     }
                                 }
 
-                                return 1;
+                                return 0;
                             }
                         }           // end Jarray
 
@@ -1445,7 +1441,7 @@ namespace WebBrowserPlugin
                         JObject obj = new JObject();
                         for (int i = 0; i < cookie.Length; ++i)
                         {
-                            string[] temp = cookie[i].Split('=');
+                            string[] temp = cookie[i].Split(new char[] { '=' }, 2);
                             if (temp != null && temp.Length == 2)
                             {
                                 // The result is a JSON object of name to value strings, e.g. "a=1;

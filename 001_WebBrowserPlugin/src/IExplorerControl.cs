@@ -969,15 +969,15 @@ namespace WebBrowserPlugin
                 {
                     if (doc.cookie != null)
                     {
-                        // Cookies are split on ';' and then '='. A value that contains '=' gives
-                        // more than two parts and is dropped. Duplicate names keep the last value.
+                        // Cookies are split on ';' and then at the first '=', so a value may
+                        // contain '='. Duplicate names keep the last value.
                         // Only cookies visible to script through document.cookie are returned.
                         String[] cookies = doc.cookie.Split(';');
                         ///////////////////////////////////////////
                         JObject jobject = new JObject();
                         for (int cc = 0; cc < cookies.Length; cc++)
                         {
-                            String[] kv = cookies[cc].Split('=');
+                            String[] kv = cookies[cc].Split(new char[] { '=' }, 2);
                             if (kv == null) { continue; }
                             if (kv.Length != 2) { continue; }
                             jobject[kv[0].Trim()] = kv[1];

@@ -159,6 +159,7 @@ namespace WebBrowserPlugin
                     Thread.Sleep(600);
                     bRunOk = true;
                 }
+                process.Dispose();
             }
             catch (Exception ex)
             {
@@ -696,7 +697,7 @@ namespace WebBrowserPlugin
                                     {
                                         // Returns the 1-based position of the first entry matching
                                         // this condition, or 0 if none does.
-                                        if (strEleIds[k] == null || !string.IsNullOrEmpty(strEleIds[k]))
+                                        if (!string.IsNullOrEmpty(strEleIds[k]))
                                         {
                                             return k + 1;
                                         }
@@ -814,7 +815,7 @@ namespace WebBrowserPlugin
                                         break;
                                     }
 
-                                    if (ep != null && strEleId == null)
+                                    if (ep != null && string.IsNullOrEmpty(strEleId))
                                     {
                                         JToken elev = ep.GetHtmlToken();
                                         if (elev.Type == JTokenType.Object)
@@ -877,7 +878,7 @@ namespace WebBrowserPlugin
 
                                     for (int j = 0; j < eleArray.Count; j++)
                                     {
-                                        if (epArray[j] != null && strEleIds[j] == null)
+                                        if (epArray[j] != null && string.IsNullOrEmpty(strEleIds[j]))
                                         {
                                             JToken elev = epArray[j].GetHtmlToken();
                                             if (elev.Type == JTokenType.Object)

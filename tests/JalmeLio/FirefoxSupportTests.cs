@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using EltaRen;
 using Newtonsoft.Json.Linq;
 using Tests.NorraVio;
+using WebBrowserPlugin;
 using Xunit;
 
 namespace Tests.JalmeLio
@@ -97,6 +98,26 @@ namespace Tests.JalmeLio
             Assert.Equal("3|7|4", (string)second["parentCustomId"]);
             _host.Answer(second, new JObject { ["retCode"] = 1, ["isDocumentReady"] = 1, ["customId"] = "3|7|9" });
             Assert.Equal("3|7|9", Finished(found));
+        }
+
+        [Fact]
+        public void FirefoxWaitPageAsksAgainUntilAnyElementOfTheArrayIsThere()
+        {
+            Task<int> wait = Task.Run(() => FirefoxControl.WaitPage("[{\"html\":[{\"tag\":\"DIV\",\"id\":\"gone\"}]},{\"html\":[{\"tag\":\"A\",\"idx\":1}]}]", MessageHost.Wait, ""));
+            _host.Answer(_host.ReadFrame(), new JObject { ["retCode"] = 1, ["tabId"] = 7 });
+            JObject ready = _host.ReadFrame();
+            Assert.Equal("isready", (string)ready["command"]);
+            _host.Answer(ready, new JObject { ["retCode"] = 1 });
+            foreach (string tag in new[] { "DIV", "A", "DIV" })
+            {
+                JObject missing = _host.ReadFrame();
+                Assert.Equal(tag, (string)missing["tagName"]);
+                _host.Answer(missing, new JObject { ["retCode"] = 0 });
+            }
+            JObject found = _host.ReadFrame();
+            Assert.Equal(("A", 2), ((string)found["tagName"], (int)found["index"]));
+            _host.Answer(found, new JObject { ["retCode"] = 1, ["customId"] = "3|7|9" });
+            Assert.Equal(2, Finished(wait));
         }
     }
 }

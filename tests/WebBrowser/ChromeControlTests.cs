@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Tests.NorraVio;
@@ -59,9 +61,9 @@ namespace Tests.WebBrowser
             _host.Answer(root, new JObject { ["retCode"] = 1, ["customId"] = "1|7|2" });
             JObject read = Expect("GetHtmlAttribute");
             Assert.Equal(("7|2", "cookie"), ((string)read["customId"], (string)read["attrName"]));
-            // A value holding '=' can't be told from its name: that pair is left out.
+            // A pair splits at its first '=': a value may hold '=' itself.
             _host.Answer(read, new JObject { ["retCode"] = 1, ["attrValue"] = "sid=abc; theme=dark; token=a=b" });
-            Assert.Equal("{\"sid\":\"abc\",\"theme\":\"dark\"}", JObject.Parse(Finished(get)).ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("{\"sid\":\"abc\",\"theme\":\"dark\",\"token\":\"a=b\"}", JObject.Parse(Finished(get)).ToString(Newtonsoft.Json.Formatting.None));
         }
 
         [Fact]
@@ -81,6 +83,62 @@ namespace Tests.WebBrowser
             Assert.Equal(("A", 1, "{\"tag\":\"A\",\"title\":\"Next\"}"), ((string)inner["tagName"], (int)inner["index"], inner["attrMap"].ToString(Newtonsoft.Json.Formatting.None)));
             _host.Answer(inner, new JObject { ["retCode"] = 1, ["customId"] = "1|7|9" });
             Assert.Equal(1, Finished(wait));
+        }
+
+        [Fact]
+        public void WaitPageAsksAgainForAnArrayElementNotThereYet()
+        {
+            string selectors = "[{\"html\":[{\"tag\":\"DIV\",\"idx\":1}]}]";
+            Task<int> wait = Task.Run(() => ChromeControl.WaitPage(selectors, MessageHost.Wait, ""));
+            AnswerActiveTab();
+            _host.Answer(Expect("NavigationCommand"), new JObject { ["retCode"] = 1 });
+            _host.Answer(Expect("GetHtmlElemById"), new JObject { ["retCode"] = 0 });
+            JObject again = Expect("GetHtmlElemById");
+            Assert.Equal(2, (int)again["index"]);
+            _host.Answer(again, new JObject { ["retCode"] = 1, ["customId"] = "1|7|5" });
+            Assert.Equal(1, Finished(wait));
+        }
+
+        [Fact]
+        public void GoUrlWithNoElementAnswersOneOnceThePageLoaded()
+        {
+            Task<int> go = Task.Run(() => ChromeControl.GoURL("http://site.example/", true, "", MessageHost.Wait, ""));
+            AnswerActiveTab();
+            JObject navigate = Expect("Navigate");
+            Assert.Equal("http://site.example/", (string)navigate["url"]);
+            _host.Answer(navigate, new JObject { ["retCode"] = 1 });
+            _host.Answer(Expect("NavigationCommand"), new JObject { ["retCode"] = 1 });
+            Assert.Equal(1, Finished(go));
+        }
+
+        [Fact]
+        public void InternalBrowserWaitPageAsksAgainForAnElementNotThereYet()
+        {
+            // The bundled browser counts as running while a process of its name runs.
+            string browser = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "eltarenBrowser");
+            Directory.CreateDirectory(Path.GetDirectoryName(browser));
+            File.Copy("/bin/sleep", browser);
+            using (Process running = Process.Start(browser, "60"))
+            {
+                try
+                {
+                    string element = "{\"html\":{\"tagName\":\"DIV\",\"attrMap\":{\"id\":\"main\"},\"index\":1}}";
+                    foreach (string selector in new[] { element, "[" + element + "]" })
+                    {
+                        Task<int> wait = Task.Run(() => InternalBrowserControl.WaitPage(selector, MessageHost.Wait, ""));
+                        AnswerActiveTab();
+                        _host.Answer(Expect("NavigationCommand"), new JObject { ["retCode"] = 1 });
+                        _host.Answer(Expect("GetHtmlElemById"), new JObject { ["retCode"] = 0 });
+                        _host.Answer(Expect("GetHtmlElemById"), new JObject { ["retCode"] = 1, ["customId"] = "1|7|5" });
+                        Assert.Equal(1, Finished(wait));
+                    }
+                }
+                finally
+                {
+                    running.Kill();
+                    Directory.Delete(Path.GetDirectoryName(browser), true);
+                }
+            }
         }
     }
 }
