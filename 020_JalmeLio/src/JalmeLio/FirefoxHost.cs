@@ -54,6 +54,7 @@ namespace JalmeLio
                     // If the key exists but has no "version" value, the host is treated as major
                     // version 1.
                     fullVer = regVer == null ? "1.0.0.0" : Convert.ToString(regVer);
+                    regEltaRenMsgHost.Close();
                 }
             }
             catch (Exception)
