@@ -315,7 +315,10 @@ namespace CSharp
                 // ShutDown must come before Join. ServerForever runs until shutdown, so joining
                 // first would block closing.
                 SimplePipeRpc.ShutDown();
-                _workThread.Join();
+                // A request in flight waits in Invoke on this thread, so messages are pumped
+                // while joining.
+                while (!_workThread.Join(100))
+                    Application.DoEvents();
                 _workThread = null;
             }
         }
@@ -645,7 +648,7 @@ namespace CSharp
 
             if (wParam == WM_LBUTTONDBLCLK)
             {
-                result = OnHighlightReady(wParam, lParam);
+                result = OnHighlightReady(lParam, wParam);
             }
   
 
@@ -657,12 +660,12 @@ namespace CSharp
             if (bGetWordUnloaded)
                 return; /* Make sure the form is not being destroyed */
 
-            // int.Parse throws on empty or non-numeric input. These are screen coordinates, since
+            // Empty or non-numeric input captures nothing. These are screen coordinates, since
             // handle 0 is passed below.
-            int left = int.Parse(textBoxLeft.Text);
-            int top = int.Parse(textBoxTop.Text);
-            int right = int.Parse(textBoxRight.Text);
-            int bottom = int.Parse(textBoxBottom.Text);
+            int left, top, right, bottom;
+            if (!int.TryParse(textBoxLeft.Text, out left) || !int.TryParse(textBoxTop.Text, out top)
+                || !int.TryParse(textBoxRight.Text, out right) || !int.TryParse(textBoxBottom.Text, out bottom))
+                return;
 
             // The form is TopMost. Hiding it and waiting 100 ms keeps it from covering the
             // rectangle being captured. It is shown again at the end whether or not anything was

@@ -22,10 +22,12 @@ namespace CSharp
 
             Console.WriteLine(s);
 
-            UdpClient udpClient = new UdpClient();
-            byte[] sendBytes = Encoding.Default.GetBytes(s + "\n");
-            var endPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 8889);
-            udpClient.Send(sendBytes, sendBytes.Length, endPoint);
+            using (UdpClient udpClient = new UdpClient())
+            {
+                byte[] sendBytes = Encoding.Default.GetBytes(s + "\n");
+                var endPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 8889);
+                udpClient.Send(sendBytes, sendBytes.Length, endPoint);
+            }
         }
         public void D(string m, string s, [CallerLineNumber]int lineNumber = 0,
             [CallerFilePath]string fileName = "")

@@ -112,7 +112,8 @@ namespace CSharp
                         // {"uuid", "error"} instead of ending the server.
                         object result = instType.InvokeMember((string)recPack["method"],
                             BindingFlags.InvokeMethod, null, instObject, args.ToArray());
-                        jData["result"] = JToken.FromObject(result);
+                        if (result != null)
+                            jData["result"] = JToken.FromObject(result);
                     }
                     catch(Exception oE)
                     {
@@ -134,7 +135,8 @@ namespace CSharp
                     break;
                 }
             }
-
+            senderPipeClient.Dispose();
+            receiverPipeClient.Dispose();
         }
 
         // 退出

@@ -18,6 +18,8 @@ namespace ServerPlugins
     {
         const string CLASS_NAME = "BrowserIEObject";
 
+        public static String[] KeyClasses = new String[] { "Internet Explorer_Server" };
+
         /// <summary>
         /// Shared native module for every instance. It is created with the key window class, no
         /// mixed-mode classes, an empty process filter, selector field "html", name "ie" and the
@@ -47,11 +49,11 @@ namespace ServerPlugins
                     // arguments give "@20".
                     if (IntPtr.Size == 8)
                     {
-                        pFunction = GetProcAddress(_hLib, "GetElementDocumentInfo");
+                        pFunction = GetProcAddress(_hLib, "GetElementTextInfo");
                     }
                     else
                     {
-                        pFunction = GetProcAddress(_hLib, "_GetElementDocumentInfo@20");
+                        pFunction = GetProcAddress(_hLib, "_GetElementTextInfo@20");
                     }
                     if (pFunction != IntPtr.Zero)
                     {
@@ -110,9 +112,7 @@ namespace ServerPlugins
                     }
                     else
                     {
-                        // On 32-bit, two 4-byte arguments give "@8". This is a different
-                        // decoration from the "@20" export used by the text lookup, although the
-                        // base name is the same.
+                        // On 32-bit, two 4-byte arguments give "@8".
                         pFunction = GetProcAddress(_hLib, "_GetElementDocumentInfo@8");
                     }
                     if (pFunction != IntPtr.Zero)
@@ -130,7 +130,6 @@ namespace ServerPlugins
             [return: MarshalAs(UnmanagedType.BStr)]
             private delegate string GetElementDocumentInfoDelegate(IntPtr hWnd, [MarshalAs(UnmanagedType.BStr)]string szCacheId);
         }
-        public static String[] KeyClasses = new String[] { "Internet Explorer_Server" };
         private int _X;
         private int _Y;
         private Rect _regionRect;
@@ -455,12 +454,11 @@ namespace ServerPlugins
         }
 
         /// <summary>
-        /// Uses the same two fields as Equals. A null _customId throws here, although Equals
-        /// accepts it.
+        /// Uses the same two fields as Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return (int)(IntPtr)_currentHandle ^ _customId.GetHashCode();
+            return (int)(IntPtr)_currentHandle ^ (_customId?.GetHashCode() ?? 0);
         }
 
         public override string NodeName

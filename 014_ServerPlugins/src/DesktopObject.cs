@@ -359,7 +359,7 @@ namespace ServerPlugins
 
                 if (acc0 != null)
                 {
-                    _accObject = new SystemAccessibleObject(acc0, (int)child0);
+                    _accObject = new SystemAccessibleObject(acc0, (int)(child0 ?? 0));
                     _accLocation = rect0;
                 }
             }
@@ -778,12 +778,12 @@ namespace ServerPlugins
                 }
 
                 StringBuilder className = new StringBuilder(256);
-                User32.GetClassName(_mainWindowHandle, className, 256);
+                User32.GetClassName(_currentHandle, className, 256);
                 StringBuilder windowText = new StringBuilder(256);
-                User32.GetWindowText(_mainWindowHandle, windowText, 256);
+                User32.GetWindowText(_currentHandle, windowText, 256);
 
-                // The main window is named by process and title. For any other window, the class
-                // and title are still read from the main window.
+                // The main window is named by process and title, any other window by its own class
+                // and title.
                 if (_currentHandle == _mainWindowHandle)
                     return _processName + " " + windowText.ToString();
                 return className.ToString() + " " + windowText.ToString();

@@ -662,9 +662,8 @@ namespace ServerPlugins
 
                 // 자기 자신 + 조상 요소들을 찾아서 parents에 추가합니다.
                 parents.Add(this);
-                // TreeScope.Ancestors includes the desktop root, so the last entry wraps the root
-                // element.
-                foreach (AutomationElement parent in _element.FindAll(TreeScope.Ancestors, Condition.TrueCondition))
+                // The parents up to the desktop root, so the last entry wraps the root element.
+                for (AutomationElement parent = TreeWalker.RawViewWalker.GetParent(_element); parent != null; parent = TreeWalker.RawViewWalker.GetParent(parent))
                 {
                     parents.Add(new DesktopUIAObject(parent));
                 }

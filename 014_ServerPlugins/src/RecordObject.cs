@@ -332,6 +332,7 @@ namespace ServerPlugins
                         // bitmap is saved.
                         gBitmap.ReleaseHdc();
                         gScreen.ReleaseHdc();
+                        gScreen.Dispose();
                     }
                     bitmap.Save(Path.Combine(path, name), GuessImageFormat(name));
                 }

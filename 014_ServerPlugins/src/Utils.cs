@@ -93,6 +93,7 @@ namespace ServerPlugins
                     _sPort.RtsEnable = true;
                     _sPort.PortName = name;
                     _sPort.BaudRate = 9600;
+                    _sPort.ReadTimeout = 1000;
                     try
                     {
                         _sPort.Open();
@@ -107,7 +108,9 @@ namespace ServerPlugins
                     StringBuilder sb = new StringBuilder();
                     for (int i = 0; i < 36; i++)
                     {
-                        int b = _sPort.ReadByte();
+                        int b;
+                        try { b = _sPort.ReadByte(); }
+                        catch (TimeoutException) { break; }
                         if (b == 0x00) { break; }
                         sb.Append((char)b);
                     }

@@ -108,5 +108,18 @@ namespace Tests.Recording
             Assert.Equal(new JObject { ["Status"] = 1, ["Action"] = "exit", ["ErrorCode"] = (int)ErrorCode.ITEM_NOT_FOUND, ["ErrorString"] = "explorer,NodeNotFound" },
                 Call("NodeGetChildren", (JToken)"9"));
         }
+
+        /// <summary>
+        /// The Internet Explorer module is made with the IE server window's class, and an IE node
+        /// whose point gave no cache id still hashes (the constructors need user32).
+        /// </summary>
+        [Fact]
+        public void TheIEModuleKnowsItsWindowClassAndANodeWithoutIdHashes()
+        {
+            Type ie = typeof(UBDispatcher).Assembly.GetType("ServerPlugins.BrowserIEObject");
+            Assert.Equal(new[] { "Internet Explorer_Server" }, ((SupportModule)ie.GetField("Module").GetValue(null)).KeyClasses);
+            object node = FormatterServices.GetUninitializedObject(ie);
+            Assert.Contains(node, new System.Collections.Generic.HashSet<object> { node });
+        }
     }
 }
