@@ -119,6 +119,7 @@ namespace UiDetection
                 // for drawing while its HDC is held.
                 destGraph.ReleaseHdc();
                 scrGraph.ReleaseHdc();
+                scrGraph.Dispose();
             }
 
             // Lock the bitmap's bits.  
@@ -204,7 +205,7 @@ namespace UiDetection
                     JObject jsonRootLight = new JObject { new JProperty("wnd", jsonRoot["wnd"]) };
                     // Integer division drops the milliseconds, so for example a timeout of 2500
                     // gives a 2 second deadline, and any timeout under 1000 gives a deadline of
-                    // now, which means the retry loop never runs.
+                    // now, which means detection is tried once and not retried.
                     DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
                     UIRobot root = new UIRobot();
                     // The window search is sent only the window part of the selector. The search
@@ -213,7 +214,7 @@ namespace UiDetection
                     IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                     int ret = 0;
                     if( win!=null ) {
-                        while (DateTime.Compare(DateTime.Now, st) < 0)
+                        do
                         {
                             JObject objWinRegion = JObject.Parse(win.UiElementGetRect("screen"));
                             // 补全空参数即0时使用整个窗口作为目标界面
@@ -235,7 +236,7 @@ namespace UiDetection
                             // Waits one second between detection attempts and stops early if the
                             // wait is interrupted.
                             if (UIRobot.InterruptibleDelay(1000)) break;
-                        }
+                        } while (DateTime.Compare(DateTime.Now, st) < 0);
                         win.Dispose();
                     } else {
                         throw new Exception( StringResWapper.TryGetString("UiDetection/StringElementNotFound", "element not found.") );
@@ -427,15 +428,14 @@ namespace UiDetection
                         JObject jsonRootLight = new JObject { new JProperty("wnd", jsonRoot["wnd"]) };
                         int iWndEngineVer = (int)jsonRoot["cv_engine_version"];
                         // As in Scope, the deadline uses whole seconds only, so a timeout below
-                        // 1000 skips the loop and returns without clicking and without an error,
-                        // because ret is still 0.
+                        // 1000 gives one attempt and no retry.
                         DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
                         if (win != null)
                         {
-                            while (DateTime.Compare(DateTime.Now, st) < 0)
+                            do
                             {
                                 if (opt.bSetForeground) {
                                     SetForeground((IntPtr)win.GetMainHandle());
@@ -474,8 +474,12 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            }
+                            } while (DateTime.Compare(DateTime.Now, st) < 0);
                             win.Dispose();
+                        }
+                        else
+                        {
+                            throw new Exception( StringResWapper.TryGetString("UiDetection/StringElementNotFound", "element not found.") );
                         }
                         if (ret != 0) {
                             throw new Exception( StringResWapper.TryGetString("UiDetection/StringCVCode"+ret, "Detection error.") );
@@ -537,7 +541,7 @@ namespace UiDetection
                         int ret = 0;
                         if (win != null)
                         {
-                            while (DateTime.Compare(DateTime.Now, st) < 0)
+                            do
                             {
                                 JObject objWinRegion = JObject.Parse(win.UiElementGetRect("screen"));
                                 JObject objTargetRegion = NZRegion((IntPtr)win.GetMainHandle(), (JObject)jsonRoot["cv_region"]);
@@ -551,10 +555,7 @@ namespace UiDetection
                                     System.Console.WriteLine("##Ocr result={0},{1}", ret, jsonOcr["result_msg"]);
                                     if (ret == 0)
                                     {
-                                        // iDelayAfter is waited here and again by the AutoDelay
-                                        // dispose on return, so a successful read waits twice as
-                                        // long.
-                                        UIRobot.InterruptibleDelay(opt.iDelayAfter);
+                                        win.Dispose();
                                         return (string)jsonOcr["text"];
                                     }
                                     else
@@ -631,15 +632,18 @@ namespace UiDetection
                                         // the clipboard before it is read.
                                         Thread.Sleep(75);
                                         // 读取剪贴板中的文本
-                                        string sText = "";
+                                        string sText = null;
+                                        Exception clipErr = null;
                                         // The text is read and then the clipboard is cleared, on
                                         // an STA thread, so the copied text does not stay on the
-                                        // clipboard. Any failure leaves the result as an empty
-                                        // string.
-                                        Thread thread = new Thread(() => { try { sText = Clipboard.GetText(); Clipboard.Clear(); } catch (Exception) { } });
+                                        // clipboard. A failure to read is raised; a failure to
+                                        // clear is ignored.
+                                        Thread thread = new Thread(() => { try { sText = Clipboard.GetText(); Clipboard.Clear(); } catch (Exception e) { if (sText == null) clipErr = e; } });
                                         thread.SetApartmentState(ApartmentState.STA);
                                         thread.Start();
                                         thread.Join();
+                                        win.Dispose();
+                                        if (clipErr != null) throw clipErr;
                                         return sText;
                                     }
                                     else
@@ -651,8 +655,12 @@ namespace UiDetection
                                     }
                                 }
                                 if (UIRobot.InterruptibleDelay(1000)) break;
-                            }
+                            } while (DateTime.Compare(DateTime.Now, st) < 0);
                             win.Dispose();
+                        }
+                        else
+                        {
+                            throw new Exception( StringResWapper.TryGetString("UiDetection/StringElementNotFound", "element not found.") );
                         }
                         if (ret != 0) {
                             throw new Exception( StringResWapper.TryGetString("UiDetection/StringCVCode"+ret, "Detection error.") );
@@ -665,8 +673,7 @@ namespace UiDetection
                     }
                 }
             }
-            // This is reached only when the loop ends with ret equal to 0 without returning, for
-            // example when the timeout is below one second.
+            // Not reached: each pass of the loop either returns the text or leaves ret non-zero.
             return "";
         }
 
@@ -706,7 +713,7 @@ namespace UiDetection
                         int ret = 0;
                         if (win != null)
                         {
-                            while (DateTime.Compare(DateTime.Now, st) < 0)
+                            do
                             {
                                 if (opt.bSetForeground) {
                                     SetForeground((IntPtr)win.GetMainHandle());
@@ -755,8 +762,12 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            }
+                            } while (DateTime.Compare(DateTime.Now, st) < 0);
                             win.Dispose();
+                        }
+                        else
+                        {
+                            throw new Exception( StringResWapper.TryGetString("UiDetection/StringElementNotFound", "element not found.") );
                         }
                         if (ret != 0) {
                             throw new Exception( StringResWapper.TryGetString("UiDetection/StringCVCode"+ret, "detection error.") );
@@ -807,7 +818,7 @@ namespace UiDetection
                         int ret = 0;
                         if (win != null)
                         {
-                            while (DateTime.Compare(DateTime.Now, st) < 0)
+                            do
                             {
                                 if (opt.bSetForeground)
                                 {
@@ -839,8 +850,12 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            }
+                            } while (DateTime.Compare(DateTime.Now, st) < 0);
                             win.Dispose();
+                        }
+                        else
+                        {
+                            throw new Exception( StringResWapper.TryGetString("UiDetection/StringElementNotFound", "element not found.") );
                         }
                         if (ret != 0) {
                             throw new Exception( StringResWapper.TryGetString("UiDetection/StringCVCode"+ret, "detection error.") );

@@ -115,5 +115,18 @@ namespace Tests.Plugins
             Assert.Equal("ArgumentException: params error.", Host("UiDetection.dll", "UiDetection.UiDetection", "Hover",
                 new JObject { ["sContext"] = "login", ["sElementSelector"] = Selector, ["iTimeOut"] = -1 }));
         }
+
+        // UiDetection's window search and detection under a timeout below one second.
+
+        [Fact]
+        public void UiDetectionActionsUnderOneSecondStillSearchOrFail()
+        {
+            UiDetection.UiDetection detection = new UiDetection.UiDetection();
+            string selector = "{\"wnd\":[{\"cls\":\"Notepad\"}],\"cv_engine_version\":1}";
+            Assert.ThrowsAny<Exception>(() => detection.Click("login", selector, iTimeOut: 500));
+            Assert.ThrowsAny<Exception>(() => detection.Hover("login", selector, 500));
+            Assert.ThrowsAny<Exception>(() => detection.InputText("login", selector, "x", iTimeOut: 500));
+            Assert.ThrowsAny<Exception>(() => detection.Get("login", selector, iTimeOut: 500));
+        }
     }
 }
