@@ -50,6 +50,14 @@ namespace Tests.Updater
         }
 
         [Fact]
+        public void CmdHelperReportsAFailedCommandWithItsErrorOutput()
+        {
+            // sh stands in for cmd.exe; the "#" keeps out the "&exit" that is appended for cmd.
+            Assert.False(CmdProcessHelper.ExecCmd("ls /no-such-folder; exit 2 #", "sh"));
+            Assert.Contains(LogQueue.CurrentLogQueue, m => m.Type == LogType.Error && m.Message.Contains("No such file"));
+        }
+
+        [Fact]
         public void ScrollBarMovesItsParentControlWithItsValue()
         {
             Panel panel = new Panel { Height = 450, Top = 0 };

@@ -10,7 +10,7 @@ namespace updater.Files
     {
         /// <summary>
         /// Copies sourcePath into targetPath with robocopy, then removes sourcePath. Returns false
-        /// if either path is rejected or a command throws.
+        /// if either path is rejected or a command fails or throws.
         /// </summary>
         public static bool XMovePath(string sourcePath, string targetPath)
         {
@@ -24,13 +24,13 @@ namespace updater.Files
             {
                 Directory.CreateDirectory(targetPath);
             }
-            bool b = ExecCmd(@"robocopy """ + sourcePath + @""" """ + targetPath + @""" /s ", "cmd.exe");
+            // robocopy exits with 8 or more when a file could not be copied, so the source is
+            // deleted only after a complete copy.
+            bool b = ExecCmd(@"robocopy """ + sourcePath + @""" """ + targetPath + @""" /s ", "cmd.exe", 7);
             if (!b)
                 return false;
 
 
-            // ExecCmd's result shows only that the command ran, not what robocopy returned, so the
-            // source is deleted once robocopy has exited.
             return ExecCmd(@"rd /s/q """ + sourcePath + @"""", "cmd.exe");
         }
         public static bool XDelPath(string targetPath)
@@ -51,8 +51,9 @@ namespace updater.Files
         /// </summary>
         /// <param name="commandStr">如果execFile为cmd.exe传递执行的cmd命令</param>
         /// <param name="execFile">启动的执行文件</param>
-        /// <returns></returns>
-        public static bool ExecCmd(string commandStr, string execFile = "cmd.exe")
+        /// <param name="maxExitCode">the highest exit code that still counts as success</param>
+        /// <returns>false when the command exits with a higher code (its error output is logged) or throws</returns>
+        public static bool ExecCmd(string commandStr, string execFile = "cmd.exe", int maxExitCode = 0)
         {
             LogQueue.CurrentLogQueue.Enqueue(new LogMsg(@"ExecCmd commandStr：" + commandStr + " ", LogType.Debug));
             try
@@ -70,7 +71,7 @@ namespace updater.Files
                     if (!string.IsNullOrEmpty(commandStr))
                     {
                         // Appending "&exit" makes cmd quit after the command instead of waiting
-                        // for more input.
+                        // for more input, with the command's exit code.
                         p.StandardInput.WriteLine(commandStr + @"&exit");
                     }
                     p.StandardInput.AutoFlush = true;
@@ -82,6 +83,11 @@ namespace updater.Files
                     while (!errorReader.EndOfStream)
                         errMsg.AppendLine(errorReader.ReadLine());
                     p.WaitForExit();//等待程序执行完退出进程
+                    if (p.ExitCode < 0 || p.ExitCode > maxExitCode)
+                    {
+                        LogQueue.CurrentLogQueue.Enqueue(new LogMsg(@"ExecCmd 失败：" + commandStr + " ExitCode:" + p.ExitCode + " " + errMsg, LogType.Error));
+                        return false;
+                    }
                     p.Close();
                 }
                 return true;
