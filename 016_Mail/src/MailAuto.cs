@@ -82,11 +82,20 @@ namespace Mail
             bool useSsl)
         {
             Pop3Client client = new Pop3Client();
-            // The client is registered before connecting, so it stays in the list even if Connect
-            // or Authenticate throws.
+            // The client is registered before connecting, and dropped and disposed again if
+            // Connect or Authenticate throws.
             m_listPop3Client.Add(client);
-            client.Connect(strServer, iPort, useSsl);
-            client.Authenticate(strUid, strPwd);
+            try
+            {
+                client.Connect(strServer, iPort, useSsl);
+                client.Authenticate(strUid, strPwd);
+            }
+            catch
+            {
+                m_listPop3Client.Remove(client);
+                client.Dispose();
+                throw;
+            }
             // The hash code is the only handle the caller receives. Every later call must pass it
             // back to reach this client.
             return client.GetHashCode();
@@ -449,9 +458,9 @@ namespace Mail
                 }
                 jsonMail.Add("To", arrayTo);
                 JArray arrayRep = new JArray();
-                foreach (var item in message.Headers.InReplyTo)
+                if (message.Headers.ReplyTo != null)
                 {
-                    arrayRep.Add(item.ToString());
+                    arrayRep.Add(message.Headers.ReplyTo.ToString());
                 }
                 jsonMail.Add("ReplyToList", arrayRep);
                 JArray array2 = new JArray();
@@ -670,17 +679,17 @@ namespace Mail
             }
             foreach (var item in message.FindAllAttachments())
             {
-                // The target file is computed and any existing file is deleted even for inline
-                // parts that are then not saved.
+                // The target file is computed for every part, but an existing file is deleted only
+                // for a part that is then saved, so inline parts leave it in place.
                 FileInfo file = GetAttachmentFile(strAttPath, item.FileName);
-                if (file.Exists)
-                {
-                    file.Delete();
-                }
                 try
                 {
                     if (item.IsAttachment && item.ContentDisposition != null && item.ContentDisposition.ToString().IndexOf("attachment") != -1)
                     {
+                        if (file.Exists)
+                        {
+                            file.Delete();
+                        }
                         item.Save(file);
                     }
                 }
@@ -741,14 +750,14 @@ namespace Mail
             foreach (var item in message.FindAllAttachments())
             {
                 FileInfo file = GetAttachmentFile(sSavePath, item.FileName);
-                if (file.Exists)
-                {
-                    file.Delete();
-                }
                 try
                 {
                     if (item.IsAttachment && item.ContentDisposition != null && item.ContentDisposition.ToString().IndexOf("attachment") != -1)
                     {
+                        if (file.Exists)
+                        {
+                            file.Delete();
+                        }
                         item.Save(file);
                         // Only the full paths of files actually written are returned, in
                         // attachment order.

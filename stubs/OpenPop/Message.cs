@@ -22,9 +22,10 @@ namespace OpenPop.Mime
         public MessagePart MessagePart { get; }
         public MessageHeader Headers { get; }
 
+        // As in OpenPop, a part that is not text counts as an attachment even when it is inline.
         public List<MessagePart> FindAllAttachments()
         {
-            return _mime.Attachments.Select(a => new MessagePart(a)).ToList();
+            return _mime.BodyParts.Where(p => p.IsAttachment || !(p is TextPart)).Select(a => new MessagePart(a)).ToList();
         }
 
         public MessagePart FindFirstPlainTextVersion()
@@ -96,7 +97,7 @@ namespace OpenPop.Mime
             To = Addresses(mime.To);
             Cc = Addresses(mime.Cc);
             Bcc = Addresses(mime.Bcc);
-            InReplyTo = string.IsNullOrEmpty(mime.InReplyTo) ? new List<string>() : new List<string> { mime.InReplyTo };
+            ReplyTo = mime.ReplyTo.Mailboxes.Select(m => new RfcMailAddress(m, m.ToString())).FirstOrDefault();
             Subject = mime.Subject;
             Date = mime.Headers[HeaderId.Date];
             DateSent = mime.Date.LocalDateTime;
@@ -106,7 +107,7 @@ namespace OpenPop.Mime
         public List<RfcMailAddress> To { get; }
         public List<RfcMailAddress> Cc { get; }
         public List<RfcMailAddress> Bcc { get; }
-        public List<string> InReplyTo { get; }
+        public RfcMailAddress ReplyTo { get; }
         public string Subject { get; }
         public string Date { get; }
         public System.DateTime DateSent { get; }

@@ -15,7 +15,7 @@ namespace OpenPop.Pop3
         public int Size { get; internal set; }
     }
 
-    public class Pop3Client
+    public class Pop3Client : System.IDisposable
     {
         private readonly MailKit.Net.Pop3.Pop3Client _client = new MailKit.Net.Pop3.Pop3Client();
         private readonly HashSet<int> _deleted = new HashSet<int>();
@@ -58,6 +58,11 @@ namespace OpenPop.Pop3
         public void Disconnect()
         {
             _client.Disconnect(true);
+        }
+
+        public void Dispose()
+        {
+            _client.Dispose();
         }
     }
 }

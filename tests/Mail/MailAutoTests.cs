@@ -112,6 +112,33 @@ namespace Tests.Mail
         }
 
         [Fact]
+        public void AnInlinePartLeavesAFileOfItsNameInPlace()
+        {
+            string subject = "inline " + Guid.NewGuid();
+            var builder = new MimeKit.BodyBuilder { HtmlBody = "<p><img src=\"cid:logo\"></p>" };
+            builder.LinkedResources.Add("logo.png", new byte[] { 1, 2, 3 }).ContentId = "logo";
+            var message = new MimeKit.MimeMessage(new[] { MimeKit.MailboxAddress.Parse(User) }, new[] { MimeKit.MailboxAddress.Parse(User) }, subject, builder.ToMessageBody());
+            using (var smtp = new MailKit.Net.Smtp.SmtpClient())
+            {
+                smtp.Connect(Server, SmtpPort, false);
+                smtp.Authenticate(User, Password);
+                smtp.Send(message);
+                smtp.Disconnect(true);
+            }
+
+            string folder = Path.Combine(Path.GetTempPath(), "inline-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "logo.png"), "kept");
+            int handle = _mail.Connect(Server, User, Password, "pop3", PopPort);
+            JObject listed = FindMail(handle, subject);
+            Assert.True(_mail.SaveAttachment(handle, folder, 1));
+            Assert.Empty(_mail.DownloadAttachment(handle, listed.ToString(), folder));
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(folder, "logo.png")));
+            _mail.Delete(handle, listed.ToString());
+            _mail.Disconnect(handle);
+        }
+
+        [Fact]
         public void TwoDeletesInOneSessionLeaveTheThird()
         {
             string tag = "batch " + Guid.NewGuid();
