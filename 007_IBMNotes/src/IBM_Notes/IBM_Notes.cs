@@ -164,16 +164,26 @@ namespace IBM_Notes
                 throw new Exception(EltaRenGetString("IBMNotes/InitSessionError"));
             }
 
-            // 初始化环境 
-            m_NotesSession.Initialize(strPwd);
-            // With ConvertMime off, MIME bodies stay MIME. GetMailList relies on this when it
-            // reads Body through GetMIMEEntity and its ContentSubType.
-            m_NotesSession.ConvertMime = false;
-
-            m_NotesDB = GetDatabase(m_NotesSession);
-            if (null == m_NotesDB)
+            // The callers' using blocks start only after this returns, so the session is released
+            // here when the password or the mail database fails.
+            try
             {
-                throw new Exception(EltaRenGetString("IBMNotes/InitDatabaseError"));
+                // 初始化环境 
+                m_NotesSession.Initialize(strPwd);
+                // With ConvertMime off, MIME bodies stay MIME. GetMailList relies on this when it
+                // reads Body through GetMIMEEntity and its ContentSubType.
+                m_NotesSession.ConvertMime = false;
+
+                m_NotesDB = GetDatabase(m_NotesSession);
+                if (null == m_NotesDB)
+                {
+                    throw new Exception(EltaRenGetString("IBMNotes/InitDatabaseError"));
+                }
+            }
+            catch
+            {
+                m_NotesSession.DisposeWithReleaseComObject().Dispose();
+                throw;
             }
         }
 
@@ -634,12 +644,12 @@ namespace IBM_Notes
                     throw new Exception(EltaRenGetString("IBMNotes/InitSessionError"));
                 }
 
-                // 初始化环境 
-                session.Initialize(strPwd);
-                session.ConvertMime = false;
-
                 using (session.DisposeWithReleaseComObject())
                 {
+                    // 初始化环境 
+                    session.Initialize(strPwd);
+                    session.ConvertMime = false;
+
                     // 获取邮件数据库
                     database = GetDatabase(session);
                     if (null == database)
@@ -674,6 +684,9 @@ namespace IBM_Notes
                         {
                             while (null != document)
                             {
+                                // The first document is released by the block above; each later
+                                // one when its round ends.
+                                using var release = indexI == 0 ? null : document.DisposeWithReleaseComObject();
                                 // 检查外部是否终止执行
                                 if (IsEltaRenStop())
                                 {

@@ -233,6 +233,9 @@ namespace IBM_Notes
         void Create()
         {
             Console.WriteLine("call Create");
+            // The pipes of a helper that was killed are closed before new ones replace them.
+            _sender?.Dispose();
+            _receiver?.Dispose();
             // The handles must be inheritable so the helper started below receives them. Their
             // string forms go on its command line, outgoing pipe first.
             _sender = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable);
@@ -444,7 +447,7 @@ namespace IBM_Notes
         }
 
         /// <summary>
-        /// Passes false so that _job is disposed only by an explicit Dispose call.
+        /// Passes false so that _job and the pipes are disposed only by an explicit Dispose call.
         /// </summary>
         ~SimplePipeRpc()
         {
@@ -463,6 +466,8 @@ namespace IBM_Notes
             if (disposing)
             {
                 _job.Dispose();
+                _sender?.Dispose();
+                _receiver?.Dispose();
             }
 
             _disposed = true;
