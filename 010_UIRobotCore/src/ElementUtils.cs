@@ -82,10 +82,9 @@ namespace UIRobotCore
             if (iRule == TextMatchRule.instr)
             {
                 int iFrom = 0;
-                // An empty sText matches at every index but iFrom never advances, so the loop runs
-                // until the counter reaches iOccDest and otherwise never ends; iOccDest <= 0
-                // behaves the same.
-                while ((nStartPos = txt.IndexOf(sText, iFrom)) >= 0)
+                // An empty sText matches at every index up to txt.Length, one step apart, as the
+                // pattern match does.
+                while ((nStartPos = iFrom <= txt.Length ? txt.IndexOf(sText, iFrom) : -1) >= 0)
                 {
                     nLength = sText.Length;
                     iOccCur += 1;
@@ -95,7 +94,7 @@ namespace UIRobotCore
                     if (iOccCur == iOccDest) break;
                     // Searching resumes after the whole match, so overlapping hits are not
                     // counted: "aa" in "aaaa" counts 2, not 3.
-                    iFrom = nStartPos + sText.Length;
+                    iFrom = nStartPos + Math.Max(sText.Length, 1);
                 }
             }
             else
@@ -133,11 +132,11 @@ namespace UIRobotCore
                 sName = "0.png";
             }
             //
-            Bitmap bitmap = new Bitmap((int)boundingRect.Width, (int)boundingRect.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            using Bitmap bitmap = new Bitmap((int)boundingRect.Width, (int)boundingRect.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (var graph = System.Drawing.Graphics.FromImage(bitmap))
             {
                 graph.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                System.Drawing.Graphics src = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+                using System.Drawing.Graphics src = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 IntPtr hSrc = src.GetHdc();
                 IntPtr hDec = graph.GetHdc();
                 // Desktop DC copy at the rectangle's screen position; CAPTUREBLT also captures
@@ -148,7 +147,6 @@ namespace UIRobotCore
             }
             //
             bitmap.Save(Path.Combine(sFolder, sName), GuessImageFormat(sName));
-            bitmap.Dispose();
 
         }
         static System.Drawing.Imaging.ImageFormat GuessImageFormat(string imageName)

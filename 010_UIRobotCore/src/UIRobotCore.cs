@@ -280,7 +280,7 @@ namespace UIRobotCore
             if ((pci.flags & 0x00000001) == 1)
             {
                 Cursor cursor = new Cursor(pci.hCursor);
-                return IsWinHung(User32.WindowFromPhysicalPoint(pci.ptScreenPos), 0) || cursor.Equals(Cursors.WaitCursor);
+                return IsWinHung(User32.WindowFromPhysicalPoint(pci.ptScreenPos)) || cursor.Equals(Cursors.WaitCursor);
             }
 
             return false;
@@ -290,7 +290,7 @@ namespace UIRobotCore
         public void MouseWaitCursorIdle(int timeOut, string dictOption = null)
         {
             OptionalArgs optArgs = new OptionalArgs(dictOption);
-            DateTime dtStart = DateTime.Now.AddSeconds(timeOut / 1000);
+            DateTime dtStart = DateTime.Now.AddMilliseconds(timeOut);
 
             while (DateTime.Compare(DateTime.Now, dtStart) < 0)
             {
@@ -819,17 +819,20 @@ namespace UIRobotCore
                 int nCode = 0;
                 if (0 == User32.SendMessageTimeout(hWnd, User32.WM_NCHITTEST, IntPtr.Zero, new IntPtr(cx + (cy << 16)), User32.SendMessageTimeoutFlags.SMTO_BLOCK | User32.SendMessageTimeoutFlags.SMTO_ABORTIFHUNG, 5000, ref nCode))
                 {
+                    if (isAttach) AttachThreadInput(hWnd, false);
                     throw new UIRobotException("target window hung!", "Core/TargetWindowHung");
                 }
 
                 if (nCode == User32.HTMINBUTTON) /// Windows 'Minimize' button
                 {
                     EnsurePostMessage(hWnd, User32.WM_SYSCOMMAND, User32.SC_MINIMIZE, 0);
+                    if (isAttach) AttachThreadInput(hWnd, false);
                     return;
                 }
                 else if (nCode == User32.HTMAXBUTTON) /// Windows 'Maximize/Restore' button
                 {
                     EnsurePostMessage(hWnd, User32.WM_SYSCOMMAND, (User32.IsZoomed(hWnd) ? User32.SC_RESTORE : User32.SC_MAXIMIZE), 0);
+                    if (isAttach) AttachThreadInput(hWnd, false);
                     return;
                 }
                 else if (nCode == User32.HTCLIENT)
@@ -842,6 +845,7 @@ namespace UIRobotCore
                 else if (nCode == HTCLOSE) /// Windows 'Close' button
                 {
                     EnsurePostMessage(hWnd, User32.WM_SYSCOMMAND, SC_CLOSE, 0);
+                    if (isAttach) AttachThreadInput(hWnd, false);
                     return;
                 }
                 else
@@ -1505,7 +1509,7 @@ namespace UIRobotCore
         public IUIRobotElement FindElement(string sSelector, int iTimeout = 10000)
         {
             IUIRobotElement result = null;
-            DateTime timeout = DateTime.Now.AddSeconds(iTimeout / 1000);
+            DateTime timeout = DateTime.Now.AddMilliseconds(iTimeout);
             while (DateTime.Compare(DateTime.Now, timeout) < 0)
             {
                 result = TimeoutCheck(true, FindElementOnce_, sSelector);

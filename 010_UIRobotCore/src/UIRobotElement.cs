@@ -671,8 +671,8 @@ namespace UIRobotCore
                 double fontSize = (rect.Height*0.75 / 96 * 72);
                 // Example: a rect 20 px high gives 20 * 0.75 / 96 * 72 = 11.25, which rounds to an
                 // 11 pt font.
-                var font = new System.Drawing.Font(SystemFonts.DefaultFont.Name, (int)(fontSize+0.5));
-                var bitmap = new Bitmap((int)rect.Width, (int)rect.Height);
+                using (var font = new System.Drawing.Font(SystemFonts.DefaultFont.Name, (int)(fontSize+0.5)))
+                using (var bitmap = new Bitmap((int)rect.Width, (int)rect.Height))
                 using (var g = Graphics.FromImage(bitmap))
                 {
                     Size longSize0 = TextRenderer.MeasureText(g, sAll.Substring(0, pos), font, new Size(0, 0), TextFormatFlags.NoPadding);
@@ -688,9 +688,10 @@ namespace UIRobotCore
             }
             catch (Exception ex)
             {
-                // Any failure returns a rect of all zeros. That includes pos or len out of range
-                // for sAll, and a zero width or height that Bitmap rejects.
+                // Any failure returns Rect.Empty, as no match does. That includes pos or len out
+                // of range for sAll, and a zero width or height that Bitmap rejects.
                 Console.WriteLine(ex);
+                return Rect.Empty;
             }
             return new Rect(x, y, w, h);
         }
@@ -1143,6 +1144,7 @@ namespace UIRobotCore
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex);
+                    throw;
                 }
             }
             else
@@ -1160,6 +1162,7 @@ namespace UIRobotCore
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex);
+                    throw;
                 }
             }
 
@@ -1528,7 +1531,7 @@ namespace UIRobotCore
             {
                 try
                 {
-                    while (_accEle != null && upLevels-- > 0)
+                    while (_accEle != null && upLevels > 0)
                     {
                         SystemAccessibleObject parent = null;
                         try
@@ -1544,6 +1547,7 @@ namespace UIRobotCore
                             || parent.RoleIndex == (int)Role.Window)
                             break;
                         _accEle = parent;
+                        upLevels--;
                     }
                 }
                 catch (Exception)
@@ -1612,6 +1616,8 @@ namespace UIRobotCore
             {
                 rect = _uiaLocation;
             }
+            if (_accObject != null)
+                rect = _accLocation;
             ElementUtils.ShotRegion(imagePath, new Rect(rect.Left + iLeft, rect.Top + iTop, iWidth, iHeight));
         }
 

@@ -180,8 +180,8 @@ namespace UIRobotCore {
                 SetForeground();
             }
             // The plugin's own click is used only for the left button in UIA mode. A double click
-            // is two plugin clicks, and any other action type becomes a single click. Exceptions
-            // are swallowed, so a failed click is not reported.
+            // is two plugin clicks, and any other action type becomes a single click. A failed
+            // click is logged and rethrown.
             if (MouseButtonType.left == button && SimulateModel.UIA == optArgs.sSimulate)
             {
                 try
@@ -195,6 +195,7 @@ namespace UIRobotCore {
                 catch (Exception e)
                 {
                     Console.WriteLine(e);
+                    throw;
                 }
             }
             else
@@ -428,9 +429,10 @@ namespace UIRobotCore {
             }
             catch (Exception e)
             {
-                // Parse or plugin errors are logged and swallowed, so the click is silently
-                // skipped instead of raising "Text not found".
+                // Parse or plugin errors are logged and rethrown, so the caller learns that
+                // nothing was clicked.
                 Logger.Instance.E(CLASS_NAME, e.Message);
+                throw;
             }
         }
 
@@ -471,6 +473,7 @@ namespace UIRobotCore {
             catch (Exception e)
             {
                 Logger.Instance.E(CLASS_NAME, e.Message);
+                throw;
             }
         }
 
@@ -708,7 +711,7 @@ namespace UIRobotCore {
                 if (!string.IsNullOrEmpty(eleValInfo))
                 {
                     JObject eleVal = JObject.Parse(eleValInfo);
-                    valInfo = (string)eleVal["value"];
+                    valInfo = (string)eleVal["value"] ?? "";
                 }
             }
             catch (Exception)
@@ -728,6 +731,7 @@ namespace UIRobotCore {
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
         }
         public string UiElementGetRect(string sRelative = "parent", string option = null)

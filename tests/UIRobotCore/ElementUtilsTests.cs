@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Windows;
 using EltaRen;
 using UIRobotCore;
@@ -21,6 +22,15 @@ namespace Tests.UIRobotCore
             occurrence = 0;
             Range regex = ElementUtils.TextMatchPosition("Order 12, ORDER 345", "order \\d+", Common.TextMatchRule.regex, ref occurrence, 2);
             Assert.Equal((10, 9), (regex.pos, regex.len));
+        }
+
+        [Fact]
+        public void AnEmptyTextEndsTheSearchWithEveryIndexAsAnOccurrence()
+        {
+            int occurrence = 0;
+            Task<Range> search = Task.Run(() => ElementUtils.TextMatchPosition("ab", "", Common.TextMatchRule.instr, ref occurrence, 0));
+            Assert.True(search.Wait(5000), "the search never ended");
+            Assert.Equal((-1, 3), (search.Result.pos, occurrence));
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Security.Cryptography;
+using EltaRen;
 using Newtonsoft.Json.Linq;
 using ServerPlugins;
 using UIRobotCore;
@@ -38,6 +40,23 @@ namespace Tests.UIRobotCore
         }
 
         /// <summary>
+        /// A search that runs ends here at UI Automation, which Mono lacks.
+        /// </summary>
+        [Fact]
+        public void FindElementSearchesWithinATimeoutBelowOneSecond()
+        {
+            Assert.Throws<FileNotFoundException>(() => new UIRobot().FindElement("{}", 500));
+        }
+
+        [Fact]
+        public void APluginElementsValueIsEmptyWhenTheReplyHasNoValue()
+        {
+            var module = new SupportDotNetModule(new string[0], new string[0], "", "", "test", typeof(ValueLessSupport).Assembly.Location);
+            using (var element = new UIRobotPluginTemplateElement(module, IntPtr.Zero, "{}"))
+                Assert.Equal("", element.UiElementGetValue());
+        }
+
+        /// <summary>
         /// The engine's stand-in never stops, so the delay runs its whole time.
         /// </summary>
         [Fact]
@@ -47,5 +66,17 @@ namespace Tests.UIRobotCore
             Assert.False(UIRobot.InterruptibleDelay(1100));
             Assert.InRange(watch.ElapsedMilliseconds, 1100, 5000);
         }
+    }
+
+    public interface IEltaRenSupport { }
+
+    /// <summary>
+    /// The plugin that UIRobotPluginTemplateElement's test loads: its value reply has no "value".
+    /// </summary>
+    public class ValueLessSupport : IEltaRenSupport
+    {
+        public string ElementCacheIdFromSelector(IntPtr hWnd, string szSelector) => "1";
+        public string GetRectangleFromElem(IntPtr hWnd, string szCacheId) => "{\"retCode\":0}";
+        public string GetElementValue(IntPtr hWnd, string szCacheId) => "{\"retCode\":0}";
     }
 }
