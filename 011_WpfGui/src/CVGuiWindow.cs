@@ -99,8 +99,9 @@ namespace WpfGui
             _jRegion = (JObject)param[2];
             _jCvHistorySelector = param.Count > 3 ? param[3] as JObject : null;
 
-            // OnCancel is only reported here; setup below still runs.
-            CheckParam();
+            // OnCancel is reported there, and setup stops.
+            if (!CheckParam())
+                return;
 
             PrepareCVGuiEnv(_szCvHandle, _jSelector, _jRegion);
 
@@ -128,12 +129,14 @@ namespace WpfGui
             _tips?.Close();
         }
 
-        private void CheckParam()
+        private bool CheckParam()
         {
             if (string.IsNullOrEmpty(_szCvHandle) || _jSelector.ToString() == "{}")
             {
                 OnCancel?.Invoke(new ReportableException("cv,SelectorEmpty", ErrorCode.CBP_Cv_Element_Selector_Empty));
+                return false;
             }
+            return true;
         }
 
         /// <summary>
@@ -480,7 +483,8 @@ namespace WpfGui
 
                     using (Graphics gc = Graphics.FromImage(original))
                     {
-                        gc.DrawRectangle(new Pen(Color.FromArgb(81, 119, 199), 2), new Rectangle(x, y, width, height));
+                        using (var pen = new Pen(Color.FromArgb(81, 119, 199), 2))
+                            gc.DrawRectangle(pen, new Rectangle(x, y, width, height));
                         if (jPattern.ContainsKey("anchors"))
                         {
                             foreach (JObject jBox in (JArray)jPattern["anchors"])
@@ -495,20 +499,21 @@ namespace WpfGui
                                 cap_x2 = x + width - 1 > cap_x2 ? x + width - 1 : cap_x2;
                                 cap_y2 = y + height - 1 > cap_y2 ? y + height - 1 : cap_y2;
 
-                                gc.DrawRectangle(new Pen(Color.FromArgb(252, 138, 0), 2), new Rectangle(x, y, width, height));
+                                using (var pen = new Pen(Color.FromArgb(252, 138, 0), 2))
+                                    gc.DrawRectangle(pen, new Rectangle(x, y, width, height));
                             }
                         }
                     }
 
                     // Pads the union of target and anchors by 100 px sideways and 25 px
-                    // vertically, clamped to the image. Because the bounds are inclusive, the crop
-                    // width x2 - x1 drops the last column and row.
+                    // vertically, clamped to the image. The bounds are inclusive, so the crop is
+                    // x2 - x1 + 1 wide and y2 - y1 + 1 high.
                     cap_x1 = cap_x1 - 100 > 0 ? cap_x1 - 100 : 0;
                     cap_x2 = original.Width - 1 - (cap_x2 + 100) > 0 ? cap_x2 + 100 : original.Width - 1;
                     cap_y1 = cap_y1 - 25 > 0 ? cap_y1 - 25 : 0;
                     cap_y2 = original.Height - 1 - (cap_y2 + 25) > 0 ? cap_y2 + 25 : original.Height - 1;
 
-                    using (var clone = original.Clone(new Rectangle(cap_x1, cap_y1, cap_x2 - cap_x1, cap_y2 - cap_y1), original.PixelFormat))
+                    using (var clone = original.Clone(new Rectangle(cap_x1, cap_y1, cap_x2 - cap_x1 + 1, cap_y2 - cap_y1 + 1), original.PixelFormat))
                     {
                         clone.Save(Path.Combine(dirPath, fileName), GuessImageFormat(fileName));
                     }

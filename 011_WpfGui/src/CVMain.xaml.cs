@@ -924,7 +924,7 @@ namespace WpfGui
                 else
                 {
                     //检查是否溢出
-                    if ((this.m_listUiBoxes.Count > this.m_iMaxTargetAndAnchorNum))
+                    if ((this.m_listUiBoxes.Count >= this.m_iMaxTargetAndAnchorNum))
                     {
                         this.m_logicAgent.UpdateAnchorOverloadStatus();
                         return;

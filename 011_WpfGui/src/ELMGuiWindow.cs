@@ -102,7 +102,7 @@ namespace WpfGui
 			{
 				// Copies the embedded .cur resource to a temp file, because LoadCursorFromFile
 				// only reads from disk; the file can be deleted once the cursor is loaded.
-				Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("WpfGui.res.{0}.cur", curName));
+				using Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("WpfGui.res.{0}.cur", curName));
 				byte[] array = new byte[manifestResourceStream.Length];
 				manifestResourceStream.Read(array, 0, (int)manifestResourceStream.Length);
 				string tempFileName = Path.GetTempFileName();

@@ -106,7 +106,7 @@ namespace WpfGui
                 using (Graphics g = Graphics.FromImage(screen))
                 {
                     g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                    Graphics screenGraphic = Graphics.FromHwnd(IntPtr.Zero);
+                    using Graphics screenGraphic = Graphics.FromHwnd(IntPtr.Zero);
                     IntPtr hdcSrc = screenGraphic.GetHdc();
                     Gdi32.StretchBlt(g.GetHdc(), 0, 0, screen.Width, screen.Height, hdcSrc, x, y, ORIGIN_SIZE, ORIGIN_SIZE, 13369376);
                     g.ReleaseHdc();

@@ -10,11 +10,11 @@ namespace WpfGui
         private CapTimer _timer;
 
         /// <summary>
-        /// Every Show builds a new frozen-screen window; any earlier _main is replaced without
-        /// being closed.
+        /// Every Show builds a new frozen-screen window; any earlier _main is closed first.
         /// </summary>
         public void Show()
         {
+            _main?.Close();
             _main = new IMMain(this);
             _main.Show();
         }

@@ -97,7 +97,7 @@ namespace WpfGui
                 using (Graphics g = Graphics.FromImage(snapshot))
                 {
                     g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                    Graphics screenGraphic = Graphics.FromHwnd(IntPtr.Zero);
+                    using Graphics screenGraphic = Graphics.FromHwnd(IntPtr.Zero);
                     IntPtr hdcSrc = screenGraphic.GetHdc();
                     // The capture starts at the virtual screen's origin, which can be negative on
                     // multi-monitor setups, so snapshot pixel (0,0) is the top-left of the virtual
