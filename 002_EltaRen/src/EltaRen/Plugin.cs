@@ -15,7 +15,7 @@ namespace EltaRen
         /// </summary>
         public static string GetString(string strPath)
         {
-            IntPtr pStr = GetString(Encoding.ASCII.GetBytes(strPath));
+            IntPtr pStr = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             int count = 0;
             while (Marshal.ReadByte(pStr + count) != 0) count++;
             Byte[] bytes = new Byte[count];

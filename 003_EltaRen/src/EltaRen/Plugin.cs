@@ -19,7 +19,7 @@ namespace EltaRen
         public static string GetString(string strPath)
         {
 
-            IntPtr p = GetString(Encoding.ASCII.GetBytes(strPath));
+            IntPtr p = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             // Finds the length by scanning for the terminating zero byte; an empty native string
             // gives length 0 and returns "".
             int nLen = 0;

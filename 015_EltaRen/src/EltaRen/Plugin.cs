@@ -21,7 +21,7 @@ namespace EltaRen
         {
             // The path is sent as ASCII bytes, so any non-ASCII character in it turns into '?'
             // before the native lookup.
-            IntPtr pstr = GetString(System.Text.Encoding.ASCII.GetBytes(strPath));
+            IntPtr pstr = GetString(System.Text.Encoding.ASCII.GetBytes(strPath + "\0"));
             // calc length of pointer
             int length = 0;
             while (Marshal.ReadByte(pstr + length) != 0) ++length;

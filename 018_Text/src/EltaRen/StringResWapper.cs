@@ -46,7 +46,7 @@ namespace EltaRen
 		{
 			// The path is sent as ASCII, so non-ASCII characters in a key cannot reach the native
 			// side intact.
-			byte[] buffer = System.Text.Encoding.ASCII.GetBytes(strPath);
+			byte[] buffer = System.Text.Encoding.ASCII.GetBytes(strPath + "\0");
 			System.IntPtr pNative = GetString(buffer);
 			int strLen = 0;
 			while (System.Runtime.InteropServices.Marshal.ReadByte(pNative + strLen) != 0) strLen++;

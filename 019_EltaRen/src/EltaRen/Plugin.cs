@@ -14,7 +14,7 @@ namespace EltaRen
         {
             // The path is sent as ASCII bytes; the returned text is read up to the first zero byte
             // and decoded as UTF-8.
-            var p1 = GetString(Encoding.ASCII.GetBytes(strPath));
+            var p1 = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             int len = 0;
             // Counts bytes up to the zero terminator; a zero pointer throws here, which the caller
             // catches.
