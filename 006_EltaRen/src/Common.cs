@@ -176,8 +176,11 @@ namespace EltaRen
                 // later * can absorb the skipped text.
                 for (; j <= p_; ++j)
                 {
+                    // The table may only be followed while the matched part holds no ?: a ? took
+                    // any char, so the search starts again one char after this try's start.
                     while (t > -1 && !MatchChars(pattern[i + t + 1], text[j]))
-                        t = next[t];
+                        if (Array.IndexOf(pattern, '?', i, t + 1) < 0) t = next[t];
+                        else { j -= t; t = -1; }
 
                     if (MatchChars(pattern[i + t + 1], text[j]))
                         ++t;

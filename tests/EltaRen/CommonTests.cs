@@ -20,6 +20,8 @@ namespace Tests.EltaRen
         [InlineData("*.exe", "notepad.exe.txt", false)]
         [InlineData("*b?d*", "xxabcbcdyy", true)]
         [InlineData("*b?d*", "xxabcbyy", false)]
+        [InlineData("*o?o*", "oxxo", false)]
+        [InlineData("*aba?a*", "abaabaaa", true)]
         [InlineData("abc", null, false)]
         public void StringWildcardMatchTakesQuestionMarkForOneCharAndStarForAnyRun(string pattern, string text, bool expected)
         {
