@@ -429,6 +429,7 @@ namespace EltaRen
                                 AAElementGetIndexWapper(hWnd, null, allAccList.Last().IAccessible, allAccList.Last().ChildID, r, null, null, null, out index2);
                                 if (index2 == 0)
                                 {
+                                    ctrl = new ControlDescription();
                                     ctrl.role = r;
                                     ctrl.autoId = aId;
                                     ctrl.name = n;
@@ -830,8 +831,9 @@ namespace EltaRen
 
             try
             {
-                ManagementObjectSearcher search = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
-                foreach (ManagementObject item in search.Get())
+                using (ManagementObjectSearcher search = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId))
+                using (ManagementObjectCollection items = search.Get())
+                foreach (ManagementObject item in items)
                 {
                     if (item["Name"] != null)
                     {
@@ -870,8 +872,9 @@ namespace EltaRen
 
             try
             {
-                ManagementObjectSearcher search = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
-                foreach (ManagementObject item in search.Get())
+                using (ManagementObjectSearcher search = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId))
+                using (ManagementObjectCollection items = search.Get())
+                foreach (ManagementObject item in items)
                 {
                     if (item["ExecutablePath"] != null)
                     {
@@ -1248,6 +1251,7 @@ namespace EltaRen
             Queue<SystemAccessibleObject> que = new Queue<SystemAccessibleObject>();
             que.Enqueue(parent);
             List<SystemAccessibleObject> res = new List<SystemAccessibleObject>();
+            bool found = false;
             // This is a breadth-first walk over the accessible tree below the parent. Only
             // elements with ChildID 0 are full objects that can have children, so simple child ids
             // are matched but not descended into.
@@ -1255,7 +1259,6 @@ namespace EltaRen
             {
                 var obj = que.Dequeue();
                 var vec = obj.Children;
-                bool found = false;
                 foreach (SystemAccessibleObject element in vec)
                 {
                     if (AAElementMatch(element, vRole, attrMap))
@@ -1276,10 +1279,9 @@ namespace EltaRen
                     break;
             }
             // The index is the number of matching elements seen before the target, in
-            // breadth-first order. If the target is never reached, the result is the count of all
-            // matches minus one, and -1 only when nothing matched. For example, three matches with
-            // the target third gives 2.
-            if (res.Count > 0)
+            // breadth-first order, and -1 when the target is never reached. For example, three
+            // matches with the target third gives 2.
+            if (found)
                 return res.Count - 1;
             return -1;
         }
