@@ -88,23 +88,23 @@ namespace EltaRen
                 // Specify 'OBJID_WINDOW=0' in dwObjectID to get the root/main Iaccessible object that would return by this API
                 object obj;
                 Guid Guidema3 = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71");
-                Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(Guid)));
-                IntPtr pAccessible = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(IntPtr)));
+                IntPtr pAccessible;
                 IntPtr result = AccessibleObjectFromWindow(hWnd, 0, Guidema3.ToByteArray(), out pAccessible);
                 Marshal.ReadIntPtr(pAccessible);
                 // Query the IServiceProvider interface of the accessible object
-                IntPtr intPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(Guid)));
+                IntPtr intPtr;
                 Guid Guidema4 = new Guid("6d5140c1-7436-11ce-8034-00aa006009fa");
                 Marshal.QueryInterface(pAccessible, ref Guidema4, out intPtr);
  
                 IAccessible ia2 = (IAccessible)Marshal.GetTypedObjectForIUnknown(intPtr, typeof(IAccessible));
+                Marshal.Release(intPtr);
+                Marshal.Release(pAccessible);
                 // Reading accName on the root object is what prompts the browser to bind
                 // IAccessible2. The value read is ignored.
                 ia2.get_accName(Type.Missing); //just an arbitrary call to accName property to excite iaccessible2 api bind
  
  
                 // Initiating IServiceProvider based off on the IAccessible object to get the IAccessible2 Interface
-                obj = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(IntPtr)));
                 IServiceProvider serv = (IServiceProvider)ia2;
                 Guid Guidema5 = new Guid(0xE89F726E, 0xC4F4, 0x4c19, 0xBB, 0x19, 0xB6, 0x47, 0xD7, 0xFA, 0x84, 0x78); // IAccessible2 interface
                 // The IAccessible2 object returned in obj is not used. The QueryService call

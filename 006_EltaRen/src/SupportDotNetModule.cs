@@ -341,7 +341,7 @@ namespace EltaRen
             }
             catch (Exception ex)
             {
-
+                Logger.Instance.E(CLASS_NAME, ex.ToString());
             }
         }
 
@@ -359,7 +359,7 @@ namespace EltaRen
             }
             catch (Exception ex)
             {
-
+                Logger.Instance.E(CLASS_NAME, ex.ToString());
             }
         }
 
@@ -418,7 +418,7 @@ namespace EltaRen
             }
             catch (Exception ex)
             {
-
+                Logger.Instance.E(CLASS_NAME, ex.ToString());
             }
         }
 

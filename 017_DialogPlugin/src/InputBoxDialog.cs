@@ -74,7 +74,9 @@ namespace DialogPlugin
                     // because 343 + 7 >= 350.
                     double strCharWidth = 0d;
                     int count = 0;
-                    SizeF sizef = this.txtContent.CreateGraphics().MeasureString("s", this.Font);
+                    SizeF sizef;
+                    using (Graphics graphics = this.txtContent.CreateGraphics())
+                        sizef = graphics.MeasureString("s", this.Font);
                     float fht = sizef.Height;
                     float fwd = sizef.Width;
                     for (int i = 0; i < value.Length; i++)

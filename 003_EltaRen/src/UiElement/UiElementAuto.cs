@@ -271,7 +271,7 @@ namespace UiElement
             {
                 if (optionalArgs.bContinueOnError)
                 {
-                    return (false);
+                    return "[]";
                 }
 
                 throw new ArgumentException(StringResWapper.TryGetString("UiElement/StringParamsErr", "params error."));

@@ -234,8 +234,9 @@ namespace Window
             SafeNativeMethods.GetWindowThreadProcessId(new IntPtr(handle), ref ProcessID);
             // The process id comes from the window handle as a number, so the WMI query takes no
             // text from the caller.
-            ManagementObjectSearcher Searcher = new ManagementObjectSearcher($"SELECT ExecutablePath FROM Win32_Process WHERE ProcessID = {ProcessID}");
-            foreach (ManagementObject Process in Searcher.Get())
+            using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher($"SELECT ExecutablePath FROM Win32_Process WHERE ProcessID = {ProcessID}"))
+            using (ManagementObjectCollection Processes = Searcher.Get())
+            foreach (ManagementObject Process in Processes)
             {
                 // Only the first match is used; ExecutablePath can be null when the process cannot
                 // be read.

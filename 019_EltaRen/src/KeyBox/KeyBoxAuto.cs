@@ -249,12 +249,11 @@ namespace KeyBox
                     comm.Write(timeout_bytes, 0, timeout_bytes.Length);
                 }
 
+                bool origin_capslock_status = CapsLockStatus;
+
+                bool capslock_status = origin_capslock_status;
                 try
                 {
-                    bool origin_capslock_status = CapsLockStatus;
-
-                    bool capslock_status = origin_capslock_status;
-
                     // The box sends requests until 0x04 ends the exchange or no byte arrives
                     // within the timeout.
                     while (true)
@@ -325,12 +324,14 @@ namespace KeyBox
                             }
                         }
                     }
-                    // Skipped when an exception leaves the loop, since the empty catch swallows
-                    // it.
+                }
+                finally
+                {
+                    // Also restored when an error leaves the loop; the error then reaches the
+                    // caller.
                     if (capslock_status != origin_capslock_status)
                         SetCapsLock(origin_capslock_status, false);
                 }
-                catch (Exception) { }
 
             }))
             {
