@@ -223,7 +223,8 @@ namespace NorraVio
               }
               catch (Exception e)
               {
-                  WriteLog(e.ToString());
+                  // WriteLog has already put its own failure on stderr; the loop goes on.
+                  try { WriteLog(e.ToString()); } catch (Exception) { }
               }
           }
           lcoalEvent.Set();
