@@ -1,7 +1,7 @@
 // Stand-in, off Windows only, for the Notes client's COM type library (namespace Domino), which
 // comes with IBM Notes and is not in this repository. IBM Notes is a host program and is not
 // rebuilt: these are plain declarations of the members that IBM_Notes.cs calls, compiled into
-// IBM_Notes.dll beside src/Domino/DOMINO.cs when the build is not on Windows, so the helper builds
+// IBM_Notes.dll beside Domino/DOMINO.cs when the build is not on Windows, so the helper builds
 // and its jobs can be followed through the code. They carry none of the type library's GUIDs,
 // dispatch ids or constant values: on Windows the build references the registered type library
 // (Lotus Domino Objects) instead.
