@@ -1,4 +1,4 @@
-// Stand-in for Fleck's logging (Fleck is not served by NuGet): the log action that 009_NorraVio
+// Stand-in for Fleck's logging (Fleck is not served by NuGet): the log action that NorraVio
 // sets, fed by websocket-sharp's server log.
 using System;
 

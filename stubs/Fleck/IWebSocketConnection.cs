@@ -1,5 +1,5 @@
 // Stand-in for Fleck's connection types (Fleck is not served by NuGet): only the members that
-// 009_NorraVio calls, over one session of websocket-sharp's server.
+// NorraVio calls, over one session of websocket-sharp's server.
 using System;
 using System.Net;
 
