@@ -1,5 +1,5 @@
 // Stand-in for OpenPop.NET's parsed message (not served by NuGet): only the members that
-// 016_Mail calls, read from a MimeKit message.
+// Mail calls, read from a MimeKit message.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,5 +1,5 @@
 // Stand-in for the OpenPop.NET POP3 client (not served by NuGet): only the members that
-// 016_Mail calls, handing on to MailKit's Pop3Client. Message numbers count from 1 and, as in
+// Mail calls, handing on to MailKit's Pop3Client. Message numbers count from 1 and, as in
 // POP3, keep their number for the whole session: a deleted message leaves a gap.
 using System.Collections.Generic;
 using System.Threading;
