@@ -103,10 +103,10 @@ namespace WpfGui
 				// Copies the embedded .cur resource to a temp file, because LoadCursorFromFile
 				// only reads from disk; the file can be deleted once the cursor is loaded.
 				using Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("WpfGui.res.{0}.cur", curName));
-				byte[] array = new byte[manifestResourceStream.Length];
-				manifestResourceStream.Read(array, 0, (int)manifestResourceStream.Length);
+				byte[] bytes = new byte[manifestResourceStream.Length];
+				manifestResourceStream.Read(bytes, 0, (int)manifestResourceStream.Length);
 				string tempFileName = Path.GetTempFileName();
-				File.WriteAllBytes(tempFileName, array);
+				File.WriteAllBytes(tempFileName, bytes);
                 IntPtr hcur = LoadCursorFromFile(tempFileName);
                 File.Delete(tempFileName);
                 // Replaces the standard arrow (OCR_NORMAL) for the whole system until ResetCursor
@@ -115,7 +115,7 @@ namespace WpfGui
 			}
 			catch (Exception ex)
 			{
-				Logger.Instance.E("ELMGuiWindow", ex.ToString(), 90, "C:\\Users\\eltaren\\bin-generator\\collected-new\\deputy\\Deputy\\WpfGui\\ELMGuiWindow.cs");
+				Logger.Instance.E(CLASS_NAME, ex.ToString());
 			}
 		}
 
@@ -123,7 +123,7 @@ namespace WpfGui
 		{
 			// SPI_SETCURSORS with SPIF_SENDWININICHANGE reloads the system cursors and announces
 			// the change, which undoes SetSystemCursor.
-			ELMGuiWindow.SystemParametersInfo(87U, 0U, IntPtr.Zero, 2U);
+			ELMGuiWindow.SystemParametersInfo(SPI_SETCURSORS, 0U, IntPtr.Zero, SPIF_SENDWININICHANGE);
 		}
 	}
 }
