@@ -39,14 +39,14 @@ namespace WpfGui
                 // SourceInitialized has fired.
                 var hwnd = _handle = new WindowInteropHelper(this).Handle;
 
-                var source = System.Windows.Interop.HwndSource.FromHwnd((System.IntPtr)hwnd);
+                var source = System.Windows.Interop.HwndSource.FromHwnd(hwnd);
                 if (source != null)
                     source.AddHook(new HwndSourceHook(WindowProc));
 
                 // 0x1B is the Esc virtual key with no modifiers; the id maps WM_HOTKEY back to its
                 // action. If OnEscape is null at this point, pressing Esc throws in WindowProc.
                 _hotkeyActions.Add(270, _dataCtrl.OnEscape);
-                User32.RegisterHotKey(hwnd, 270, 0, 0x1B);
+                User32.RegisterHotKey(hwnd, 270, 0, User32.KeyCode.VK_ESCAPE);
 
                 // 0x71 is F2: it closes this window, and after 3000 ms the callback shows a new
                 // window with a new snapshot.
@@ -102,7 +102,7 @@ namespace WpfGui
                     // The capture starts at the virtual screen's origin, which can be negative on
                     // multi-monitor setups, so snapshot pixel (0,0) is the top-left of the virtual
                     // desktop.
-                    Gdi32.BitBlt(g.GetHdc(), 0, 0, sc.Width, sc.Height, hdcSrc, sc.Left, sc.Top, 1087111200);
+                    Gdi32.BitBlt(g.GetHdc(), 0, 0, sc.Width, sc.Height, hdcSrc, sc.Left, sc.Top, TernaryRasterOperations.SRCCOPY | TernaryRasterOperations.CAPTUREBLT);
                     g.ReleaseHdc();
                     screenGraphic.ReleaseHdc();
                 }
