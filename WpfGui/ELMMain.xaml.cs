@@ -108,7 +108,7 @@ namespace WpfGui
                     g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                     using Graphics screenGraphic = Graphics.FromHwnd(IntPtr.Zero);
                     IntPtr hdcSrc = screenGraphic.GetHdc();
-                    Gdi32.StretchBlt(g.GetHdc(), 0, 0, screen.Width, screen.Height, hdcSrc, x, y, ORIGIN_SIZE, ORIGIN_SIZE, 13369376);
+                    Gdi32.StretchBlt(g.GetHdc(), 0, 0, screen.Width, screen.Height, hdcSrc, x, y, ORIGIN_SIZE, ORIGIN_SIZE, (int)TernaryRasterOperations.SRCCOPY);
                     g.ReleaseHdc();
                     screenGraphic.ReleaseHdc();
                 }
@@ -221,11 +221,11 @@ namespace WpfGui
             }
             // warn
             Size textSize = this.MeasureString(_textInfo.Text);
-            int tp = (int)textSize.Width + textPadding;
+            int infoWidth = (int)textSize.Width + textPadding;
             // A narrow or empty info label still moves the warning bubble by at least 40 units (24
             // plus padding).
-            if (tp < 24) tp = 24 + textPadding;
-            double xW = x + tp;
+            if (infoWidth < 24) infoWidth = 24 + textPadding;
+            double xW = x + infoWidth;
             double yW = y - 1;
             if (!string.IsNullOrEmpty(_caller.Warn))
             {
