@@ -149,7 +149,7 @@ namespace WpfGui
             _curHandle = DesktopUtils.MatchWindow(jSelector, false);
             if (_curHandle != IntPtr.Zero && User32.IsIconic(_curHandle))
             {
-                User32.ShowWindow(_curHandle, 9 /*SW_RESTORE*/);
+                User32.ShowWindow(_curHandle, User32.SW_RESTORE);
                 System.Threading.Thread.Sleep(100);
             }
             string szJSON = "";
@@ -178,17 +178,17 @@ namespace WpfGui
                 {
                     foreach (var element in (JArray)jResult["boxes"])
                     {
-                        CVObject o = new CVObject();
-                        o.cls_id = (int)element["cls_id"];
-                        o.cls_type = (int)element["cls_type"];
-                        o.link_index = element["link_index"].ToObject<List<int>>();
-                        o.text = (string)element["text"];
-                        o.x = (int)element["x"];
-                        o.y = (int)element["y"];
-                        o.width = (int)element["width"];
-                        o.height = (int)element["height"];
+                        CVObject box = new CVObject();
+                        box.cls_id = (int)element["cls_id"];
+                        box.cls_type = (int)element["cls_type"];
+                        box.link_index = element["link_index"].ToObject<List<int>>();
+                        box.text = (string)element["text"];
+                        box.x = (int)element["x"];
+                        box.y = (int)element["y"];
+                        box.width = (int)element["width"];
+                        box.height = (int)element["height"];
 
-                        _listElementsBoxes.Add(o);
+                        _listElementsBoxes.Add(box);
                     }
                 }
             }

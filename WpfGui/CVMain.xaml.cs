@@ -387,7 +387,7 @@ namespace WpfGui
                 // This type is reported when the box matches no detected box and has no type of
                 // its own. A matching detected box supplies its type, and a box still typed as
                 // target is reported as generic.
-                int iClsType = 200;
+                int iClsType = (int)CVGuiWindow.ClsType.generic;
                 var objCvBox = SearchCvBox(this.m_listUiBoxes[this.m_iCurSelectedUiBoxIdx].Rect);
                 if (objCvBox != null)
                 {
@@ -432,9 +432,9 @@ namespace WpfGui
             if (this.m_bShowAll)
             {
                 PathGeometry pg = new PathGeometry();
-                foreach (var uiBox in this.m_listOriBoxes)
+                foreach (var cvBox in this.m_listOriBoxes)
                 {
-                    Rect rect = new Rect(uiBox.x, uiBox.y, uiBox.width, uiBox.height);
+                    Rect rect = new Rect(cvBox.x, cvBox.y, cvBox.width, cvBox.height);
                     CVGuiWindow.Phy2Logic(ref rect);
                     pg.AddGeometry(new RectangleGeometry(new Rect(rect.X, rect.Y, rect.Width, rect.Height)));
                 }

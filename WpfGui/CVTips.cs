@@ -191,7 +191,7 @@ namespace WpfGui
 			
 			// Type 202 has no choices here, so the box is cleared and disabled, and the handler
 			// stays detached.
-			if (iClsType == 202)
+			if (iClsType == (int)CVGuiWindow.ClsType.undefined)
 			{
 				this._combType.SelectedIndex = -1;
 				this._combType.IsEnabled = false;
