@@ -30,9 +30,9 @@ namespace WpfGui
 
         public UiBoxType BoxType { get; set; }
 
-        public UIBox(CVMain th, double x, double y, double width, double height, int clsType, string szText)
+        public UIBox(CVMain cvMain, double x, double y, double width, double height, int clsType, string szText)
         {
-            m_cvMainInstance = th;
+            m_cvMainInstance = cvMain;
 
             m_iClsType = clsType;
             m_szText = szText;
@@ -218,7 +218,7 @@ namespace WpfGui
             CVGuiWindow.Logic2Phy(ref width);
             CVGuiWindow.Logic2Phy(ref height);
 
-            JObject object2 = new JObject
+            return new JObject
             {
                 ["cls_type"] = m_iClsType,
                 ["text"] = m_szText,
@@ -227,8 +227,6 @@ namespace WpfGui
                 ["width"] = (int)width,
                 ["height"] = (int)height
             };
-
-            return object2;
         }
 
         public Ellipse CloseBtn { get => m_eCloseBtn; }
