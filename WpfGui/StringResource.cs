@@ -19,10 +19,10 @@ namespace WpfGui
         {
             try
             {
-                string t = Path.Combine("lang", lang, "Deputy.json");
-                if (File.Exists(t))
+                string path = Path.Combine("lang", lang, "Deputy.json");
+                if (File.Exists(path))
                 {
-                    return JObject.Parse(File.ReadAllText(t, Encoding.UTF8));
+                    return JObject.Parse(File.ReadAllText(path, Encoding.UTF8));
                 }
             }
             catch (Exception)
