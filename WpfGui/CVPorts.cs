@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace WpfGui
 {
     /// <summary>
-    /// The native CV engine AiElementDet.dll (not in this repository), as 012's UiDetection imports
+    /// The native CV engine AiElementDet.dll (not in this repository), as UiDetection imports
     /// it too: strings come back as BSTR, handles and options go in as UTF-8.
     /// </summary>
     public static class CVPorts
