@@ -350,7 +350,7 @@ namespace CSharp
             string sPairs = "";
             // The region is passed as left, top, right, bottom. With x=10 and w=100, it spans 10
             // to 110 horizontally.
-            int nPairsLenth = GetRectStringPairs((int)(IntPtr)hWnd, x, y, x + w, y + h, out sText, out sPairs);
+            int nPairsLenth = GetRectStringPairs((int)hWnd, x, y, x + w, y + h, out sText, out sPairs);
             if (nPairsLenth > 0)
             {
                 int offset = 0;
@@ -378,8 +378,7 @@ namespace CSharp
                     // Math.Abs keeps the width and height non-negative even if the DLL reports
                     // right < left or bottom < top. X and Y still come from left and top.
                     Rectangle location = new Rectangle(left, top, Math.Abs(right - left), Math.Abs(bottom - top));
-                    StringWithLocation s = new StringWithLocation(text_item, location);
-                    words.Add(s);
+                    words.Add(new StringWithLocation(text_item, location));
                     sb.Append( text_item );
                 }
                 // The pair strings are released only after every item has been copied out of them.
@@ -388,7 +387,7 @@ namespace CSharp
             else
             {
                 RECT hwndRect = new RECT();
-                GetWindowRect((IntPtr)hWnd, ref hwndRect);
+                GetWindowRect(hWnd, ref hwndRect);
 
                 // This converts the window-relative offsets to screen coordinates. A window at
                 // (200,100) with x=10, y=20, w=300, h=50 gives a clip of (210,120,300,50).
@@ -428,8 +427,7 @@ namespace CSharp
                         // that crosses the clip edge is dropped.
                         if (clipRect.Contains(location))
                         {
-                            StringWithLocation s = new StringWithLocation(text_item, location);
-                            words.Add(s);
+                            words.Add(new StringWithLocation(text_item, location));
                             sb.Append(text_item);
                         }
                     }
@@ -441,7 +439,7 @@ namespace CSharp
             if ( (words.Count == 0 || sb.ToString().Length == 0 ))
             {
                 RECT hwndRect = new RECT();
-                GetWindowRect((IntPtr)hWnd, ref hwndRect);
+                GetWindowRect(hWnd, ref hwndRect);
 
                 Rectangle clipRect = new Rectangle(hwndRect.left + x, hwndRect.top + y, w, h);
                 
@@ -456,7 +454,7 @@ namespace CSharp
                 for (int k = 0; k < 3; k++)
                 {
                     string s = "";
-                    bool br = GetRectString((int)(IntPtr)hWnd, clientRect.left, clientRect.top, clientRect.right, clientRect.bottom, out s);
+                    bool br = GetRectString((int)hWnd, clientRect.left, clientRect.top, clientRect.right, clientRect.bottom, out s);
                     if (br == true)
                     {
                         Logger.Instance.D(CLASS_NAME, string.Format("GetRectString len{0},{1}", s != null ? s.Length : 0, k));
@@ -477,8 +475,7 @@ namespace CSharp
                     Thread.Sleep(500);
                 }
 
-                StringWithLocation sl = new StringWithLocation(fullText, clipRect);
-                words.Add(sl);
+                words.Add(new StringWithLocation(fullText, clipRect));
             }
 
             //统一文本排
@@ -557,7 +554,7 @@ namespace CSharp
         private Int32 OnCaptureReady(Int32 wParam, Int32 lParam)
         {
             if (bGetWordUnloaded)
-                return (Int32)1; /* Ignored */
+                return 1; /* Ignored */
 
             Int32 result = 0; /* Allow the message processed further down the notify list */
 
@@ -604,7 +601,7 @@ namespace CSharp
         private Int32 OnHighlightReady(Int32 wParam, Int32 lParam)
         {
             if (bGetWordUnloaded)
-                return (Int32)1; /* Ignored */
+                return 1; /* Ignored */
 
             Int32 result = 0; /* Allow the message processed further down the notify list */
 
@@ -614,7 +611,7 @@ namespace CSharp
 
             // wParam carries x in its low 16 bits and y in its high 16 bits, both unsigned. For
             // example, 0x00C80064 gives x=100 and y=200.
-            int x = ((Int32)(wParam & 0xFFFF));
+            int x = wParam & 0xFFFF;
             int y = ((Int32)((wParam & 0xFFFF0000L) >> 16));
 
             string str = "";
@@ -638,7 +635,7 @@ namespace CSharp
         private Int32 OnMouseMonitor(Int32 wParam, Int32 lParam)
         {
             if (bGetWordUnloaded)
-                return (Int32)1; /* Ignored */
+                return 1; /* Ignored */
 
             Int32 result = 0; /* Allow the message processed further down the notify list */
 
