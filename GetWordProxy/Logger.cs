@@ -29,11 +29,11 @@ namespace CSharp
                 udpClient.Send(sendBytes, sendBytes.Length, endPoint);
             }
         }
-        public void D(string m, string s, [CallerLineNumber]int lineNumber = 0,
+        public void D(string tag, string message, [CallerLineNumber]int lineNumber = 0,
             [CallerFilePath]string fileName = "")
         {
             StringBuilder b = new StringBuilder();
-            b.Append(m);
+            b.Append(tag);
             b.Append("[DEBUG],");
             b.Append(Path.GetFileName(fileName));
             b.Append("(");
@@ -41,17 +41,17 @@ namespace CSharp
             b.Append(")");
 
             b.Append(":");
-            b.Append(s);
+            b.Append(message);
             writeLog(b.ToString());
         }
         /// <summary>
         /// Same format as D, tagged [ERROR].
         /// </summary>
-        public void E(string m, string s, [CallerLineNumber]int lineNumber = 0,
+        public void E(string tag, string message, [CallerLineNumber]int lineNumber = 0,
             [CallerFilePath]string fileName = "")
         {
             StringBuilder b = new StringBuilder();
-            b.Append(m);
+            b.Append(tag);
             b.Append("[ERROR],");
             b.Append(Path.GetFileName(fileName));
             b.Append("(");
@@ -59,7 +59,7 @@ namespace CSharp
             b.Append(")");
 
             b.Append(":");
-            b.Append(s);
+            b.Append(message);
             writeLog(b.ToString());
         }
 
