@@ -43,7 +43,7 @@ namespace CSharp
 
                     // 验证前4字节最高字节是否为0x5F
                     var packLengWithValidFlag = BitConverter.ToInt32(validLengData, 0);
-                    // Frames carry 0x5F in the top byte, as 007's SimplePipeRpc; a mismatching
+                    // Frames carry 0x5F in the top byte, as IBM_Notes' SimplePipeRpc; a mismatching
                     // header skips only those 4 bytes and reads the next 4.
                     if ((packLengWithValidFlag & 0x5F000000) != 0x5F000000)
                     {

@@ -22,7 +22,7 @@ namespace Tests.GetWord
         }
 
         /// <summary>
-        /// A method with no result is answered without one, through 010's client.
+        /// A method with no result is answered without one, through UIRobotCore's client.
         /// </summary>
         [Fact]
         public void AVoidMethodIsAnsweredWithoutError()
