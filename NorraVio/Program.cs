@@ -188,15 +188,15 @@ namespace NorraVio
             };
           });
 
-        var lcoalEvent = new ManualResetEvent(false);
+        var readLoopEnded = new ManualResetEvent(false);
       
-        var reqId2 = 0;
-        var requestBytes2 = pluginMessager.BuildRequest(new JObject
+        var bridgeChangedReqId = 0;
+        var bridgeChangedBytes = pluginMessager.BuildRequest(new JObject
           {
             ["commandName"] = "OnBridgeChanged"
           }.ToString(Formatting.None),
-          ref reqId2);
-        pluginMessager.SendRequest(requestBytes2);
+          ref bridgeChangedReqId);
+        pluginMessager.SendRequest(bridgeChangedBytes);
       
         var read = new Task(() =>
         {  
@@ -227,7 +227,7 @@ namespace NorraVio
                   try { WriteLog(e.ToString()); } catch (Exception) { }
               }
           }
-          lcoalEvent.Set();
+          readLoopEnded.Set();
         });
         read.Start();
       
@@ -250,7 +250,7 @@ namespace NorraVio
           }
         });
         messageTask.Start();
-        lcoalEvent.WaitOne(-1);
+        readLoopEnded.WaitOne(Timeout.Infinite);
         foreach (var client in clientConnetions.Values)
         {
           try
