@@ -117,7 +117,7 @@ namespace NorraVio
     {
       var scripts = new Dictionary<string, string>();
 
-      var commands = new[]
+      var scriptFiles = new[]
       {
         "OnCheckHtmlElem.js",
         "OnClickHtmlElem.js",
@@ -151,10 +151,10 @@ namespace NorraVio
         "OnFindExtractRowSelector.js"
       };
 
-      foreach (var command in commands)
+      foreach (var scriptFile in scriptFiles)
       {
-        var script = LoadEmbedScript(command);
-        scripts.Add(command, script);
+        var script = LoadEmbedScript(scriptFile);
+        scripts.Add(scriptFile, script);
       }
 
       scripts.Add("background", LoadEmbedScript("background.js"));
