@@ -119,9 +119,9 @@ namespace NorraVio.Ports
 
       try
       {
-        using (var reader = _mmf.CreateViewStream(0, CAPACITY))
+        using (var stream = _mmf.CreateViewStream(0, CAPACITY))
         {
-          var br = new System.IO.BinaryReader(reader);
+          var br = new System.IO.BinaryReader(stream);
           var value = br.ReadInt32();
 
           if ((value & MASK) == MASK)
