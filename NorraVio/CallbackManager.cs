@@ -45,8 +45,7 @@ namespace NorraVio
         parsedMessage["uuid"] = callbackContext.UUID;
         try
         {
-          string buildMessage = parsedMessage.ToString(Formatting.None);
-          callbackContext.Socket.Send(buildMessage);
+          callbackContext.Socket.Send(parsedMessage.ToString(Formatting.None));
         }
         catch (System.Exception)
         {

@@ -243,8 +243,7 @@ namespace NorraVio
             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
             using (StreamWriter w = File.AppendText(filePath))
             {
-              var log = e.ToString();
-              w.WriteLine(log);
+              w.WriteLine(e.ToString());
               w.Close();
             }
           }
