@@ -36,15 +36,15 @@ namespace EltaRen
             {
                 // GetWindow command 3 moves to the next sibling window. Only that one sibling is
                 // checked before falling through to the widget search.
-                IntPtr intPtr = User32.GetWindow(hWnd, /*W_NEXT*/3);
-                if (intPtr != IntPtr.Zero)
+                IntPtr hSibling = User32.GetWindow(hWnd, /*W_NEXT*/3);
+                if (hSibling != IntPtr.Zero)
                 {
                     ClassName.Clear();
-                    User32.GetClassName(intPtr, ClassName, 256);
+                    User32.GetClassName(hSibling, ClassName, 256);
                     s = ClassName.ToString();
                     if (s.IndexOf(CHROME_CLASS_POSTFIX) >= 0)
                     {
-                        return intPtr;
+                        return hSibling;
                     }
                 }
             }
@@ -87,17 +87,17 @@ namespace EltaRen
                 // Try to find the Iaccessible object for the given window handle
                 // Specify 'OBJID_WINDOW=0' in dwObjectID to get the root/main Iaccessible object that would return by this API
                 object obj;
-                Guid Guidema3 = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71");
+                Guid iidAccessible = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71");
                 IntPtr pAccessible;
-                IntPtr result = AccessibleObjectFromWindow(hWnd, 0, Guidema3.ToByteArray(), out pAccessible);
+                IntPtr result = AccessibleObjectFromWindow(hWnd, 0, iidAccessible.ToByteArray(), out pAccessible);
                 Marshal.ReadIntPtr(pAccessible);
                 // Query the IServiceProvider interface of the accessible object
-                IntPtr intPtr;
-                Guid Guidema4 = new Guid("6d5140c1-7436-11ce-8034-00aa006009fa");
-                Marshal.QueryInterface(pAccessible, ref Guidema4, out intPtr);
+                IntPtr pServiceProvider;
+                Guid iidServiceProvider = new Guid("6d5140c1-7436-11ce-8034-00aa006009fa");
+                Marshal.QueryInterface(pAccessible, ref iidServiceProvider, out pServiceProvider);
  
-                IAccessible ia2 = (IAccessible)Marshal.GetTypedObjectForIUnknown(intPtr, typeof(IAccessible));
-                Marshal.Release(intPtr);
+                IAccessible ia2 = (IAccessible)Marshal.GetTypedObjectForIUnknown(pServiceProvider, typeof(IAccessible));
+                Marshal.Release(pServiceProvider);
                 Marshal.Release(pAccessible);
                 // Reading accName on the root object is what prompts the browser to bind
                 // IAccessible2. The value read is ignored.
@@ -106,10 +106,10 @@ namespace EltaRen
  
                 // Initiating IServiceProvider based off on the IAccessible object to get the IAccessible2 Interface
                 IServiceProvider serv = (IServiceProvider)ia2;
-                Guid Guidema5 = new Guid(0xE89F726E, 0xC4F4, 0x4c19, 0xBB, 0x19, 0xB6, 0x47, 0xD7, 0xFA, 0x84, 0x78); // IAccessible2 interface
+                Guid iidAccessible2 = new Guid(0xE89F726E, 0xC4F4, 0x4c19, 0xBB, 0x19, 0xB6, 0x47, 0xD7, 0xFA, 0x84, 0x78); // IAccessible2 interface
                 // The IAccessible2 object returned in obj is not used. The QueryService call
                 // itself is the side effect wanted here.
-                serv.QueryService(ref Guidema5, ref Guidema5, out obj);
+                serv.QueryService(ref iidAccessible2, ref iidAccessible2, out obj);
             }
             catch (Exception ex)
             {
@@ -123,8 +123,8 @@ namespace EltaRen
         public static void TriggerAccessibility(IntPtr hWnd)
         {
             // 找到chrome窗口
-            IntPtr IEServerWindow = GetChromeWindow(hWnd);
-            if (IEServerWindow != IntPtr.Zero)
+            IntPtr hChromeWindow = GetChromeWindow(hWnd);
+            if (hChromeWindow != IntPtr.Zero)
             {
                 // At most two rounds. Each round first checks whether the tree is already
                 // populated, then nudges the window.
@@ -134,10 +134,10 @@ namespace EltaRen
                     try
                     {
                         // 窗口能够输出的元素大于1时，表示获取到元素。可能因为功能机制的多进程原因。
-                        var b = SystemAccessibleObject.FromWindow(IEServerWindow, AccessibleObjectID.OBJID_CLIENT).IAccessible.accChildCount;
+                        var childCount = SystemAccessibleObject.FromWindow(hChromeWindow, AccessibleObjectID.OBJID_CLIENT).IAccessible.accChildCount;
                         // More than one client child is taken to mean page content is exposed, and
                         // no more messages are sent.
-                        if (b > 1)
+                        if (childCount > 1)
                         {
                             break;
                         }
@@ -151,11 +151,11 @@ namespace EltaRen
                     int lr = 0;
                     // Message 61 is sent with lParam 1, flag 0x20 and a 3000 ms timeout, so a hung
                     // renderer delays each round by at most about 3 s.
-                    User32.SendMessageTimeout(IEServerWindow, 61, (UIntPtr)0, (UIntPtr)1, (int)0x20, 3000, ref lr);
+                    User32.SendMessageTimeout(hChromeWindow, 61, (UIntPtr)0, (UIntPtr)1, 0x20, 3000, ref lr);
                     // The short pause gives the renderer time to react before IAccessible2 is
                     // requested.
                     Thread.Sleep(30);
-                    GetIAccessible2(IEServerWindow);
+                    GetIAccessible2(hChromeWindow);
                 }
             }
         }
