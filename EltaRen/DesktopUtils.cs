@@ -172,9 +172,9 @@ namespace EltaRen
                 // name plus "@" and the byte size of the arguments, so the 32-bit name must change
                 // whenever the parameter list changes.
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementFromPointStub");
+                    pa = GetProcAddress(_hLib, "AAElementFromPointStub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementFromPointStub@40");
+                    pa = GetProcAddress(_hLib, "_AAElementFromPointStub@40");
                 // The export is looked up again on every call and the result is not cached. If the
                 // library failed to load or lacks the export, the address is zero and creating the
                 // delegate throws instead of returning an error code.
@@ -197,9 +197,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementGetIdStub");
+                    pa = GetProcAddress(_hLib, "AAElementGetIdStub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementGetIdStub@52");
+                    pa = GetProcAddress(_hLib, "_AAElementGetIdStub@52");
                 AAElementGetIdStubDelegate m = (AAElementGetIdStubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAElementGetIdStubDelegate)));
                 return m(hWnd, pParent, pAcc, vChild, calcIndex, out pRole, out pAutoId, out pName, out pText, out pIndex);
             }
@@ -214,9 +214,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementAreEqualStub");
+                    pa = GetProcAddress(_hLib, "AAElementAreEqualStub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementAreEqualStub@48");
+                    pa = GetProcAddress(_hLib, "_AAElementAreEqualStub@48");
                 AAElementAreEqualStubDelegate m = (AAElementAreEqualStubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAElementAreEqualStubDelegate)));
                 return m(hWnd, pAcc1, vChild1, pAcc2, vChild2, out pBEQ);
             }
@@ -229,9 +229,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementGetAllItemsStub");
+                    pa = GetProcAddress(_hLib, "AAElementGetAllItemsStub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementGetAllItemsStub@28");
+                    pa = GetProcAddress(_hLib, "_AAElementGetAllItemsStub@28");
                 AAElementGetAllItemsStubDelegate m = (AAElementGetAllItemsStubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAElementGetAllItemsStubDelegate)));
                 return m(hWnd, pAcc, vChild, out items);
             }
@@ -245,9 +245,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementSelectItemsStub");
+                    pa = GetProcAddress(_hLib, "AAElementSelectItemsStub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementSelectItemsStub@32");
+                    pa = GetProcAddress(_hLib, "_AAElementSelectItemsStub@32");
                 AAElementSelectItemsStubDelegate m = (AAElementSelectItemsStubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAElementSelectItemsStubDelegate)));
                 return m(hWnd, pAcc, vChild, items, iMode);
             }
@@ -260,9 +260,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementGetText2Stub");
+                    pa = GetProcAddress(_hLib, "AAElementGetText2Stub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementGetText2Stub@28");
+                    pa = GetProcAddress(_hLib, "_AAElementGetText2Stub@28");
                 AAElementGetText2StubDelegate m = (AAElementGetText2StubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAElementGetText2StubDelegate)));
                 return m(hWnd, pAcc, vChild, out pText2);
             }
@@ -284,9 +284,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementFindById1Stub");
+                    pa = GetProcAddress(_hLib, "AAElementFindById1Stub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementFindById1Stub@64");
+                    pa = GetProcAddress(_hLib, "_AAElementFindById1Stub@64");
                 AAElementFindById1StubDelegate m = (AAElementFindById1StubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAElementFindById1StubDelegate)));
                 return m(hWnd, pParent, vRole, sAutoId, sName, sText, index, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
             }
@@ -304,9 +304,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAElementGetIndexStub");
+                    pa = GetProcAddress(_hLib, "AAElementGetIndexStub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAElementGetIndexStub@60");
+                    pa = GetProcAddress(_hLib, "_AAElementGetIndexStub@60");
                 AAElementGetIndexStubDelegate m = (AAElementGetIndexStubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAElementGetIndexStubDelegate)));
                 return m(hWnd, pParent, pAcc, vChild, vRole, sAutoId, sName, sText, out pIndex);
             }
@@ -317,9 +317,9 @@ namespace EltaRen
             {
                 IntPtr pa = IntPtr.Zero;
                 if (IntPtr.Size == 8)
-                    pa = (IntPtr)GetProcAddress(_hLib, "AAWindowNameStub");
+                    pa = GetProcAddress(_hLib, "AAWindowNameStub");
                 else
-                    pa = (IntPtr)GetProcAddress(_hLib, "_AAWindowNameStub@8");
+                    pa = GetProcAddress(_hLib, "_AAWindowNameStub@8");
                 AAWindowNameStubDelegate m = (AAWindowNameStubDelegate)(Marshal.GetDelegateForFunctionPointer(pa, typeof(AAWindowNameStubDelegate)));
                 m(hWnd, out pName);
             }
@@ -344,14 +344,14 @@ namespace EltaRen
             List<SystemAccessibleObject> allAccList = new List<SystemAccessibleObject>();
             allAccList.Add(iAcc);
 
-            SystemAccessibleObject accParent = iAcc;
-            SystemAccessibleObject accChild = null;
-            while (accParent != null)
+            SystemAccessibleObject accCurrent = iAcc;
+            SystemAccessibleObject accParent = null;
+            while (accCurrent != null)
             {
-                accChild = null;
+                accParent = null;
                 try
                 {
-                    accChild = accParent.Parent;
+                    accParent = accCurrent.Parent;
                 }
                 catch (Exception)
                 {
@@ -359,13 +359,13 @@ namespace EltaRen
                 }
                 // The climb stops at the window boundary or at a window-role object, since above
                 // that the window chain takes over.
-                if (accChild == null || accParent.Window != accChild.Window)
+                if (accParent == null || accCurrent.Window != accParent.Window)
                 {
                     break;
                 }
                 try
                 {
-                    if (accChild.RoleIndex == (int)AccRoles.ROLE_SYSTEM_WINDOW)
+                    if (accParent.RoleIndex == (int)AccRoles.ROLE_SYSTEM_WINDOW)
                     {
                         break;
                     }
@@ -377,12 +377,12 @@ namespace EltaRen
                 object role;
                 string autoId, name, text;
                 int index = 0;
-                AAElementGetIdWapper(hWnd, accChild.IAccessible, allAccList.Last().IAccessible, allAccList.Last().ChildID, (int)0, out role, out autoId, out name, out text, out index);
+                AAElementGetIdWapper(hWnd, accParent.IAccessible, allAccList.Last().IAccessible, allAccList.Last().ChildID, 0, out role, out autoId, out name, out text, out index);
                 // The first call, without an index, only checks for an automation id. Ancestors
                 // that have one are kept and described again with the index computed.
                 if (!string.IsNullOrEmpty(autoId))
                 {
-                    AAElementGetIdWapper(hWnd, accChild.IAccessible, allAccList.Last().IAccessible, allAccList.Last().ChildID, 1, out role, out autoId, out name, out text, out index);
+                    AAElementGetIdWapper(hWnd, accParent.IAccessible, allAccList.Last().IAccessible, allAccList.Last().ChildID, 1, out role, out autoId, out name, out text, out index);
                     ControlDescription ctrl = new ControlDescription();
                     ctrl.role = role;
                     ctrl.autoId = autoId;
@@ -390,19 +390,19 @@ namespace EltaRen
                     ctrl.text = text;
                     ctrl.index = index;
                     ctrlList.Add(ctrl);
-                    allAccList.Add(accChild);
+                    allAccList.Add(accParent);
                 }
                 else
                 {
                     string pName = "";
                     try
                     {
-                        pName = accChild.Name;
+                        pName = accParent.Name;
                     }
                     catch (Exception) { }
                     if (!string.IsNullOrEmpty(pName))
                     {
-                        AAElementGetIdWapper(hWnd, accChild.IAccessible, allAccList.Last().IAccessible, allAccList.Last().ChildID, 1, out role, out autoId, out name, out text, out index);
+                        AAElementGetIdWapper(hWnd, accParent.IAccessible, allAccList.Last().IAccessible, allAccList.Last().ChildID, 1, out role, out autoId, out name, out text, out index);
                         // When there is no automation id, an ancestor is used only if it has a
                         // name and the element's index under it can be computed.
                         if (index >= 0)
@@ -414,7 +414,7 @@ namespace EltaRen
                             ctrl.text = text;
                             ctrl.index = index;
                             ctrlList.Add(ctrl);
-                            allAccList.Add(accChild);
+                            allAccList.Add(accParent);
 
                             object r;
                             string aId, n, t;
@@ -442,7 +442,7 @@ namespace EltaRen
                         }
                     }
                 }
-                accParent = accChild;
+                accCurrent = accParent;
             }
             if (allAccList.Count > 0)
             {
@@ -1085,7 +1085,7 @@ namespace EltaRen
                                 {
                                     foreach (IntPtr h in FindChildren(User32.GetDesktopWindow(), _cls, _title))
                                     {
-                                        if ((IntPtr)hCurrent_ != h && (IntPtr)hCurrent_ == User32.GetAncestor(h, GA_ROOTOWNER))
+                                        if (hCurrent_ != h && hCurrent_ == User32.GetAncestor(h, GA_ROOTOWNER))
                                         {
                                             _children.Add(h);
                                             j = _children.Count - 1;
@@ -1530,7 +1530,7 @@ namespace EltaRen
                             {
                                 if (element.RoleIndex == (int)AccRoles.ROLE_SYSTEM_LISTITEM)
                                 {
-                                    arr.Add((string)element.Name);
+                                    arr.Add(element.Name);
                                 }
                                 if (element.ChildID == 0)
                                 {
