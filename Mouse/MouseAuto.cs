@@ -160,8 +160,7 @@ namespace Mouse
         public object GetPos()
         {
             UIRobot uiRobot = new UIRobot();
-            object ret = uiRobot.MouseGetPos();
-            return ret;
+            return uiRobot.MouseGetPos();
         }
 
         /// <summary>
@@ -170,8 +169,7 @@ namespace Mouse
         public bool IsBusy()
         {
             UIRobot uiRobot = new UIRobot();
-            bool ret = uiRobot.MouseIsBusy();
-            return ret;
+            return uiRobot.MouseIsBusy();
         }
         /// <summary>
         /// This wait does not take the global lock, so other robot calls can proceed while it
