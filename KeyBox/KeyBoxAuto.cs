@@ -55,11 +55,11 @@ namespace KeyBox
                 ManagementObjectCollection collections = searcher.Get();
                 if (collections != null)
                 {
-                    foreach (ManagementBaseObject devices in collections)
+                    foreach (ManagementBaseObject device in collections)
                     {
                         // Takes the last "COMn" in the friendly name; a name without one adds an
                         // empty string to the list.
-                        string result = System.Text.RegularExpressions.Regex.Match((devices as ManagementObject)["Name"] as string, @".*(COM\d+)").Groups[1].Value;
+                        string result = System.Text.RegularExpressions.Regex.Match((device as ManagementObject)["Name"] as string, @".*(COM\d+)").Groups[1].Value;
                         portList.Add(result);
                     }
                 }
@@ -300,7 +300,7 @@ namespace KeyBox
                             }
                             else if (cmd == 0x0d)               // ask version
                             {
-                                comm.Write(new byte[] { 12}, 0, 1);
+                                comm.Write(new byte[] { CURRENT_VERSION }, 0, 1);
                             }
                         }
                         else
@@ -320,7 +320,7 @@ namespace KeyBox
                             }
                             else if (cmd == 0x0d)               // ask version
                             {
-                                    comm.Write(new byte[] { 12 }, 0, 1);
+                                    comm.Write(new byte[] { CURRENT_VERSION }, 0, 1);
                             }
                         }
                     }
@@ -348,9 +348,9 @@ namespace KeyBox
             if (check && CapsLockStatus == status) return;
 
             // 0x14 is the Caps Lock virtual key; the press and release are sent as a pair.
-            keybd_event(0x14, 0x45, KEYEVENTF_EXTENDEDKEY, 0);
+            keybd_event(EltaRen.User32.VK_CAPITAL, 0x45, KEYEVENTF_EXTENDEDKEY, 0);
             Thread.Sleep(5);
-            keybd_event(0x14, 0x45, KEYEVENTF_EXTENDEDKEY | KEYEVENTF_KEYUP, 0);
+            keybd_event(EltaRen.User32.VK_CAPITAL, 0x45, KEYEVENTF_EXTENDEDKEY | KEYEVENTF_KEYUP, 0);
             // Long pause so the new lock state is visible before the next key is sent.
             Thread.Sleep(500);
         }
@@ -360,7 +360,7 @@ namespace KeyBox
         {
             get
             {
-                var state = GetKeyState(0x14);
+                var state = GetKeyState(EltaRen.User32.VK_CAPITAL);
                 // GetKeyState sets bit 0 when the toggle is on; here any set bit, including the
                 // high pressed bit, counts as on.
                 return ((UInt16)state & 0xffff) != 0;
@@ -377,8 +377,8 @@ namespace KeyBox
             {
                 if (ele != null)
                 {
-                    var w1 = GetForegroundWindow();
-                    if ((int)w1 == ele.GetValidHandle() || (int)w1 == ele.GetMainHandle())
+                    var hForeground = GetForegroundWindow();
+                    if ((int)hForeground == ele.GetValidHandle() || (int)hForeground == ele.GetMainHandle())
                     {
                         InputPassword(uuid, section, iDelayBetweenKeys);
                     }
