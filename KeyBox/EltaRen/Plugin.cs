@@ -14,11 +14,11 @@ namespace EltaRen
         {
             // The path is sent as ASCII bytes; the returned text is read up to the first zero byte
             // and decoded as UTF-8.
-            var p1 = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
+            var pStr = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             int len = 0;
             // Counts bytes up to the zero terminator; a zero pointer throws here, which the caller
             // catches.
-            while (Marshal.ReadByte(p1 + len) != 0)
+            while (Marshal.ReadByte(pStr + len) != 0)
             {
                 len++;
             }
@@ -26,7 +26,7 @@ namespace EltaRen
             --len;
             while (len >= 0)
             {
-                buffer[len] = Marshal.ReadByte(p1 + len);
+                buffer[len] = Marshal.ReadByte(pStr + len);
                 --len;
             }
             return Encoding.UTF8.GetString(buffer);
