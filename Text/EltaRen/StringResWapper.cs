@@ -50,9 +50,9 @@ namespace EltaRen
 			System.IntPtr pNative = GetString(buffer);
 			int strLen = 0;
 			while (System.Runtime.InteropServices.Marshal.ReadByte(pNative + strLen) != 0) strLen++;
-			byte[] buffer2 = new byte[strLen];
-			for (--strLen; strLen >= 0; strLen--) buffer2[strLen] = System.Runtime.InteropServices.Marshal.ReadByte(pNative + strLen);
-			return System.Text.Encoding.UTF8.GetString(buffer2);
+			byte[] bytes = new byte[strLen];
+			for (--strLen; strLen >= 0; strLen--) bytes[strLen] = System.Runtime.InteropServices.Marshal.ReadByte(pNative + strLen);
+			return System.Text.Encoding.UTF8.GetString(bytes);
 		}
 	}
 }
