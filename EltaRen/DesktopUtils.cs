@@ -425,9 +425,9 @@ namespace EltaRen
                             // window-relative entry.
                             if (idx == 0)
                             {
-                                int index2 = -1;
-                                AAElementGetIndexWapper(hWnd, null, allAccList.Last().IAccessible, allAccList.Last().ChildID, r, null, null, null, out index2);
-                                if (index2 == 0)
+                                int indexByRole = -1;
+                                AAElementGetIndexWapper(hWnd, null, allAccList.Last().IAccessible, allAccList.Last().ChildID, r, null, null, null, out indexByRole);
+                                if (indexByRole == 0)
                                 {
                                     ctrl = new ControlDescription();
                                     ctrl.role = r;
@@ -769,12 +769,12 @@ namespace EltaRen
                         else if (!string.IsNullOrEmpty(parent.Current.Name))
                         {
                             OldControlDescription ctrl = new OldControlDescription(UIAControls.Last());
-                            List<AutomationElement> UIAControls2 = UIAControlFindChildren(parent, ctrl.cid, ctrl.name, ctrl.autoId);
-                            int idx = UIAControls2.IndexOf(UIAControls.Last());
+                            List<AutomationElement> matchingControls = UIAControlFindChildren(parent, ctrl.cid, ctrl.name, ctrl.autoId);
+                            int idx = matchingControls.IndexOf(UIAControls.Last());
                             if (idx < 0)
                             {
-                                UIAControls2.AddRange(UIAControlFindDescendants(parent, ctrl.cid, ctrl.name, ctrl.autoId));
-                                idx = UIAControls2.IndexOf(UIAControls.Last());
+                                matchingControls.AddRange(UIAControlFindDescendants(parent, ctrl.cid, ctrl.name, ctrl.autoId));
+                                idx = matchingControls.IndexOf(UIAControls.Last());
                             }
                             if ((ctrl.index = idx) >= 0)
                             {
@@ -791,12 +791,12 @@ namespace EltaRen
                         if (element_current != UIAControls.Last())
                         {
                             OldControlDescription ctrl = new OldControlDescription(UIAControls.Last());
-                            List<AutomationElement> UIAControls2 = UIAControlFindChildren(element_current, ctrl.cid, ctrl.name, ctrl.autoId);
-                            int idx = UIAControls2.IndexOf(UIAControls.Last());
+                            List<AutomationElement> matchingControls = UIAControlFindChildren(element_current, ctrl.cid, ctrl.name, ctrl.autoId);
+                            int idx = matchingControls.IndexOf(UIAControls.Last());
                             if (idx < 0)
                             {
-                                UIAControls2.AddRange(UIAControlFindDescendants(element_current, ctrl.cid, ctrl.name, ctrl.autoId));
-                                idx = UIAControls2.IndexOf(UIAControls.Last());
+                                matchingControls.AddRange(UIAControlFindDescendants(element_current, ctrl.cid, ctrl.name, ctrl.autoId));
+                                idx = matchingControls.IndexOf(UIAControls.Last());
                             }
                             if ((ctrl.index = idx) >= 0)
                             {
