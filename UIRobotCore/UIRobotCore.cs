@@ -49,7 +49,7 @@ namespace UIRobotCore
         public static bool InterruptibleDelay(int milliSeconds)
         {
             int mainSec = milliSeconds / 1000;
-            int firstMillis = milliSeconds % 1000;
+            int remainderMillis = milliSeconds % 1000;
             if (mainSec > 0)
             {
 
@@ -70,9 +70,9 @@ namespace UIRobotCore
                 }
                
         }
-            if (firstMillis > 0)
+            if (remainderMillis > 0)
             {
-                System.Threading.Thread.Sleep(firstMillis);
+                System.Threading.Thread.Sleep(remainderMillis);
             }
             try
             {
@@ -134,8 +134,7 @@ namespace UIRobotCore
             {
                 foreach (JToken jObject in JArray.Parse(arrElement))
                 {
-                    var uiEleResult = FindElementOnce_(JsonConvert.SerializeObject(jObject));
-                    arrResult.Add(uiEleResult);
+                    arrResult.Add(FindElementOnce_(JsonConvert.SerializeObject(jObject)));
                 }
             }
             catch (Exception ex)
@@ -164,7 +163,7 @@ namespace UIRobotCore
         {
             OptionalArgs optArgs = new OptionalArgs(dictOption);
             _bRestoreWindow = false;
-            DateTime dtStart = DateTime.Now.AddSeconds(timeOut/1000);
+            DateTime dtDeadline = DateTime.Now.AddSeconds(timeOut/1000);
             bool showOrHide = sMode.Equals("show", StringComparison.OrdinalIgnoreCase);
             if (optArgs.bSetForeground && !showOrHide)
             {
@@ -183,7 +182,7 @@ namespace UIRobotCore
                 if (!showOrHide && uiEle == null)
                     break;
 
-                if (DateTime.Compare(DateTime.Now, dtStart) >= 0)
+                if (DateTime.Compare(DateTime.Now, dtDeadline) >= 0)
                 {
                     throw new UIRobotException("Wait timeout.", "UiElement/StringWaitTimeout");
                 }
@@ -223,30 +222,30 @@ namespace UIRobotCore
             if (maxResult == -1)
                 maxResult = int.MaxValue;
 
-            var result = 0;
+            var resultCount = 0;
             var pageCount = 0;
             while (true)
             {
-                JArray parentElement;
+                JArray pageDatas;
                 using (IUIRobotElement listElement = FindElement(objUiElement, 5000))
                 {
                     if (listElement == null)
                     {
                         break;
                     }
-                    parentElement = JArray.Parse(listElement.UiElementDataScrap(objExtractMetaData, dictOption));
+                    pageDatas = JArray.Parse(listElement.UiElementDataScrap(objExtractMetaData, dictOption));
                 }
-                foreach (var e in parentElement)
+                foreach (var e in pageDatas)
                 {
                     extractDatas.Add(e);
-                    result++;
-                    if (result >= maxResult)
+                    resultCount++;
+                    if (resultCount >= maxResult)
                     {
                         break;
                     }
                 }
                 pageCount++;
-                if (result >= maxResult || option.objNextLinkElement == null || pageCount >= maxPage)
+                if (resultCount >= maxResult || option.objNextLinkElement == null || pageCount >= maxPage)
                     break;
 
                 /// Find and click next page.
@@ -290,9 +289,9 @@ namespace UIRobotCore
         public void MouseWaitCursorIdle(int timeOut, string dictOption = null)
         {
             OptionalArgs optArgs = new OptionalArgs(dictOption);
-            DateTime dtStart = DateTime.Now.AddMilliseconds(timeOut);
+            DateTime dtDeadline = DateTime.Now.AddMilliseconds(timeOut);
 
-            while (DateTime.Compare(DateTime.Now, dtStart) < 0)
+            while (DateTime.Compare(DateTime.Now, dtDeadline) < 0)
             {
                 if (!MouseIsBusy())
                     return;
@@ -329,7 +328,7 @@ namespace UIRobotCore
         }
 
         #region SendInput
-        private static int SendInput_1(uint nInputs, User32.INPUT[] pInputs, int cbSize)
+        private static int SendInputOnce(uint nInputs, User32.INPUT[] pInputs, int cbSize)
         {
             if (User32.SendInput(nInputs, pInputs, cbSize) == nInputs)
             {
@@ -353,7 +352,7 @@ namespace UIRobotCore
             int dwStartTick = Environment.TickCount;
             while (true)
             {
-                int rc = SendInput_1(nInputs, pInputs, cbSize);
+                int rc = SendInputOnce(nInputs, pInputs, cbSize);
 
                 switch (rc)
                 {
@@ -417,10 +416,10 @@ namespace UIRobotCore
         private static void MouseMoveExecute(int x, int y, int nSpeed)
         {
             /// Convert coordinates to desktop coordinates
-            User32.RECT Rect1 = new User32.RECT();
-            User32.GetWindowRect(User32.GetDesktopWindow(), ref Rect1);
-            x = (int)((x * 65535.0 / (Rect1.right - 1)) + 0.99);
-            y = (int)((y * 65535.0 / (Rect1.bottom - 1)) + 0.99);
+            User32.RECT desktopRect = new User32.RECT();
+            User32.GetWindowRect(User32.GetDesktopWindow(), ref desktopRect);
+            x = (int)((x * 65535.0 / (desktopRect.right - 1)) + 0.99);
+            y = (int)((y * 65535.0 / (desktopRect.bottom - 1)) + 0.99);
 
             if (nSpeed == 0)
             {
@@ -438,8 +437,8 @@ namespace UIRobotCore
                 User32.POINT posTmp;
                 User32.GetCursorPos(out posTmp);
 
-                int tmpPx = (int)((posTmp.x * 65535.0 / (Rect1.right - 1)) + 0.99);
-                int tmpPy = (int)((posTmp.y * 65535.0 / (Rect1.bottom - 1)) + 0.99);
+                int tmpPx = (int)((posTmp.x * 65535.0 / (desktopRect.right - 1)) + 0.99);
+                int tmpPy = (int)((posTmp.y * 65535.0 / (desktopRect.bottom - 1)) + 0.99);
                 while (tmpPx != x || tmpPy != y)
                 {
                     int grad;
@@ -1421,9 +1420,9 @@ namespace UIRobotCore
             });
 
             thread.Start();
-            var b = ManualResetEvent.WaitOne(15000);
+            var signaled = ManualResetEvent.WaitOne(15000);
 
-            if (!b)
+            if (!signaled)
             {
                 thread.Abort();
                 if (throwable)
