@@ -675,14 +675,14 @@ namespace UIRobotCore
                 using (var bitmap = new Bitmap((int)rect.Width, (int)rect.Height))
                 using (var g = Graphics.FromImage(bitmap))
                 {
-                    Size longSize0 = TextRenderer.MeasureText(g, sAll.Substring(0, pos), font, new Size(0, 0), TextFormatFlags.NoPadding);
-                    Size longSize1 = TextRenderer.MeasureText(g, sAll.Substring(pos, len), font, new Size(0, 0), TextFormatFlags.NoPadding);
-                    Size longSize2 = TextRenderer.MeasureText(g, sAll.Substring(pos + len), font, new Size(0, 0), TextFormatFlags.NoPadding);
+                    Size beforeSize = TextRenderer.MeasureText(g, sAll.Substring(0, pos), font, new Size(0, 0), TextFormatFlags.NoPadding);
+                    Size matchSize = TextRenderer.MeasureText(g, sAll.Substring(pos, len), font, new Size(0, 0), TextFormatFlags.NoPadding);
+                    Size afterSize = TextRenderer.MeasureText(g, sAll.Substring(pos + len), font, new Size(0, 0), TextFormatFlags.NoPadding);
 
-                    double longWidth = longSize0.Width + longSize1.Width + longSize2.Width;
-                    x = (int)(rect.Left + rect.Width * (longSize0.Width / longWidth));
+                    double totalWidth = beforeSize.Width + matchSize.Width + afterSize.Width;
+                    x = (int)(rect.Left + rect.Width * (beforeSize.Width / totalWidth));
                     y = (int)(rect.Top);
-                    w = (int)(rect.Width * (longSize1.Width / longWidth));
+                    w = (int)(rect.Width * (matchSize.Width / totalWidth));
                     h = (int)(rect.Height);
                 }
             }
@@ -1083,8 +1083,8 @@ namespace UIRobotCore
                 {
                     List<String> childrenList = new List<String>();
                     JObject selector = JObject.Parse(makeUIASelector(_uiaElement));
-                    var locations = _uiaElement.FindAll(TreeScope.Children, Condition.TrueCondition);
-                    foreach (AutomationElement el in locations)
+                    var childElements = _uiaElement.FindAll(TreeScope.Children, Condition.TrueCondition);
+                    foreach (AutomationElement el in childElements)
                     {
                         JObject jo = (JObject)selector.DeepClone();
                         IntPtr hwnd = (IntPtr)el.Current.NativeWindowHandle;
