@@ -242,10 +242,10 @@ namespace UIRobotCore {
             // the new text alone; otherwise it is the old value followed by the new text, because
             // the text is appended. For example, "ab" plus "cd" is expected to read back as
             // "abcd".
-            string sValueOld = sText;
+            string sValueExpected = sText;
             if (optArgs.bValidate && !bEmptyField)
             {
-                sValueOld = this.UiElementGetValue("{\"iDelayBefore\":0,\"iDelayAfter\":0}") + sText;
+                sValueExpected = this.UiElementGetValue("{\"iDelayBefore\":0,\"iDelayAfter\":0}") + sText;
             }
             
             try
@@ -258,7 +258,7 @@ namespace UIRobotCore {
                     if (optArgs.bValidate)
                     {
                         string sValueNew = UiElementGetValue("{\"iDelayBefore\":0,\"iDelayAfter\":0}");
-                        if (sValueOld != sValueNew)
+                        if (sValueExpected != sValueNew)
                         {
 
                             throw new UIRobotException("Validate error.", "Keyboard/StringValidateError");
@@ -339,7 +339,7 @@ namespace UIRobotCore {
                 // Waits 300 ms before reading back, so the simulated keys have time to reach the
                 // field.
                 string sValueNew = UiElementGetValue("{\"iDelayBefore\":300,\"iDelayAfter\":0}");
-                if (sValueOld != sValueNew)
+                if (sValueExpected != sValueNew)
                 {
                     throw new UIRobotException("Validate error.", "Keyboard/StringValidateError");
                 }
