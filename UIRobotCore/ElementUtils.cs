@@ -109,7 +109,6 @@ namespace UIRobotCore
                     //Occurrence
                     iOccCur += 1;
                     if (iOccCur == iOccDest) break;
-                    Group g = m.Groups[1];
                 }
             }
             //
