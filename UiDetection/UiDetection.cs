@@ -100,21 +100,20 @@ namespace UiDetection
         private int GetDetectResult(string sContext, string sOptionParams, int iVersion, IUIRobotElement win, JObject objWinRegion, JObject objTargetRegion)
         {
             int ret = 0;
-            Rect winRect;
+            Rect captureRect;
             // The capture area is the target region offset by the window's screen position, so the
             // target x and y are relative to the window's top left corner.
-            winRect = new Rect((int)objWinRegion["x"] + (int)objTargetRegion["x"], (int)objWinRegion["y"] + (int)objTargetRegion["y"], (int)objTargetRegion["width"], (int)objTargetRegion["height"]);
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap((int)winRect.Width, (int)winRect.Height);
+            captureRect = new Rect((int)objWinRegion["x"] + (int)objTargetRegion["x"], (int)objWinRegion["y"] + (int)objTargetRegion["y"], (int)objTargetRegion["width"], (int)objTargetRegion["height"]);
+            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap((int)captureRect.Width, (int)captureRect.Height);
             using (System.Drawing.Graphics destGraph = System.Drawing.Graphics.FromImage(bitmap))
             {
                 // Capture bitmap
                 destGraph.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                 System.Drawing.Graphics scrGraph = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 IntPtr scrDc = scrGraph.GetHdc();
-                var rect = winRect;
                 // CaptureBlt is combined with SourceCopy so that layered windows drawn over the
                 // area are included in the screen copy.
-                BitBlt(destGraph.GetHdc(), 0, 0, (int)rect.Width, (int)rect.Height, scrDc, (int)rect.Left, (int)rect.Top, (int)(System.Drawing.CopyPixelOperation.SourceCopy | System.Drawing.CopyPixelOperation.CaptureBlt));
+                BitBlt(destGraph.GetHdc(), 0, 0, (int)captureRect.Width, (int)captureRect.Height, scrDc, (int)captureRect.Left, (int)captureRect.Top, (int)(System.Drawing.CopyPixelOperation.SourceCopy | System.Drawing.CopyPixelOperation.CaptureBlt));
                 // Both device contexts are released here because a Graphics object cannot be used
                 // for drawing while its HDC is held.
                 destGraph.ReleaseHdc();
@@ -206,7 +205,7 @@ namespace UiDetection
                     // Integer division drops the milliseconds, so for example a timeout of 2500
                     // gives a 2 second deadline, and any timeout under 1000 gives a deadline of
                     // now, which means detection is tried once and not retried.
-                    DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                    DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                     UIRobot root = new UIRobot();
                     // The window search is sent only the window part of the selector. The search
                     // itself may use up to iTimeOut before the deadline loop starts.
@@ -236,7 +235,7 @@ namespace UiDetection
                             // Waits one second between detection attempts and stops early if the
                             // wait is interrupted.
                             if (UIRobot.InterruptibleDelay(1000)) break;
-                        } while (DateTime.Compare(DateTime.Now, st) < 0);
+                        } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                         win.Dispose();
                     } else {
                         throw new Exception( StringResWapper.TryGetString("UiDetection/StringElementNotFound", "element not found.") );
@@ -429,7 +428,7 @@ namespace UiDetection
                         int iWndEngineVer = (int)jsonRoot["cv_engine_version"];
                         // As in Scope, the deadline uses whole seconds only, so a timeout below
                         // 1000 gives one attempt and no retry.
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -474,7 +473,7 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
@@ -535,7 +534,7 @@ namespace UiDetection
                             thread.Join();
                         }
                         // 查找界面
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -655,7 +654,7 @@ namespace UiDetection
                                     }
                                 }
                                 if (UIRobot.InterruptibleDelay(1000)) break;
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
@@ -707,7 +706,7 @@ namespace UiDetection
                         JObject jsonRoot = JObject.Parse(sElementSelector);
                         JObject jsonRootLight = new JObject { new JProperty("wnd", jsonRoot["wnd"]) };
                         int iWndEngineVer = (int)jsonRoot["cv_engine_version"];
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -762,7 +761,7 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
@@ -812,7 +811,7 @@ namespace UiDetection
                         JObject jsonRoot = JObject.Parse(sElementSelector);
                         JObject jsonRootLight = new JObject { new JProperty("wnd", jsonRoot["wnd"]) };
                         int iWndEngineVer = (int)jsonRoot["cv_engine_version"];
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut / 1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut / 1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -850,7 +849,7 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
