@@ -209,7 +209,7 @@ namespace UiDetection
                     UIRobot root = new UIRobot();
                     // The window search is sent only the window part of the selector. The search
                     // itself may use up to iTimeOut before the deadline loop starts.
-                    root.SetOption(1);
+                    root.SetOption(UIRobot.OPTION_RESTORE_WINDOW);
                     IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                     int ret = 0;
                     if( win!=null ) {
@@ -269,13 +269,13 @@ namespace UiDetection
                 IntPtr HWND_NOTOPMOST = new IntPtr(-2);
                 Int64 WS_EX_TOPMOST = 0x00000008L;
                 Int64 iExStyle = (Int64)User32.GetWindowLongPtr(hWnd, (int)EnumWindowStyle.GWL_EXSTYLE);
-                User32.SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, 0x0001 | 0x0002);
+                User32.SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, (uint)(SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE));
 
                 // The topmost flag is only cleared if the window was not topmost before, which
                 // keeps windows that were already topmost in that state.
                 if ((iExStyle & WS_EX_TOPMOST) != WS_EX_TOPMOST)  // 没有被顶置
                 {
-                    User32.SetWindowPos(hWnd, HWND_NOTOPMOST, 0, 0, 0, 0, 0x0001 | 0x0002);
+                    User32.SetWindowPos(hWnd, HWND_NOTOPMOST, 0, 0, 0, 0, (uint)(SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE));
                 }
             }
         }
@@ -595,8 +595,8 @@ namespace UiDetection
                                         User32.SetCursorPos(iX1, iY1);
                                         // These are a left button down (0x0002) and up (0x0004) at
                                         // the start point, which place the caret.
-                                        User32.mouse_event(0x0002, 0, 0, 0, 0);
-                                        User32.mouse_event(0x0004, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTDOWN, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTUP, 0, 0, 0, 0);
                                         // 取前台窗口的线程信息
                                         IntPtr hFWnd = User32.GetForegroundWindow();
                                         int pid = 0;
@@ -612,20 +612,20 @@ namespace UiDetection
                                         // Shift is held down (VK 0x10) while clicking the end
                                         // point, which extends the selection. It is released with
                                         // KEYEVENTF_KEYUP (0x0002) before Ctrl+C is sent.
-                                        User32.keybd_event(0x10, 0, 0x0000, 0);
+                                        User32.keybd_event(User32.VK_SHIFT, 0, 0x0000, 0);
                                         Thread.Sleep(30);
                                         User32.SetCursorPos(iX2, iY2);
-                                        User32.mouse_event(0x0002, 0, 0, 0, 0);
-                                        User32.mouse_event(0x0004, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTDOWN, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTUP, 0, 0, 0, 0);
                                         Thread.Sleep(30);
-                                        User32.keybd_event(0x10, 0, 0x0002, 0);
+                                        User32.keybd_event(User32.VK_SHIFT, 0, User32.KEYEVENTF_KEYUP, 0);
                                         // Ctrl (0x11) plus C (0x43) copies the selection. The 100
                                         // ms hold gives the target time to process the copy.
-                                        User32.keybd_event(0x11, 0, 0x0000, 0);
+                                        User32.keybd_event(User32.VK_CONTROL, 0, 0x0000, 0);
                                         User32.keybd_event(0x43, 0, 0x0000, 0);
                                         Thread.Sleep(100);
-                                        User32.keybd_event(0x43, 0, 0x0002, 0);
-                                        User32.keybd_event(0x11, 0, 0x0002, 0);
+                                        User32.keybd_event(0x43, 0, User32.KEYEVENTF_KEYUP, 0);
+                                        User32.keybd_event(User32.VK_CONTROL, 0, User32.KEYEVENTF_KEYUP, 0);
                                         User32.AttachThreadInput((IntPtr)Kernel32.GetCurrentThreadId(), (IntPtr)remoteThreadId, 0);
                                         // This waits briefly so the target can finish writing to
                                         // the clipboard before it is read.
@@ -745,8 +745,8 @@ namespace UiDetection
                                         // Clearing the field is done as Home, then Shift+End to
                                         // select to the end of the line, then Backspace. Only the
                                         // current line is cleared.
-                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), 0x24, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[]}"));  // Home
-                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), 0x23, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[\"Shift\"]}"));   // End
+                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), User32.VK_HOME, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[]}"));  // Home
+                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), User32.VK_END, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[\"Shift\"]}"));   // End
                                         UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), 0x08, "press", new OptionalArgs("{\"sSimulate\":\"simulate\"}"));  // Back
                                     }
                                     // Typing uses the caller's options and the delay between keys.
