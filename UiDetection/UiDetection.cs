@@ -100,21 +100,20 @@ namespace UiDetection
         private int GetDetectResult(string sContext, string sOptionParams, int iVersion, IUIRobotElement win, JObject objWinRegion, JObject objTargetRegion)
         {
             int ret = 0;
-            Rect winRect;
+            Rect captureRect;
             // The capture area is the target region offset by the window's screen position, so the
             // target x and y are relative to the window's top left corner.
-            winRect = new Rect((int)objWinRegion["x"] + (int)objTargetRegion["x"], (int)objWinRegion["y"] + (int)objTargetRegion["y"], (int)objTargetRegion["width"], (int)objTargetRegion["height"]);
-            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap((int)winRect.Width, (int)winRect.Height);
+            captureRect = new Rect((int)objWinRegion["x"] + (int)objTargetRegion["x"], (int)objWinRegion["y"] + (int)objTargetRegion["y"], (int)objTargetRegion["width"], (int)objTargetRegion["height"]);
+            System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap((int)captureRect.Width, (int)captureRect.Height);
             using (System.Drawing.Graphics destGraph = System.Drawing.Graphics.FromImage(bitmap))
             {
                 // Capture bitmap
                 destGraph.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                 System.Drawing.Graphics scrGraph = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 IntPtr scrDc = scrGraph.GetHdc();
-                var rect = winRect;
                 // CaptureBlt is combined with SourceCopy so that layered windows drawn over the
                 // area are included in the screen copy.
-                BitBlt(destGraph.GetHdc(), 0, 0, (int)rect.Width, (int)rect.Height, scrDc, (int)rect.Left, (int)rect.Top, (int)(System.Drawing.CopyPixelOperation.SourceCopy | System.Drawing.CopyPixelOperation.CaptureBlt));
+                BitBlt(destGraph.GetHdc(), 0, 0, (int)captureRect.Width, (int)captureRect.Height, scrDc, (int)captureRect.Left, (int)captureRect.Top, (int)(System.Drawing.CopyPixelOperation.SourceCopy | System.Drawing.CopyPixelOperation.CaptureBlt));
                 // Both device contexts are released here because a Graphics object cannot be used
                 // for drawing while its HDC is held.
                 destGraph.ReleaseHdc();
@@ -206,11 +205,11 @@ namespace UiDetection
                     // Integer division drops the milliseconds, so for example a timeout of 2500
                     // gives a 2 second deadline, and any timeout under 1000 gives a deadline of
                     // now, which means detection is tried once and not retried.
-                    DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                    DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                     UIRobot root = new UIRobot();
                     // The window search is sent only the window part of the selector. The search
                     // itself may use up to iTimeOut before the deadline loop starts.
-                    root.SetOption(1);
+                    root.SetOption(UIRobot.OPTION_RESTORE_WINDOW);
                     IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                     int ret = 0;
                     if( win!=null ) {
@@ -236,7 +235,7 @@ namespace UiDetection
                             // Waits one second between detection attempts and stops early if the
                             // wait is interrupted.
                             if (UIRobot.InterruptibleDelay(1000)) break;
-                        } while (DateTime.Compare(DateTime.Now, st) < 0);
+                        } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                         win.Dispose();
                     } else {
                         throw new Exception( StringResWapper.TryGetString("UiDetection/StringElementNotFound", "element not found.") );
@@ -270,13 +269,13 @@ namespace UiDetection
                 IntPtr HWND_NOTOPMOST = new IntPtr(-2);
                 Int64 WS_EX_TOPMOST = 0x00000008L;
                 Int64 iExStyle = (Int64)User32.GetWindowLongPtr(hWnd, (int)EnumWindowStyle.GWL_EXSTYLE);
-                User32.SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, 0x0001 | 0x0002);
+                User32.SetWindowPos(hWnd, HWND_TOPMOST, 0, 0, 0, 0, (uint)(SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE));
 
                 // The topmost flag is only cleared if the window was not topmost before, which
                 // keeps windows that were already topmost in that state.
                 if ((iExStyle & WS_EX_TOPMOST) != WS_EX_TOPMOST)  // 没有被顶置
                 {
-                    User32.SetWindowPos(hWnd, HWND_NOTOPMOST, 0, 0, 0, 0, 0x0001 | 0x0002);
+                    User32.SetWindowPos(hWnd, HWND_NOTOPMOST, 0, 0, 0, 0, (uint)(SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE));
                 }
             }
         }
@@ -429,7 +428,7 @@ namespace UiDetection
                         int iWndEngineVer = (int)jsonRoot["cv_engine_version"];
                         // As in Scope, the deadline uses whole seconds only, so a timeout below
                         // 1000 gives one attempt and no retry.
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -474,7 +473,7 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
@@ -535,7 +534,7 @@ namespace UiDetection
                             thread.Join();
                         }
                         // 查找界面
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -596,8 +595,8 @@ namespace UiDetection
                                         User32.SetCursorPos(iX1, iY1);
                                         // These are a left button down (0x0002) and up (0x0004) at
                                         // the start point, which place the caret.
-                                        User32.mouse_event(0x0002, 0, 0, 0, 0);
-                                        User32.mouse_event(0x0004, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTDOWN, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTUP, 0, 0, 0, 0);
                                         // 取前台窗口的线程信息
                                         IntPtr hFWnd = User32.GetForegroundWindow();
                                         int pid = 0;
@@ -613,20 +612,20 @@ namespace UiDetection
                                         // Shift is held down (VK 0x10) while clicking the end
                                         // point, which extends the selection. It is released with
                                         // KEYEVENTF_KEYUP (0x0002) before Ctrl+C is sent.
-                                        User32.keybd_event(0x10, 0, 0x0000, 0);
+                                        User32.keybd_event(User32.VK_SHIFT, 0, 0x0000, 0);
                                         Thread.Sleep(30);
                                         User32.SetCursorPos(iX2, iY2);
-                                        User32.mouse_event(0x0002, 0, 0, 0, 0);
-                                        User32.mouse_event(0x0004, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTDOWN, 0, 0, 0, 0);
+                                        User32.mouse_event(User32.MOUSEEVENTF_LEFTUP, 0, 0, 0, 0);
                                         Thread.Sleep(30);
-                                        User32.keybd_event(0x10, 0, 0x0002, 0);
+                                        User32.keybd_event(User32.VK_SHIFT, 0, User32.KEYEVENTF_KEYUP, 0);
                                         // Ctrl (0x11) plus C (0x43) copies the selection. The 100
                                         // ms hold gives the target time to process the copy.
-                                        User32.keybd_event(0x11, 0, 0x0000, 0);
+                                        User32.keybd_event(User32.VK_CONTROL, 0, 0x0000, 0);
                                         User32.keybd_event(0x43, 0, 0x0000, 0);
                                         Thread.Sleep(100);
-                                        User32.keybd_event(0x43, 0, 0x0002, 0);
-                                        User32.keybd_event(0x11, 0, 0x0002, 0);
+                                        User32.keybd_event(0x43, 0, User32.KEYEVENTF_KEYUP, 0);
+                                        User32.keybd_event(User32.VK_CONTROL, 0, User32.KEYEVENTF_KEYUP, 0);
                                         User32.AttachThreadInput((IntPtr)Kernel32.GetCurrentThreadId(), (IntPtr)remoteThreadId, 0);
                                         // This waits briefly so the target can finish writing to
                                         // the clipboard before it is read.
@@ -655,7 +654,7 @@ namespace UiDetection
                                     }
                                 }
                                 if (UIRobot.InterruptibleDelay(1000)) break;
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
@@ -707,7 +706,7 @@ namespace UiDetection
                         JObject jsonRoot = JObject.Parse(sElementSelector);
                         JObject jsonRootLight = new JObject { new JProperty("wnd", jsonRoot["wnd"]) };
                         int iWndEngineVer = (int)jsonRoot["cv_engine_version"];
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut/1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut/1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -746,8 +745,8 @@ namespace UiDetection
                                         // Clearing the field is done as Home, then Shift+End to
                                         // select to the end of the line, then Backspace. Only the
                                         // current line is cleared.
-                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), 0x24, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[]}"));  // Home
-                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), 0x23, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[\"Shift\"]}"));   // End
+                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), User32.VK_HOME, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[]}"));  // Home
+                                        UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), User32.VK_END, "press", new OptionalArgs("{\"sSimulate\":\"simulate\",\"sKeyModifiers\":[\"Shift\"]}"));   // End
                                         UIRobot.KeyboardSimulateOrMessageKeyCode((IntPtr)win.GetMainHandle(), 0x08, "press", new OptionalArgs("{\"sSimulate\":\"simulate\"}"));  // Back
                                     }
                                     // Typing uses the caller's options and the delay between keys.
@@ -762,7 +761,7 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
@@ -812,7 +811,7 @@ namespace UiDetection
                         JObject jsonRoot = JObject.Parse(sElementSelector);
                         JObject jsonRootLight = new JObject { new JProperty("wnd", jsonRoot["wnd"]) };
                         int iWndEngineVer = (int)jsonRoot["cv_engine_version"];
-                        DateTime st = DateTime.Now.AddSeconds(iTimeOut / 1000);
+                        DateTime deadline = DateTime.Now.AddSeconds(iTimeOut / 1000);
                         UIRobot root = new UIRobot();
                         IUIRobotElement win = root.FindElement(JsonConvert.SerializeObject(jsonRootLight), iTimeOut);
                         int ret = 0;
@@ -850,7 +849,7 @@ namespace UiDetection
                                     GetDetectResult(sContext, ctx.szOptParams, iWndEngineVer, win, objWinRegion, objTargetRegion);
                                     if (UIRobot.InterruptibleDelay(1000)) break;
                                 }
-                            } while (DateTime.Compare(DateTime.Now, st) < 0);
+                            } while (DateTime.Compare(DateTime.Now, deadline) < 0);
                             win.Dispose();
                         }
                         else
