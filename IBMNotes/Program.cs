@@ -17,7 +17,7 @@ namespace IBMNotes
          if (Notes != null)
          {
             // JSON array of attachment paths, the format passed as strAttach to Reply.
-            string str = @"[""d:\\img.jpg"",""d:\\title2.pn""]";
+            string strAttach = @"[""d:\\img.jpg"",""d:\\title2.pn""]";
 
             string strContent = File.ReadAllText(@"C:\Users\demo\Desktop\html.txt");
             JArray jArray = Notes.GetMailList("123456", "$inbox", 0, 20000);
@@ -25,7 +25,7 @@ namespace IBMNotes
             // Message selector JSON with "id" and "Subject", the shape Move, Delete, Reply and
             // DownloadAttachments receive as strJsonObject.
             string sJsonObject = "{\"id\": \"3F5AD008F725BA194825863000254AFB\",\"Subject\": \"movemail\"}";
-            Notes.Reply("123456", sJsonObject, "reply mail message 021", str, true, 20000);
+            Notes.Reply("123456", sJsonObject, "reply mail message 021", strAttach, true, 20000);
 
          }
       }

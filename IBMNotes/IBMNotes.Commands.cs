@@ -36,10 +36,9 @@ namespace IBMNotes
                 // The remote method name comes from the current method's name, trimmed after the
                 // last '.', so renaming a wrapper breaks the call unless the helper method is
                 // renamed with it.
-                var invoker = SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>((string)MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
                 // The helper's result is cast directly; a result of another type throws
                 // InvalidCastException here.
-                return (Boolean)invoker;
+                return (Boolean)SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>(MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
             }
             catch (Exception e)
             {
@@ -64,8 +63,7 @@ namespace IBMNotes
                     GetErrJObject(),
                 };
 
-                var invoker = SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>((string)MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
-                return (JArray)invoker;
+                return (JArray)SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>(MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
             }
             catch (Exception e)
             {
@@ -88,7 +86,7 @@ namespace IBMNotes
 
                 // The helper's return value is ignored; failures surface only as exceptions from
                 // Invoke.
-                var invoker = SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>((string)MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nCmdTimeOut, parameters);
+                SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>(MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nCmdTimeOut, parameters);
             }
             catch (Exception e)
             {
@@ -108,8 +106,7 @@ namespace IBMNotes
                     GetErrJObject(),
                 };
 
-                var invoker = SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>((string)MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
-                return (JArray)invoker;
+                return (JArray)SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>(MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
             }
             catch (Exception e)
             {
@@ -127,7 +124,7 @@ namespace IBMNotes
                     GetErrJObject(),
                 };
 
-                var invoker = SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>((string)MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nCmdTimeOut, parameters);
+                SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>(MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nCmdTimeOut, parameters);
             }
             catch (Exception e)
             {
@@ -149,7 +146,7 @@ namespace IBMNotes
                     GetErrJObject(),
                 };
 
-                var invoker = SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>((string)MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
+                SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>(MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nTimeOut, parameters);
             }
             catch (Exception e)
             {
@@ -171,8 +168,7 @@ namespace IBMNotes
                     GetErrJObject(),
                 };
 
-                var invoker = SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>((string)MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nCmdTimeOut, parameters);
-                return (JArray)invoker;
+                return (JArray)SimplePipeRpc.RemoteInstance.Invoke<IBM_Notes.IBM_Notes>(MethodBase.GetCurrentMethod().Name.Split('.').Last(), new IBM_Notes.Callback(new IBM_Notes.EltaRenStopState(IsEltaRenStop)), nCmdTimeOut, parameters);
             }
             catch (Exception e)
             {
