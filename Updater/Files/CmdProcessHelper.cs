@@ -26,8 +26,8 @@ namespace updater.Files
             }
             // robocopy exits with 8 or more when a file could not be copied, so the source is
             // deleted only after a complete copy.
-            bool b = ExecCmd(@"robocopy """ + sourcePath + @""" """ + targetPath + @""" /s ", "cmd.exe", 7);
-            if (!b)
+            bool copied = ExecCmd(@"robocopy """ + sourcePath + @""" """ + targetPath + @""" /s ", "cmd.exe", 7);
+            if (!copied)
                 return false;
 
 

@@ -48,15 +48,15 @@ namespace updater.MyControl
         private void vScrollBar1_Scroll(object sender, ScrollEventArgs e)
         {
             // Only the change since the last applied Value moves the panel.
-            float i = Math.Abs(this.Value - this.oldValue);
-            float fc = ScrollBarPercentage(this.ParentControl.Height + 50);
+            float delta = Math.Abs(this.Value - this.oldValue);
+            float pixelsPerUnit = ScrollBarPercentage(this.ParentControl.Height + 50);
             if (this.Value > this.oldValue)
             {
-                this.ParentControl.Top -= (int)(fc * i);
+                this.ParentControl.Top -= (int)(pixelsPerUnit * delta);
             }
             else if (this.Value < this.oldValue)
             {
-                this.ParentControl.Top += (int)(fc * i);
+                this.ParentControl.Top += (int)(pixelsPerUnit * delta);
             }
             this.oldValue = this.Value;
         }
