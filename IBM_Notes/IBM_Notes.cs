@@ -143,12 +143,12 @@ namespace IBM_Notes
         /// <summary>
         /// 生成邮件地址字符串
         /// </summary>
-        /// <param name="sDisplayName"></param>
         /// <param name="sMail"></param>
+        /// <param name="sDisplayName"></param>
         /// <returns></returns>
-        private string MakeMailAddressString(string sDisplayName, string sMail)
+        private string MakeMailAddressString(string sMail, string sDisplayName)
         {
-            return string.Format("\"{0}\"<{1}>", sMail, sDisplayName);
+            return string.Format("\"{0}\"<{1}>", sDisplayName, sMail);
         }
 
         /// <summary>
@@ -704,11 +704,11 @@ namespace IBM_Notes
                                 // multi-value Subject, Body or PostedDate is cut to its first
                                 // entry.
                                 jObject.Add("Subject", ((object[])document.GetItemValue("Subject"))[0].ToString());
-                                // The display name prefers the internet form and the address
+                                // The address prefers the internet form and the display name
                                 // prefers the Notes form, with each falling back to the other.
-                                string displayName = GetItemValueAsStringIgnorePH(document, "INetFrom", "From");
-                                string mailAddress = GetItemValueAsStringIgnorePH(document, "From", "INetFrom");
-                                jObject.Add("From", MakeMailAddressString(displayName, mailAddress));
+                                string mailAddress = GetItemValueAsStringIgnorePH(document, "INetFrom", "From");
+                                string displayName = GetItemValueAsStringIgnorePH(document, "From", "INetFrom");
+                                jObject.Add("From", MakeMailAddressString(mailAddress, displayName));
                                 jObject.Add("Body", ((object[])document.GetItemValue("Body"))[0].ToString());
                                 jObject.Add("Date", ((object[])document.GetItemValue("PostedDate"))[0].ToString());
                                 jObject.Add("Size", document.Size.ToString());
