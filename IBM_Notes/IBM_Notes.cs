@@ -676,7 +676,7 @@ namespace IBM_Notes
                             return jArray;
                         }
 
-                        int indexI = 0;
+                        int nMailCount = 0;
                         /// 邮件列表遍历需要从最后一个向前遍历，不然指定条数邮件的查询很慢
                         /// GetLastDocument()方法返回的资源正常使用完毕后强制释放
                         document = view.GetLastDocument();
@@ -686,7 +686,7 @@ namespace IBM_Notes
                             {
                                 // The first document is released by the block above; each later
                                 // one when its round ends.
-                                using var release = indexI == 0 ? null : document.DisposeWithReleaseComObject();
+                                using var release = nMailCount == 0 ? null : document.DisposeWithReleaseComObject();
                                 // 检查外部是否终止执行
                                 if (IsEltaRenStop())
                                 {
@@ -713,7 +713,7 @@ namespace IBM_Notes
                                 jObject.Add("Date", ((object[])document.GetItemValue("PostedDate"))[0].ToString());
                                 jObject.Add("Size", document.Size.ToString());
 
-                                JArray recivesender = new JArray();
+                                JArray toMails = new JArray();
                                 object[] sendsTo = GetItemValueAsArrayIgnorePH(document, "INetSendTo", "SendTo", "EnterSendTo");
                                 object[] names = GetItemValueAsArrayIgnorePH(document, "SendTo", "EnterSendTo", "INetSendTo");
                                 // Addresses and names are paired by index, so they are combined
@@ -727,24 +727,22 @@ namespace IBM_Notes
                                         // advances so later pairs stay aligned.
                                         if (!string.IsNullOrWhiteSpace(sendsTo[i].ToString()))
                                         {
-                                            string tmpStr = MakeMailAddressString(sendsTo[i].ToString(), names[i].ToString());
-                                            recivesender.Add(tmpStr);
+                                            toMails.Add(MakeMailAddressString(sendsTo[i].ToString(), names[i].ToString()));
                                         }
                                     }
                                 }
-                                jObject.Add("To", recivesender);
+                                jObject.Add("To", toMails);
 
                                 JArray ccMails = new JArray();
                                 object[] ccTo = GetItemValueAsArrayIgnorePH(document, "INetCopyTo", "CopyTo", "EnterCopyTo");
-                                object[] names1 = GetItemValueAsArrayIgnorePH(document, "CopyTo", "EnterCopyTo", "INetCopyTo");
-                                if (ccTo != null && names1 != null && ccTo.Length == names1.Length)
+                                object[] ccNames = GetItemValueAsArrayIgnorePH(document, "CopyTo", "EnterCopyTo", "INetCopyTo");
+                                if (ccTo != null && ccNames != null && ccTo.Length == ccNames.Length)
                                 {
                                     for (int i = 0; i < ccTo.Length; i++)
                                     {
                                         if (!string.IsNullOrWhiteSpace(ccTo[i].ToString()))
                                         {
-                                            string tmpStr = MakeMailAddressString(ccTo[i].ToString(), names1[i].ToString());
-                                            ccMails.Add(tmpStr);
+                                            ccMails.Add(MakeMailAddressString(ccTo[i].ToString(), ccNames[i].ToString()));
                                         }
                                     }
                                 }
@@ -752,29 +750,28 @@ namespace IBM_Notes
 
                                 JArray bccMails = new JArray();
                                 object[] bccTo = GetItemValueAsArrayIgnorePH(document, "INetBlindCopyTo", "BlindCopyTo", "EnterBlindCopyTo");
-                                object[] names2 = GetItemValueAsArrayIgnorePH(document, "BlindCopyTo", "EnterBlindCopyTo", "INetBlindCopyTo");
-                                if (bccTo != null && names2 != null && bccTo.Length == names2.Length)
+                                object[] bccNames = GetItemValueAsArrayIgnorePH(document, "BlindCopyTo", "EnterBlindCopyTo", "INetBlindCopyTo");
+                                if (bccTo != null && bccNames != null && bccTo.Length == bccNames.Length)
                                 {
                                     for (int i = 0; i < bccTo.Length; i++)
                                     {
                                         if (!string.IsNullOrWhiteSpace(bccTo[i].ToString()))
                                         {
-                                            string tmpStr = MakeMailAddressString(bccTo[i].ToString(), names2[i].ToString());
-                                            bccMails.Add(tmpStr);
+                                            bccMails.Add(MakeMailAddressString(bccTo[i].ToString(), bccNames[i].ToString()));
                                         }
                                     }
                                 }
                                 jObject.Add("Bcc", bccMails);
 
                                 // 处理邮件主体的文本格式
-                                string sBodyText = document.GetMIMEEntity("Body")?.ContentSubType;
+                                string sBodySubType = document.GetMIMEEntity("Body")?.ContentSubType;
                                 // Defaults to false. It is changed only when the body is stored as
                                 // MIME and has a subtype.
                                 jObject.Add("IsBodyHtml", false);
                                 // 如果是html类型（一封邮件时）
-                                if (!string.IsNullOrEmpty(sBodyText))
+                                if (!string.IsNullOrEmpty(sBodySubType))
                                 {
-                                    jObject["IsBodyHtml"] = sBodyText == "html" ? true : false;
+                                    jObject["IsBodyHtml"] = sBodySubType == "html" ? true : false;
 
                                     // 如果Body中的文本内容为空，以附件形式（多封邮件时）保存的文本
                                     if (jObject.Value<string>("Body") == string.Empty)
@@ -814,8 +811,7 @@ namespace IBM_Notes
                                     {
                                         if (IT_TYPE.ATTACHMENT == item.type && item.Name == "$FILE")
                                         {
-                                            string tmpStr = ((object[])item.Values)[0].ToString();
-                                            attsArry.Add(tmpStr);
+                                            attsArry.Add(((object[])item.Values)[0].ToString());
                                         }
                                     }
 
@@ -824,9 +820,9 @@ namespace IBM_Notes
 
                                 jArray.Add(jObject);
 
-                                indexI++;
+                                nMailCount++;
                                 // 指定获取邮件数量
-                                if (iCount != 0 && iCount == indexI)
+                                if (iCount != 0 && iCount == nMailCount)
                                 {
                                     break;
                                 }
@@ -1054,7 +1050,7 @@ namespace IBM_Notes
                                     if (IT_TYPE.ATTACHMENT == item.type)
                                     {
                                         String sFileName = "";
-                                        string tmpStr = ((object[])item.Values)[0].ToString();
+                                        string sAttachmentName = ((object[])item.Values)[0].ToString();
                                         // A drive-only path such as "D:" gets a backslash so the
                                         // file lands in the drive root. Path.Combine("D:",
                                         // "a.txt") would give the drive-relative "D:a.txt". The
@@ -1063,14 +1059,14 @@ namespace IBM_Notes
                                         if (sSavePath.EndsWith(":"))
                                         {
                                             sSavePath += "\\";
-                                            sFileName = GetAttachmentSavePath(sSavePath, tmpStr);
+                                            sFileName = GetAttachmentSavePath(sSavePath, sAttachmentName);
                                         }
                                         else
                                         {
-                                            sFileName = GetAttachmentSavePath(sSavePath, tmpStr);
+                                            sFileName = GetAttachmentSavePath(sSavePath, sAttachmentName);
                                         }
 
-                                        document.GetAttachment(tmpStr).ExtractFile(sFileName);
+                                        document.GetAttachment(sAttachmentName).ExtractFile(sFileName);
 
                                         // The path is reported only if the file is actually on
                                         // disk after extraction.
@@ -1256,10 +1252,10 @@ namespace IBM_Notes
                                 if (replyDoc != null && !replyDoc.SentByAgent)
                                 {
                                     string strRe = EltaRenGetString("IBMNotes/Re");
-                                    string tmpStr = strRe + ((object[])parentDoc.GetItemValue("Subject"))[0].ToString();
+                                    string strSubject = strRe + ((object[])parentDoc.GetItemValue("Subject"))[0].ToString();
                                     // The localized reply prefix is added every time, so replying
                                     // to "Re: x" gives "Re: Re: x".
-                                    replyDoc.ReplaceItemValue("Subject", tmpStr); // 此操作也可覆盖“答复”标记
+                                    replyDoc.ReplaceItemValue("Subject", strSubject); // 此操作也可覆盖“答复”标记
 
                                     // 回复全部，需要指定收件人
                                     if (bReplyall)
@@ -1277,7 +1273,7 @@ namespace IBM_Notes
                                             // are left out of reply-all. The test is a prefix
                                             // match on the Notes user name, so the same user
                                             // written in another form is not filtered.
-                                            string mailaddress = m_NotesSession.UserName;
+                                            string userName = m_NotesSession.UserName;
 
                                             //过滤掉自己的名字!!!!!不支持用户名全拼 
                                             foreach (var item in remail)
@@ -1285,7 +1281,7 @@ namespace IBM_Notes
                                                 // The original To and Cc lists are merged into the
                                                 // reply's Cc. The reply's SendTo from
                                                 // CreateReplyMessage is left as it is.
-                                                if (!item.ToString().StartsWith(mailaddress))
+                                                if (!item.ToString().StartsWith(userName))
                                                 {
                                                     remails.Add(item.ToString());
                                                 }
@@ -1320,10 +1316,10 @@ namespace IBM_Notes
                                     {
                                         foreach (dynamic item in parentMailContent.EmbeddedObjects)
                                         {
-                                            NotesEmbeddedObject temp_item = (NotesEmbeddedObject)item;
-                                            if (Domino.EMBED_TYPE.EMBED_ATTACHMENT == temp_item.type)
+                                            NotesEmbeddedObject embeddedObject = (NotesEmbeddedObject)item;
+                                            if (Domino.EMBED_TYPE.EMBED_ATTACHMENT == embeddedObject.type)
                                             {
-                                                temp_item.Remove();
+                                                embeddedObject.Remove();
                                             }
                                         }
                                     }
@@ -1334,39 +1330,39 @@ namespace IBM_Notes
                                         // 拼接邮件即将返回时的自定义字符串
                                         strContent = strContent + customSign;
                                         // Documet要保持作用域，所以这里的创建的document会在整个方法的使用结束时，通过下面的dispose方法释放
-                                        NotesDocument rc = m_NotesDB.CreateDocument();
-                                        if (rc == null)
+                                        NotesDocument bodyDoc = m_NotesDB.CreateDocument();
+                                        if (bodyDoc == null)
                                         {
                                             throw new Exception(EltaRenGetString("IBMNotes/InitDocumentError"));
                                         }
                                         else
                                         {
                                             // 先把自定义字符串保存到新的邮件文档
-                                            using (rc.DisposeWithReleaseComObject())
+                                            using (bodyDoc.DisposeWithReleaseComObject())
                                             {
                                                 // Dispaset操作中间过程可能释放了parentMailContent的内存引用，导致 Error : Bad collection pointer.
                                                 // 所以我们通过中间变量存储转换后的IRichTextItem的值
-                                                IRichTextItem tmpInterface = rc.CreateRichTextItem("Body");
+                                                IRichTextItem ifaceRichText = bodyDoc.CreateRichTextItem("Body");
 
                                                 // One blank line is added before the reply text.
-                                                tmpInterface.AddNewLine(1, true);
-                                                tmpInterface.AppendText(strContent);
+                                                ifaceRichText.AddNewLine(1, true);
+                                                ifaceRichText.AppendText(strContent);
                                                 // 加载原邮件内容
-                                                tmpInterface.AppendRTItem(parentMailContent);
+                                                ifaceRichText.AppendRTItem(parentMailContent);
 
                                                 // 先把答复邮件的body项删除
                                                 replyDoc.RemoveItem("Body");
 
                                                 // 复制到答复邮件文档的body项
-                                                tmpInterface.CopyItemToDocument(replyDoc, "Body");
+                                                ifaceRichText.CopyItemToDocument(replyDoc, "Body");
 
                                                 // 释放ifaceRichText
-                                                tmpInterface.Remove();
+                                                ifaceRichText.Remove();
                                             }
                                         }
 
                                         // 释放对象资源
-                                        rc = null;
+                                        bodyDoc = null;
                                     }
                                     else
                                     {
@@ -1377,7 +1373,7 @@ namespace IBM_Notes
                                     // 附加附件
                                     if (!string.IsNullOrEmpty(strAttach))
                                     {
-                                        NotesRichTextItem rtitem = (NotesRichTextItem)replyDoc.CreateRichTextItem("attachment");
+                                        NotesRichTextItem rtitem = replyDoc.CreateRichTextItem("attachment");
 
                                         bool isJson = false;
                                         try
@@ -1410,8 +1406,8 @@ namespace IBM_Notes
                                     replyDoc.SaveMessageOnSend = true;
 
                                     // 发送邮件
-                                    object sec = "";
-                                    replyDoc.Send(false, ref sec);
+                                    object sendto = "";
+                                    replyDoc.Send(false, ref sendto);
                                 }
                             }
                         }
