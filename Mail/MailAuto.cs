@@ -414,8 +414,8 @@ namespace Mail
             if (client == null)
                 throw new ArgumentException(EltaRen.API.GetString("Mail/ParamCheck/InvalidClient"));
 
-            int iCountTemp = 0;
-            JArray array = new JArray();
+            int iListed = 0;
+            JArray arrayMails = new JArray();
             List<MessageInfo> MesList = client.GetMessageInfos();
             // Server order is oldest first. After the reversal the list is newest first, which
             // matches the "1 is newest" numbering of the single-message getters.
@@ -463,7 +463,7 @@ namespace Mail
                     arrayRep.Add(message.Headers.ReplyTo.ToString());
                 }
                 jsonMail.Add("ReplyToList", arrayRep);
-                JArray array2 = new JArray();
+                JArray arrayAttachments = new JArray();
                 foreach (var item in message.FindAllAttachments())
                 {
                     try
@@ -472,7 +472,7 @@ namespace Mail
                         // listed, so inline parts found by FindAllAttachments are skipped.
                         if (item.IsAttachment && item.ContentDisposition != null && item.ContentDisposition.ToString().IndexOf("attachment") != -1)
                         {
-                            array2.Add(item.FileName);
+                            arrayAttachments.Add(item.FileName);
                         }
                     }
                     catch (Exception ex)
@@ -480,7 +480,7 @@ namespace Mail
                         throw new ArgumentException(EltaRen.API.GetString("Mail/GetAttachmentError") + ex.Message);
                     }
                 }
-                jsonMail.Add("Attachments", array2);
+                jsonMail.Add("Attachments", arrayAttachments);
                
                 // 获取内容
                 String sBody = "";
@@ -498,16 +498,16 @@ namespace Mail
                 }          
                 jsonMail.Add("Body", sBody);
                 
-                array.Add(jsonMail);
-                iCountTemp++;
+                arrayMails.Add(jsonMail);
+                iListed++;
                 // The counter is at least 1 here, so an iCount of 0 never matches and the whole
                 // mailbox is returned.
-                if (iCountTemp == iCount)
+                if (iListed == iCount)
                 {
                     break;
                 }
             }
-            return array;
+            return arrayMails;
         }
 
         /// <summary>
@@ -746,7 +746,7 @@ namespace Mail
             {
                 Directory.CreateDirectory(sSavePath);
             }
-            JArray array = new JArray();
+            JArray arrayPaths = new JArray();
             foreach (var item in message.FindAllAttachments())
             {
                 FileInfo file = GetAttachmentFile(sSavePath, item.FileName);
@@ -761,7 +761,7 @@ namespace Mail
                         item.Save(file);
                         // Only the full paths of files actually written are returned, in
                         // attachment order.
-                        array.Add(file.FullName);
+                        arrayPaths.Add(file.FullName);
                     }
                 }
                 catch (Exception ex)
@@ -769,7 +769,7 @@ namespace Mail
                     throw new ArgumentException(EltaRen.API.GetString("Mail/SaveAttachmentError") + ex.Message);
                 }
             }
-            return array;
+            return arrayPaths;
         }
 
         #endregion
