@@ -54,9 +54,9 @@ namespace DialogPlugin
             }
         }
         /// <summary>
-        /// 输入的对话框上的T
+        /// 输入的对话框上的Prompt
         /// </summary>
-        public string T
+        public string Prompt
         {
             get
             {
@@ -333,7 +333,7 @@ namespace DialogPlugin
                 input.Text = strTitle;
             }
 
-            input.T = strText;
+            input.Prompt = strText;
             input.OnlyNumbers = bNumberOnly;
 
             if (!string.IsNullOrWhiteSpace(strDefault))
