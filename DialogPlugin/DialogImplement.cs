@@ -111,12 +111,12 @@ namespace DialogPlugin
             string strResult = "";
             // A separate thread gives ShowInputBox its own message loop. Join blocks the caller
             // until the dialog closes. The result is null on cancel.
-            Thread thdSaveFile = new Thread(() =>
+            Thread thdDialog = new Thread(() =>
             {
                 strResult = InputBoxDialog.ShowInputBox(strText, strTitle, strDefault, bNumberOnly);
             });
-            thdSaveFile.Start();
-            thdSaveFile.Join();
+            thdDialog.Start();
+            thdDialog.Join();
             return strResult;
         }
 
@@ -125,7 +125,7 @@ namespace DialogPlugin
             string strResult = "";
             // Common file dialogs need an STA thread. An invalid filter falls back to the
             // localized all-files filter, and the result is "" on cancel.
-            Thread thdSaveFile = new Thread(() =>
+            Thread thdDialog = new Thread(() =>
             {
                 OpenFileDialog OpenFileDialog1 = new OpenFileDialog();
                 OpenFileDialog1.Title = strTitle;
@@ -144,9 +144,9 @@ namespace DialogPlugin
                     strResult = OpenFileDialog1.FileName;
                 }
             });
-            thdSaveFile.SetApartmentState(ApartmentState.STA);
-            thdSaveFile.Start();
-            thdSaveFile.Join();
+            thdDialog.SetApartmentState(ApartmentState.STA);
+            thdDialog.Start();
+            thdDialog.Join();
             return strResult;
         }
 
@@ -155,14 +155,14 @@ namespace DialogPlugin
         /// Each pattern is a ';' list of "*", "*.*" or "*.ext", where ext is 1-256 ASCII letters or
         /// digits. "Text|*.txt;*.log" passes, and "Text|txt" throws.
         /// </summary>
-        private string IsOpenFileRightfulFilter(string str) 
+        private string IsOpenFileRightfulFilter(string strFilter) 
         {
-            if (string.IsNullOrWhiteSpace(str))
+            if (string.IsNullOrWhiteSpace(strFilter))
             {
                 return EltaRen.API.GetString("Dialog/FileFilter/AllFiles");
             }
 
-            string[] strArr = str.Split('|');
+            string[] strArr = strFilter.Split('|');
             string strRegex = @"^\*\.([A-Za-z0-9]{1,256}|\*)$";
             bool isMatch = false;
             if (strArr.Length % 2 == 0)
@@ -179,8 +179,8 @@ namespace DialogPlugin
                                 isMatch = false;
                                 if (!s.Equals("*"))
                                 {
-                                    MatchCollection r = Regex.Matches(s, strRegex);
-                                    foreach (Match ma in r)
+                                    MatchCollection matches = Regex.Matches(s, strRegex);
+                                    foreach (Match ma in matches)
                                     {
                                         if (ma.Success)
                                         {
@@ -212,25 +212,25 @@ namespace DialogPlugin
             StringBuilder strFormat = new StringBuilder();
             // Full-width characters are normalized before the parts are counted, so a full-width
             // '｜' counts as a separator here.
-            string strSbc = ToDBC(str);
-            if (!strSbc.Contains("|"))
+            string strDbc = ToDBC(strFilter);
+            if (!strDbc.Contains("|"))
             {
-                if (strSbc.Contains("*") && strSbc.Contains("."))
+                if (strDbc.Contains("*") && strDbc.Contains("."))
                 {
-                    string[] stdd = strSbc.Split('.');
-                    if (stdd.Length == 2)
+                    string[] strParts = strDbc.Split('.');
+                    if (strParts.Length == 2)
                     {
-                        return strFormat.Append(string.Format(EltaRen.API.GetString("Dialog/FileFilter/UnknowFormat"), stdd[1])).ToString();
+                        return strFormat.Append(string.Format(EltaRen.API.GetString("Dialog/FileFilter/UnknowFormat"), strParts[1])).ToString();
                     }
                 }
                 return strFormat.Append(EltaRen.API.GetString("Dialog/FileFilter/FormatErrAllFiles")).ToString();
             }
             else
             {
-                List<string> filterList = strSbc.Split('|').ToList();
+                List<string> filterList = strDbc.Split('|').ToList();
                 // The caller's original string is returned. "|*.*" is appended only when the
                 // normalized copy splits into an odd number of parts.
-                strFormat.Append(str);
+                strFormat.Append(strFilter);
                 if (filterList.Count % 2 != 0)
                 {
                     strFormat.Append("|*.*");
@@ -265,7 +265,7 @@ namespace DialogPlugin
         public object OpenFiles(string strPath = null, string strFilter = "All files|*.*", string strTitle = "EltaRen")
         {
             string[] strResult = new string[0];
-            Thread thdSaveFile = new Thread(() =>
+            Thread thdDialog = new Thread(() =>
             {
                 OpenFileDialog OpenFileDialog1 = new OpenFileDialog();
                 OpenFileDialog1.Title = strTitle;
@@ -284,9 +284,9 @@ namespace DialogPlugin
                     strResult = OpenFileDialog1.FileNames;
                 }
             });
-            thdSaveFile.SetApartmentState(ApartmentState.STA);
-            thdSaveFile.Start();
-            thdSaveFile.Join();
+            thdDialog.SetApartmentState(ApartmentState.STA);
+            thdDialog.Start();
+            thdDialog.Join();
             return JsonConvert.SerializeObject(strResult);
         }
 
@@ -323,7 +323,7 @@ namespace DialogPlugin
         public string SelectFolder(string strPath = null, string strText = null)
         {
             string strResult = "";
-            Thread thdSaveFile = new Thread(() =>
+            Thread thdDialog = new Thread(() =>
             {
                 using (FolderBrowserDialog folderBrowserDlg = new FolderBrowserDialog())
                 {
@@ -338,9 +338,9 @@ namespace DialogPlugin
                 }
 
             });
-            thdSaveFile.SetApartmentState(ApartmentState.STA);
-            thdSaveFile.Start();
-            thdSaveFile.Join();
+            thdDialog.SetApartmentState(ApartmentState.STA);
+            thdDialog.Start();
+            thdDialog.Join();
             return strResult;
         }
 
@@ -486,10 +486,10 @@ namespace DialogPlugin
             }
 
 
-            JObject jjj = null;
+            JObject jParsed = null;
             try
             {
-                jjj = JObject.Parse(sDefaultJson);
+                jParsed = JObject.Parse(sDefaultJson);
             }
             catch (Exception exx)
             {
@@ -504,7 +504,7 @@ namespace DialogPlugin
             JObject joarg = new JObject();
             joarg.Add("title",strTitle);
             joarg.Add("jsonFilePath", dictUIFilePath);
-            joarg.Add("defaultValue", jjj);
+            joarg.Add("defaultValue", jParsed);
             joarg.Add("timeout", nTimeout);
             joarg.Add("timoutClick", sTimoutClick);     // ok  cancel
             joarg.Add("interrupt", bInterruptTimeout);
@@ -556,8 +556,8 @@ namespace DialogPlugin
 
             try
             {
-                jjj = JObject.Parse(sJsonContext);
-                jret = jjj;
+                jParsed = JObject.Parse(sJsonContext);
+                jret = jParsed;
 
                 // The exchange file is deleted only after its content parses as a JSON object.
                 // Otherwise it stays on disk.
