@@ -178,8 +178,8 @@ namespace ServerPlugins
             {
                 var point = new User32.POINT(_X, _Y);
                 _currentHandle = User32.WindowFromPhysicalPoint(point);
-                // 3 is GA_ROOTOWNER, so the main window is the root owner of the hit window.
-                _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+                // The main window is the root owner of the hit window.
+                _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
             }
             _customId = Module.ElementCacheIdFromPoint(_currentHandle, _X, _Y, X0, Y0);
             // This is a placeholder name, kept when the module returns nothing or the JSON fails
@@ -206,7 +206,7 @@ namespace ServerPlugins
         {
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
             if (string.IsNullOrEmpty(custId))
             {
                 _customId = Module.GetRootElementId(hWnd);
@@ -234,7 +234,7 @@ namespace ServerPlugins
         {
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
             _customId = Module.ElementCacheIdFromSelector(_currentHandle, JsonConvert.SerializeObject(jSelector));
             // Only this constructor fails when no element is found. The others keep whatever id
@@ -458,7 +458,7 @@ namespace ServerPlugins
         /// </summary>
         public override int GetHashCode()
         {
-            return (int)(IntPtr)_currentHandle ^ (_customId?.GetHashCode() ?? 0);
+            return (int)_currentHandle ^ (_customId?.GetHashCode() ?? 0);
         }
 
         public override string NodeName
@@ -506,7 +506,7 @@ namespace ServerPlugins
                 var list = new List<RecordObject>();
                 // One shared budget of 50 covers both loops. The HTML chain comes first, then the
                 // window chain, so a deep DOM leaves fewer window ancestors, or none.
-                var failsafe = 50;
+                var failsafe = MAX_TREE_DEEPTH;
                 var currentCustomId = _customId;
                 while (failsafe-- > 0)
                 {

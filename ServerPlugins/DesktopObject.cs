@@ -84,7 +84,7 @@ namespace ServerPlugins
                 User32.GetWindowRect(hWndBest, ref rectBest);
 
                 //Get top level window.
-                User32.EnumChildWindows(User32.GetAncestor(hWnd, 2), (hChild, lParam) =>
+                User32.EnumChildWindows(User32.GetAncestor(hWnd, (uint)AncestorFlags.GetRoot), (hChild, lParam) =>
                 {
                     if (User32.IsWindowVisible(hChild))
                     {
@@ -108,7 +108,7 @@ namespace ServerPlugins
                 // If the picked window has the WS_DISABLED style bit (0x08000000) and its class is
                 // "Intermediate D3D Window", the pick moves to the window before it in Z order, so
                 // the overlay itself is not recorded. A zero result keeps the overlay.
-                if ((((int)(IntPtr)User32.GetWindowLongPtr(hWndBest, -16)) & 0x08000000) == 0x08000000)
+                if ((((int)User32.GetWindowLongPtr(hWndBest, (int)Native.GETWINDOWLONG.GWL_STYLE)) & 0x08000000) == 0x08000000)
                 {
                     StringBuilder className = new StringBuilder(256);
                     User32.GetClassName(hWndBest, className, 256);
@@ -123,9 +123,9 @@ namespace ServerPlugins
                 _currentHandle = hWndBest;
                 // The main window is the root owner. If the plain top-level ancestor differs and
                 // is itself a direct child of the desktop, that top-level window is used instead.
-                _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+                _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
-                IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, 2);
+                IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRoot);
                 if (toplevel_handle != _mainWindowHandle)
                 {
                     var lstWindows = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
@@ -279,9 +279,9 @@ namespace ServerPlugins
 
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
-            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, 2);
+            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRoot);
             if (toplevel_handle != _mainWindowHandle)
             {
                 var lstWindows = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
@@ -312,9 +312,9 @@ namespace ServerPlugins
         {
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
-            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, 2);
+            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRoot);
             if (toplevel_handle != _mainWindowHandle)
             {
                 var lstWindows = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
@@ -867,7 +867,7 @@ namespace ServerPlugins
                 // One budget of 50 steps covers both climbs below. A deep accessible chain
                 // therefore leaves fewer steps for the window chain, and with the budget spent
                 // only the current window is added.
-                int max_depth = 50;
+                int max_depth = MAX_TREE_DEEPTH;
 
                 // Add Ancestors for current ctrl
                 SystemAccessibleObject acc = _accObject;
@@ -1004,9 +1004,8 @@ namespace ServerPlugins
                 jObj.Add("handle", "0x" + Convert.ToString((int)_currentHandle, 16));
                 jObj.Add("app", _processName);
                 jObj.Add("app_path", ApplicationPath);
-                // -16 and -20 read the window style and the extended style.
-                jObj.Add("style", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, -16), 16));
-                jObj.Add("exstyle", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, -20), 16));
+                jObj.Add("style", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, (int)Native.GETWINDOWLONG.GWL_STYLE), 16));
+                jObj.Add("exstyle", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, (int)Native.GETWINDOWLONG.GWL_EXSTYLE), 16));
                 jObj.Add("pid", _processId);
                 if (_accObject != null)
                 {
