@@ -114,9 +114,9 @@ namespace ServerPlugins
                     User32.GetClassName(hWndBest, className, 256);
                     if (className.ToString() == "Intermediate D3D Window")
                     {
-                        IntPtr h_temp = User32.GetWindow(hWndBest, 3);
-                        if (h_temp != IntPtr.Zero)
-                            hWndBest = h_temp;
+                        IntPtr hPrevWnd = User32.GetWindow(hWndBest, 3);
+                        if (hPrevWnd != IntPtr.Zero)
+                            hWndBest = hPrevWnd;
                     }
                 }
 
@@ -237,8 +237,8 @@ namespace ServerPlugins
                 {
                     while (handle != IntPtr.Zero && handle != _mainWindowHandle)
                     {
-                        IntPtr toplevel = User32.GetParent(handle);
-                        if (toplevel == IntPtr.Zero)
+                        IntPtr parent = User32.GetParent(handle);
+                        if (parent == IntPtr.Zero)
                             break;
 
                         User32.RECT rectCurr = new User32.RECT();
@@ -248,7 +248,7 @@ namespace ServerPlugins
                             _accLocation = new Rect(rectCurr.left, rectCurr.top, rectCurr.Width, rectCurr.Height);
                             break;
                         }
-                        handle = toplevel;
+                        handle = parent;
                     }
                 }
 
@@ -529,7 +529,7 @@ namespace ServerPlugins
                     {
                         AutomationElement element = AutomationElement.FromHandle(_currentHandle);
 
-                        var person = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem);
+                        var listItemCondition = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem);
                         object patternObj;
                         // Expanding and then collapsing before the search lets controls that
                         // create their items on expansion expose them. The control is always left
@@ -540,7 +540,7 @@ namespace ServerPlugins
                             epPattern.Expand();
                             epPattern.Collapse();
 
-                            AutomationElementCollection aae_items = element.FindAll(TreeScope.Subtree, person);
+                            AutomationElementCollection aae_items = element.FindAll(TreeScope.Subtree, listItemCondition);
                             for (int i = 0; i < aae_items.Count; i++)
                                 itemArray.Add(aae_items[i].Current.Name);
                         }
@@ -553,7 +553,7 @@ namespace ServerPlugins
                             AutomationElement element_parent = TreeWalker.ControlViewWalker.GetParent(element);
                             if (element.Current.ControlType == ControlType.List)
                             {
-                                AutomationElementCollection aae_items_direct_children = element.FindAll(TreeScope.Children, person);
+                                AutomationElementCollection aae_items_direct_children = element.FindAll(TreeScope.Children, listItemCondition);
                                 for (int i = 0; i < aae_items_direct_children.Count; i++)
                                     itemArray.Add(aae_items_direct_children[i].Current.Name);
                             }
@@ -569,7 +569,7 @@ namespace ServerPlugins
                                         element_container = element_parent.FindFirst(TreeScope.Children, tmp_cond);
                                     }
 
-                                    AutomationElementCollection aae_items_parent_children = element_container.FindAll(TreeScope.Children, person);
+                                    AutomationElementCollection aae_items_parent_children = element_container.FindAll(TreeScope.Children, listItemCondition);
                                     for (int i = 0; i < aae_items_parent_children.Count; i++)
                                         itemArray.Add(aae_items_parent_children[i].Current.Name);
                                 }
@@ -922,16 +922,16 @@ namespace ServerPlugins
                     IntPtr handle = _currentHandle;
                     while (max_depth-- > 0)
                     {
-                        IntPtr toplevel = User32.GetParent(handle);
-                        if (toplevel == IntPtr.Zero || toplevel == User32.GetDesktopWindow())
+                        IntPtr parent = User32.GetParent(handle);
+                        if (parent == IntPtr.Zero || parent == User32.GetDesktopWindow())
                             break;
 
                         if (handle == _mainWindowHandle)
                             break;
 
-                        lstAncestors.Add(new DesktopObject(toplevel));
+                        lstAncestors.Add(new DesktopObject(parent));
 
-                        handle = toplevel;
+                        handle = parent;
                     }
                 }
                 catch (Exception)
