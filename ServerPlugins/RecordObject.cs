@@ -63,9 +63,9 @@ namespace ServerPlugins
             var hRootWnd = User32.GetAncestor(hWnd, (uint)AncestorFlags.GetRootOwner);
             if (hRootWnd != hWnd)
             {
-                var sb2 = new StringBuilder(256);
-                User32.GetClassName(hRootWnd, sb2, 256);
-                owner_classes.Add(sb2.ToString());
+                var sbRootClass = new StringBuilder(256);
+                User32.GetClassName(hRootWnd, sbRootClass, 256);
+                owner_classes.Add(sbRootClass.ToString());
                 var hTempWnd = User32.GetParent(hWnd);
                 for (var i = 0; i < 3; i++)
                 {
@@ -74,9 +74,9 @@ namespace ServerPlugins
                         break;
                     }
 
-                    var sb3 = new StringBuilder(256);
-                    User32.GetClassName(hTempWnd, sb3, 256);
-                    owner_classes.Add(sb3.ToString());
+                    var sbParentClass = new StringBuilder(256);
+                    User32.GetClassName(hTempWnd, sbParentClass, 256);
+                    owner_classes.Add(sbParentClass.ToString());
                     hTempWnd = User32.GetParent(hTempWnd);
                 }
             }
@@ -153,24 +153,24 @@ namespace ServerPlugins
                 }
             }
             var jWindowSelector = new JArray();
-            var win1 = new JObject(); // WindowA
-            var sb = new StringBuilder(256);
-            User32.GetClassName(hMainWnd, sb, 256);
-            var sb2 = new StringBuilder(256);
-            User32.GetWindowText(hMainWnd, sb2, 256);
-            var cls = sb.ToString();
-            var title = sb2.ToString();
-            win1["cls"] = cls;
+            var jWindow = new JObject(); // WindowA
+            var sbClass = new StringBuilder(256);
+            User32.GetClassName(hMainWnd, sbClass, 256);
+            var sbTitle = new StringBuilder(256);
+            User32.GetWindowText(hMainWnd, sbTitle, 256);
+            var cls = sbClass.ToString();
+            var title = sbTitle.ToString();
+            jWindow["cls"] = cls;
             // An empty title is left out of the selector rather than stored as "", so matching
             // does not require a blank caption.
             if (!String.IsNullOrEmpty(title))
             {
-                win1["title"] = title;
+                jWindow["title"] = title;
             }
             int processId;
             User32.GetWindowThreadProcessId(hMainWnd, out processId);
-            win1["app"] = DesktopUtils.GetProcessName(processId);
-            jWindowSelector.Add(win1);
+            jWindow["app"] = DesktopUtils.GetProcessName(processId);
+            jWindowSelector.Add(jWindow);
             var jSelector = new JObject()
             {
                 ["wnd"] = jWindowSelector
@@ -292,17 +292,17 @@ namespace ServerPlugins
             }
             else if (User32.GetForegroundWindow() != WindowHandle)
             {
-                IntPtr topHandle = new IntPtr(-1);
-                IntPtr topMostHandle = new IntPtr(-2);
-                long flag = (long)WindowExStyles.WS_EX_TOPMOST;
+                IntPtr hWndTopMost = new IntPtr(-1);
+                IntPtr hWndNoTopMost = new IntPtr(-2);
+                long topMostStyle = (long)WindowExStyles.WS_EX_TOPMOST;
                 long exStyle = (long)User32.GetWindowLongPtr(WindowHandle, (int)WindowLongIndex.GWL_EXSTYLE);
                 // HWND_TOPMOST followed by HWND_NOTOPMOST lifts the window above others and then
                 // clears the topmost flag again, unless the window was already topmost on its own.
-                User32.SetWindowPos(WindowHandle, topHandle, 0, 0, 0, 0,
+                User32.SetWindowPos(WindowHandle, hWndTopMost, 0, 0, 0, 0,
                         (uint)SetWindowPosFlags.SWP_NOSIZE | (uint)SetWindowPosFlags.SWP_NOMOVE);
-                if ((flag & exStyle) != flag)
+                if ((topMostStyle & exStyle) != topMostStyle)
                 {
-                    User32.SetWindowPos(WindowHandle, topMostHandle, 0, 0, 0, 0,
+                    User32.SetWindowPos(WindowHandle, hWndNoTopMost, 0, 0, 0, 0,
                         (uint)SetWindowPosFlags.SWP_NOSIZE | (uint)SetWindowPosFlags.SWP_NOMOVE);
                 }
             }
