@@ -279,7 +279,7 @@ namespace ServerPlugins
                 // Fallback when the module gives no selector. The window selector is extended with
                 // the IE server window, and "idx" is written only when that window is not the
                 // first such descendant of the main window.
-                var j = this.WindowSelector;
+                var jSelector = this.WindowSelector;
                 if (_currentHandle != _mainWindowHandle)
                 {
                     var wnd = new JObject();
@@ -292,9 +292,9 @@ namespace ServerPlugins
                     {
                         wnd["idx"] = idx;
                     }
-                    ((JArray)j["wnd"]).Add(wnd);
+                    ((JArray)jSelector["wnd"]).Add(wnd);
                 }
-                return j;
+                return jSelector;
             }
         }
 
@@ -310,12 +310,12 @@ namespace ServerPlugins
         {
             get
             {
-                string jSel = Module.GetElementItems(_currentHandle, _customId);
-                if (!string.IsNullOrEmpty(jSel))
+                string strItems = Module.GetElementItems(_currentHandle, _customId);
+                if (!string.IsNullOrEmpty(strItems))
                 {
                     try
                     {
-                        return (JArray)(JObject.Parse(jSel)["items"]);
+                        return (JArray)(JObject.Parse(strItems)["items"]);
                     }
                     catch (Exception)
                     {
@@ -331,12 +331,12 @@ namespace ServerPlugins
         {
             get
             {
-                string jSel = Module.GetElementValue(_currentHandle, _customId);
-                if (!string.IsNullOrEmpty(jSel))
+                string strValue = Module.GetElementValue(_currentHandle, _customId);
+                if (!string.IsNullOrEmpty(strValue))
                 {
                     try
                     {
-                        return (string)(JObject.Parse(jSel)["value"]);
+                        return (string)(JObject.Parse(strValue)["value"]);
                     }
                     catch (Exception)
                     {
@@ -439,18 +439,18 @@ namespace ServerPlugins
                 return false;
             }
 
-            var obj1 = obj as BrowserIEObject;
-            if (obj1 == null)
+            var other = obj as BrowserIEObject;
+            if (other == null)
             {
                 return false;
             }
 
-            if (obj1._currentHandle != _currentHandle)
+            if (other._currentHandle != _currentHandle)
             {
                 return false;
             }
 
-            return (obj1._customId == _customId);
+            return (other._customId == _customId);
         }
 
         /// <summary>
@@ -550,10 +550,10 @@ namespace ServerPlugins
         {
             try
             {
-                string jSel = Module.GetElementAttributeMap(_currentHandle, _customId, bGetAll);
-                if (!string.IsNullOrEmpty(jSel))
+                string strAttrs = Module.GetElementAttributeMap(_currentHandle, _customId, bGetAll);
+                if (!string.IsNullOrEmpty(strAttrs))
                 {
-                    return (JObject)(JObject.Parse(jSel)["attrs"]);
+                    return (JObject)(JObject.Parse(strAttrs)["attrs"]);
                 }
             }
             catch (Exception)
