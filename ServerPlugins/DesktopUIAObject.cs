@@ -403,20 +403,20 @@ namespace ServerPlugins
                     PropertyCondition condition_listitem = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem);
 
                     // An element that includes the expand/collapse pattern
-                    Object objctm = null;
-                    if (_element.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out objctm))
+                    Object patternObj = null;
+                    if (_element.TryGetCurrentPattern(ExpandCollapsePattern.Pattern, out patternObj))
                     {
-                        ExpandCollapsePattern xcpctm = (objctm as ExpandCollapsePattern);
+                        ExpandCollapsePattern expandCollapse = (patternObj as ExpandCollapsePattern);
 
                         // Expanding and then collapsing right away makes the control fill in its
                         // list items, which some combo boxes create only on first drop-down.
-                        xcpctm.Expand();
-                        xcpctm.Collapse();
+                        expandCollapse.Expand();
+                        expandCollapse.Collapse();
 
-                        AutomationElementCollection ctms = _element.FindAll(TreeScope.Subtree, condition_listitem);
-                        for (int i = 0; i < ctms.Count; i++)
+                        AutomationElementCollection items = _element.FindAll(TreeScope.Subtree, condition_listitem);
+                        for (int i = 0; i < items.Count; i++)
                         {
-                            jresult.Add(ctms[i].Current.Name);
+                            jresult.Add(items[i].Current.Name);
                         }
                     }
 
@@ -430,17 +430,17 @@ namespace ServerPlugins
                         // parent.
                         if (_element.Current.ControlType == ControlType.List)
                         {
-                            AutomationElementCollection ctms2 = _element.FindAll(TreeScope.Children, condition_listitem);
-                            for (int i = 0; i < ctms2.Count; i++)
+                            AutomationElementCollection items = _element.FindAll(TreeScope.Children, condition_listitem);
+                            for (int i = 0; i < items.Count; i++)
                             {
-                                jresult.Add(ctms2[i].Current.Name);
+                                jresult.Add(items[i].Current.Name);
                             }
                         }
                         else if (parent != null)
                         {
                             if (parent.Current.ControlType == ControlType.List || parent.Current.ControlType == ControlType.ComboBox)
                             {
-                                AutomationElement tmp2 = parent;
+                                AutomationElement container = parent;
 
                                 if (parent.Current.ControlType == ControlType.ComboBox)
                                 {
@@ -448,14 +448,14 @@ namespace ServerPlugins
                                     // A combo box's entries sit under its child List element.
                                     // FindFirst returns null if there is none, which the catch
                                     // turns into a null result.
-                                    tmp2 = parent.FindFirst(TreeScope.Children, condition_list);
+                                    container = parent.FindFirst(TreeScope.Children, condition_list);
                                 }
 
-                                AutomationElementCollection ctms2 = tmp2.FindAll(TreeScope.Children, condition_listitem);
+                                AutomationElementCollection items = container.FindAll(TreeScope.Children, condition_listitem);
 
-                                for (int i = 0; i < ctms2.Count; i++)
+                                for (int i = 0; i < items.Count; i++)
                                 {
-                                    jresult.Add(ctms2[i].Current.Name);
+                                    jresult.Add(items[i].Current.Name);
                                 }
                             }
                         }
@@ -493,7 +493,7 @@ namespace ServerPlugins
                     {
                         TextPattern textPattern = (patternObj as TextPattern);
 
-                        return (textPattern.DocumentRange.GetText(-1) as String);
+                        return textPattern.DocumentRange.GetText(-1);
                     }
                     else
                     {
