@@ -24,8 +24,7 @@ namespace ServerPlugins
         /// </summary>
         public static JObject FindExtractPattern(JObject sample1, JObject sample2)
         {
-            var foo = FromElement(sample1);
-            return foo.OnFindExtractPattern(sample1, sample2);
+            return FromElement(sample1).OnFindExtractPattern(sample1, sample2);
         }
 
 
@@ -34,8 +33,7 @@ namespace ServerPlugins
         /// </summary>
         public static JObject GetHtmlTableInfo(JObject tableElement)
         {
-            var foo = FromElement(tableElement);
-            return foo.OnGetHtmlTableInfo(tableElement);
+            return FromElement(tableElement).OnGetHtmlTableInfo(tableElement);
         }
         /// <summary>
         /// Extracts rows under rootElement. A nonzero extractTable asks for the enclosing table to
@@ -43,8 +41,7 @@ namespace ServerPlugins
         /// </summary>
         public static JObject ExtractDataByPattern(JObject rootElement, int extractTable, JArray columns)
         {
-            var foo = FromElement(rootElement);
-            return foo.OnExtractDataByPattern(rootElement, extractTable, columns);
+            return FromElement(rootElement).OnExtractDataByPattern(rootElement, extractTable, columns);
         }
 
         /// <summary>
@@ -62,11 +59,11 @@ namespace ServerPlugins
             }
 
             int iframework = RecordObject.GetWindowFramework(hWnd);
-            if (iframework == 0 || iframework == 1)
+            if (iframework == (int)RecordFramework.Desktop || iframework == (int)RecordFramework.DesktopUIA)
             {
                 return new DesktopScrap(hWnd);
             }
-            else if (iframework == 2)
+            else if (iframework == (int)RecordFramework.Browser)
             {
                 return new IEScrap(hWnd);
             }
@@ -74,8 +71,7 @@ namespace ServerPlugins
             {
                 // Framework codes of 3 and up index the support modules offset by 3, so code 3
                 // uses Modules[0] and code 5 uses Modules[2].
-                var m = SupportObject.Modules[iframework - 3];
-                return new SupportScrap(m, hWnd);
+                return new SupportScrap(SupportObject.Modules[iframework - (int)RecordFramework.Support], hWnd);
             }
         }
 
@@ -218,10 +214,10 @@ namespace ServerPlugins
 
                 var frames = new JArray();
                 {
-                    var t = BrowserIEObject.Module.GetElementDocumentInfo(Window, cid);
-                    if (!string.IsNullOrEmpty(t))
+                    var documentInfo = BrowserIEObject.Module.GetElementDocumentInfo(Window, cid);
+                    if (!string.IsNullOrEmpty(documentInfo))
                     {
-                        var o = JObject.Parse(t);
+                        var o = JObject.Parse(documentInfo);
                         // The frame path tells the injected script which frame holds the element.
                         // If no document info is found, the path is empty.
                         if (o["frames"].Type == JTokenType.Array)
@@ -233,10 +229,10 @@ namespace ServerPlugins
 
                 // The injected script reports success as retCode 1, while the support module
                 // reports success as retCode 0.
-                var ret1 = SystemAccessibleObject.InjectAndRunJs(Window, frames.ToObject<List<int>>().ToArray(), _scriptOnDataScrapPort, "OnFindExtractPattern", new object[] { cid, cid2 });
-                if(ret1 != null)
+                var answer = SystemAccessibleObject.InjectAndRunJs(Window, frames.ToObject<List<int>>().ToArray(), _scriptOnDataScrapPort, "OnFindExtractPattern", new object[] { cid, cid2 });
+                if(answer != null)
                 {
-                    var o = JObject.Parse((string)ret1);
+                    var o = JObject.Parse((string)answer);
                     // Success hands back the common root as a selector and the item selector under
                     // Ext.
                     if(1 == (int)o["retCode"])
@@ -289,8 +285,8 @@ namespace ServerPlugins
                         }
                         else if (tableElement["html"].Type == JTokenType.Array) // [{tag}]
                         {
-                            var a = (JArray)tableElement["html"];
-                            tagName = (string)((JObject)a[a.Count - 1])["tag"];
+                            var steps = (JArray)tableElement["html"];
+                            tagName = (string)((JObject)steps[steps.Count - 1])["tag"];
                         }
 
                         if (!String.IsNullOrEmpty(tagName))
@@ -358,8 +354,8 @@ namespace ServerPlugins
                     }
                     else if (rootElement["html"].Type == JTokenType.Array) // [{tag}]
                     {
-                        var a = (JArray)rootElement["html"];
-                        tagName = (string)((JObject)a[a.Count - 1])["tag"];
+                        var steps = (JArray)rootElement["html"];
+                        tagName = (string)((JObject)steps[steps.Count - 1])["tag"];
                     }
                     if (!String.IsNullOrEmpty(tagName))
                     {
@@ -394,10 +390,10 @@ namespace ServerPlugins
 
                 var frames = new JArray();
                 {
-                    var t = BrowserIEObject.Module.GetElementDocumentInfo(Window, cid);
-                    if (!string.IsNullOrEmpty(t))
+                    var documentInfo = BrowserIEObject.Module.GetElementDocumentInfo(Window, cid);
+                    if (!string.IsNullOrEmpty(documentInfo))
                     {
-                        var o = JObject.Parse(t);
+                        var o = JObject.Parse(documentInfo);
                         if (o["frames"].Type == JTokenType.Array)
                         {
                             frames = (JArray)o["frames"];
@@ -407,10 +403,10 @@ namespace ServerPlugins
 
                 // Columns travel to the script as a JSON string, and extractTable is passed
                 // through as a number.
-                var ret1 = SystemAccessibleObject.InjectAndRunJs(Window, frames.ToObject<List<int>>().ToArray(), _scriptOnDataScrapPort, "OnExtractDataByPattern", new object[] { cid, extractTable, JsonConvert.SerializeObject(columns) });
-                if (ret1 != null)
+                var answer = SystemAccessibleObject.InjectAndRunJs(Window, frames.ToObject<List<int>>().ToArray(), _scriptOnDataScrapPort, "OnExtractDataByPattern", new object[] { cid, extractTable, JsonConvert.SerializeObject(columns) });
+                if (answer != null)
                 {
-                    var o = JObject.Parse((string)ret1);
+                    var o = JObject.Parse((string)answer);
                     if (1 == (int)o["retCode"])
                     {
                         JObject ext = new JObject();
@@ -483,10 +479,10 @@ namespace ServerPlugins
                     return ret;
                 }
 
-                var ret1 = _module.OnFindExtractPattern(Window, cid, cid2);
-                if(string.IsNullOrEmpty(ret1) == false)
+                var answer = _module.OnFindExtractPattern(Window, cid, cid2);
+                if(string.IsNullOrEmpty(answer) == false)
                 {
-                    var o = JObject.Parse(ret1);
+                    var o = JObject.Parse(answer);
                     if(o != null)
                     {
                         if((int)o["retCode"] == 0)
@@ -528,10 +524,10 @@ namespace ServerPlugins
                 var cid = _module.ElementCacheIdFromSelector(Window, selector);
 
                 // cid is passed on even when the selector lookup returned nothing.
-                var ret1 = _module.OnGetTableInfo(Window, cid);
-                if(string.IsNullOrEmpty(ret1) == false)
+                var answer = _module.OnGetTableInfo(Window, cid);
+                if(string.IsNullOrEmpty(answer) == false)
                 {
-                    var o = JObject.Parse(ret1);
+                    var o = JObject.Parse(answer);
                     if (o != null)
                     {
                         if ((int)o["retCode"] == 0)
@@ -572,8 +568,8 @@ namespace ServerPlugins
                     }
                     else if (rootElement["html"].Type == JTokenType.Array) // [{tag}]
                     {
-                        var a = (JArray)rootElement["html"];
-                        tagName = (string)((JObject)a[a.Count - 1])["tag"];
+                        var steps = (JArray)rootElement["html"];
+                        tagName = (string)((JObject)steps[steps.Count - 1])["tag"];
                     }
                     if (extractTable != 0 && !string.IsNullOrEmpty(tagName))
                     {
@@ -620,10 +616,10 @@ namespace ServerPlugins
                 }
 
                 // Any nonzero extractTable becomes true.
-                var ret1 = _module.OnExtractDataByPattern(Window, root, Convert.ToBoolean(extractTable), JsonConvert.SerializeObject(columns));
-                if (string.IsNullOrEmpty(ret1) == false)
+                var answer = _module.OnExtractDataByPattern(Window, root, Convert.ToBoolean(extractTable), JsonConvert.SerializeObject(columns));
+                if (string.IsNullOrEmpty(answer) == false)
                 {
-                    var o = JObject.Parse(ret1);
+                    var o = JObject.Parse(answer);
                     if (o != null)
                     {
                         if ((int)o["retCode"] == 0)
