@@ -144,17 +144,17 @@ namespace ServerPlugins
                 {
                     try
                     {
-                        JObject tmp = (JObject)param[1];
-                        if (tmp.ContainsKey("html") && tmp["html"].Type == JTokenType.Object)
+                        JObject selector = (JObject)param[1];
+                        if (selector.ContainsKey("html") && selector["html"].Type == JTokenType.Object)
                         {
-                            JObject html = (JObject)tmp["html"];
+                            JObject html = (JObject)selector["html"];
                             html.Remove("title");
                             html.Remove("url");
-                            tmp["html"] = html;
+                            selector["html"] = html;
                         }
-                        JToken tojOut = null;
-                        SortedJson(tmp, ref tojOut);
-                        string jsonstr = JsonConvert.SerializeObject((JObject)tojOut);
+                        JToken sortedSelector = null;
+                        SortedJson(selector, ref sortedSelector);
+                        string jsonstr = JsonConvert.SerializeObject((JObject)sortedSelector);
                         byte[] data = Encoding.UTF8.GetBytes(jsonstr);
                         using (MD5 md5 = MD5.Create())
                         {
@@ -171,10 +171,10 @@ namespace ServerPlugins
                     }
                 }
 
-                byte[] data1 = Encoding.UTF8.GetBytes((string)param[0]);
+                byte[] textBytes = Encoding.UTF8.GetBytes((string)param[0]);
                 using (RijndaelManaged myrijndael = new RijndaelManaged() { Key = ret_key, Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 })
                 {
-                    byte[] buf = myrijndael.CreateEncryptor().TransformFinalBlock(data1, 0, data1.Length);
+                    byte[] buf = myrijndael.CreateEncryptor().TransformFinalBlock(textBytes, 0, textBytes.Length);
                     ret["Value"] = Convert.ToBase64String(buf, 0, buf.Length);
                     ret["Status"] = 0;
                 }
