@@ -58,7 +58,7 @@ namespace ServerPlugins
         public void OnSessionOpen(ISession session)
         {
             Logger.Instance.D(CLASS_NAME, string.Format("sessionid={0}", session.Sid));
-            var dict = new Dictionary<string, Func<UBDispatcher>>
+            var dispatcherFactories = new Dictionary<string, Func<UBDispatcher>>
             {
                 { "/Recorder", 
                         () => { return new UBRecordDispatcher(session, _synchronizationContext); } },
@@ -78,7 +78,7 @@ namespace ServerPlugins
                 }
                 // An unknown session name throws KeyNotFoundException in the indexer, which is
                 // swallowed, so that session gets no dispatcher.
-                _dispatchers.Add(dict[session.Name].Invoke());
+                _dispatchers.Add(dispatcherFactories[session.Name].Invoke());
             } catch(Exception) {
 
             }
