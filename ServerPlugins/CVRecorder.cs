@@ -31,7 +31,7 @@ namespace ServerPlugins {
         public void Begin(RecordConfig recordConfig, HighLightLevel hLevel, string capSavePath) {
             try {
                 if (_bDetectState == true) {
-                    throw new ReportableException(CVPorts.QueryErrorString(600), ErrorCode.RECOGNIZE_BUSY);
+                    throw new ReportableException(CVPorts.QueryErrorString((int)ErrorCode.RECOGNIZE_BUSY), ErrorCode.RECOGNIZE_BUSY);
                 }
                 _gui = new CVGuiWindow();
                 _gui.OnCancel = this.OnCancel;
@@ -100,14 +100,14 @@ namespace ServerPlugins {
                     Marshal.Copy(bitmapData.Scan0, bytes, 0, length);
 
                     int resultCode = 100;
-                    double ans = 0d;
+                    double elapsed = 0d;
                     string detectAns = "";
                     _bDetectState = true;
 
                     // The width passed is Stride/4. With 4-byte pixels and no padding this equals
                     // the image width. For example, a stride of 4000 gives a width of 1000.
                     detectAns = CVPorts.DetectUiElemByAi(bitmapData.Stride / 4, unlockBitmap.Height, bytes, objectName, sOption,
-                        false, -1, 10000, ref ans);
+                        false, -1, 10000, ref elapsed);
                     if (!string.IsNullOrEmpty(detectAns)) {
                         var jResult = JObject.Parse(detectAns);
                         resultCode = (int)jResult["result_code"];
