@@ -51,12 +51,12 @@ namespace ServerPlugins
 
                     // 动作类型：鼠标；键盘；
                     ret["Action"] = action;
-                    ret["Status"] = 0;
+                    ret["Status"] = (int)Status.Success;
                 }
                 else
                 {
                     // 取消：用户点ESC退出；
-                    ret["Status"] = 1;
+                    ret["Status"] = (int)Status.Exit;
                 }
 
                 tcs.TrySetResult(ret);

@@ -35,13 +35,13 @@ namespace ServerPlugins
             {
                 recorder.End();
                 // No element: the user quit with Esc.
-                tcs.TrySetResult(recordObject == null ? new JObject { ["Status"] = 1 } : new JObject
+                tcs.TrySetResult(recordObject == null ? new JObject { ["Status"] = (int)Status.Exit } : new JObject
                 {
                     ["Selector"] = recordObject.Selector,
                     ["Ext"] = recordObject.ScreenShot(capSavePath, recordObject.NodeRegion)
                             ? new JObject { ["img_path"] = Path.GetFullPath(capSavePath) } : new JObject(),
                     ["Action"] = action,
-                    ["Status"] = 0
+                    ["Status"] = (int)Status.Success
                 });
                 return true;
             };
