@@ -18,7 +18,7 @@ namespace ServerPlugins
 
         /// <summary>
         /// The modules configured in support\&lt;name&gt;\config.json below the working directory, as
-        /// 010 loads them; RecordFramework.Support + i stands for Modules[i].
+        /// UIRobotCore loads them; RecordFramework.Support + i stands for Modules[i].
         /// </summary>
         public static List<SupportModule> Modules = UIRobotPluginTemplateElement._pluginModules;
 
