@@ -178,8 +178,8 @@ namespace ServerPlugins
             {
                 var point = new User32.POINT(_X, _Y);
                 _currentHandle = User32.WindowFromPhysicalPoint(point);
-                // 3 is GA_ROOTOWNER, so the main window is the root owner of the hit window.
-                _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+                // The main window is the root owner of the hit window.
+                _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
             }
             _customId = Module.ElementCacheIdFromPoint(_currentHandle, _X, _Y, X0, Y0);
             // This is a placeholder name, kept when the module returns nothing or the JSON fails
@@ -206,7 +206,7 @@ namespace ServerPlugins
         {
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
             if (string.IsNullOrEmpty(custId))
             {
                 _customId = Module.GetRootElementId(hWnd);
@@ -234,7 +234,7 @@ namespace ServerPlugins
         {
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
             _customId = Module.ElementCacheIdFromSelector(_currentHandle, JsonConvert.SerializeObject(jSelector));
             // Only this constructor fails when no element is found. The others keep whatever id
@@ -279,7 +279,7 @@ namespace ServerPlugins
                 // Fallback when the module gives no selector. The window selector is extended with
                 // the IE server window, and "idx" is written only when that window is not the
                 // first such descendant of the main window.
-                var j = this.WindowSelector;
+                var jSelector = this.WindowSelector;
                 if (_currentHandle != _mainWindowHandle)
                 {
                     var wnd = new JObject();
@@ -292,9 +292,9 @@ namespace ServerPlugins
                     {
                         wnd["idx"] = idx;
                     }
-                    ((JArray)j["wnd"]).Add(wnd);
+                    ((JArray)jSelector["wnd"]).Add(wnd);
                 }
-                return j;
+                return jSelector;
             }
         }
 
@@ -310,12 +310,12 @@ namespace ServerPlugins
         {
             get
             {
-                string jSel = Module.GetElementItems(_currentHandle, _customId);
-                if (!string.IsNullOrEmpty(jSel))
+                string strItems = Module.GetElementItems(_currentHandle, _customId);
+                if (!string.IsNullOrEmpty(strItems))
                 {
                     try
                     {
-                        return (JArray)(JObject.Parse(jSel)["items"]);
+                        return (JArray)(JObject.Parse(strItems)["items"]);
                     }
                     catch (Exception)
                     {
@@ -331,12 +331,12 @@ namespace ServerPlugins
         {
             get
             {
-                string jSel = Module.GetElementValue(_currentHandle, _customId);
-                if (!string.IsNullOrEmpty(jSel))
+                string strValue = Module.GetElementValue(_currentHandle, _customId);
+                if (!string.IsNullOrEmpty(strValue))
                 {
                     try
                     {
-                        return (string)(JObject.Parse(jSel)["value"]);
+                        return (string)(JObject.Parse(strValue)["value"]);
                     }
                     catch (Exception)
                     {
@@ -439,18 +439,18 @@ namespace ServerPlugins
                 return false;
             }
 
-            var obj1 = obj as BrowserIEObject;
-            if (obj1 == null)
+            var other = obj as BrowserIEObject;
+            if (other == null)
             {
                 return false;
             }
 
-            if (obj1._currentHandle != _currentHandle)
+            if (other._currentHandle != _currentHandle)
             {
                 return false;
             }
 
-            return (obj1._customId == _customId);
+            return (other._customId == _customId);
         }
 
         /// <summary>
@@ -458,7 +458,7 @@ namespace ServerPlugins
         /// </summary>
         public override int GetHashCode()
         {
-            return (int)(IntPtr)_currentHandle ^ (_customId?.GetHashCode() ?? 0);
+            return (int)_currentHandle ^ (_customId?.GetHashCode() ?? 0);
         }
 
         public override string NodeName
@@ -506,7 +506,7 @@ namespace ServerPlugins
                 var list = new List<RecordObject>();
                 // One shared budget of 50 covers both loops. The HTML chain comes first, then the
                 // window chain, so a deep DOM leaves fewer window ancestors, or none.
-                var failsafe = 50;
+                var failsafe = MAX_TREE_DEEPTH;
                 var currentCustomId = _customId;
                 while (failsafe-- > 0)
                 {
@@ -550,10 +550,10 @@ namespace ServerPlugins
         {
             try
             {
-                string jSel = Module.GetElementAttributeMap(_currentHandle, _customId, bGetAll);
-                if (!string.IsNullOrEmpty(jSel))
+                string strAttrs = Module.GetElementAttributeMap(_currentHandle, _customId, bGetAll);
+                if (!string.IsNullOrEmpty(strAttrs))
                 {
-                    return (JObject)(JObject.Parse(jSel)["attrs"]);
+                    return (JObject)(JObject.Parse(strAttrs)["attrs"]);
                 }
             }
             catch (Exception)

@@ -84,7 +84,7 @@ namespace ServerPlugins
                 User32.GetWindowRect(hWndBest, ref rectBest);
 
                 //Get top level window.
-                User32.EnumChildWindows(User32.GetAncestor(hWnd, 2), (hChild, lParam) =>
+                User32.EnumChildWindows(User32.GetAncestor(hWnd, (uint)AncestorFlags.GetRoot), (hChild, lParam) =>
                 {
                     if (User32.IsWindowVisible(hChild))
                     {
@@ -108,24 +108,24 @@ namespace ServerPlugins
                 // If the picked window has the WS_DISABLED style bit (0x08000000) and its class is
                 // "Intermediate D3D Window", the pick moves to the window before it in Z order, so
                 // the overlay itself is not recorded. A zero result keeps the overlay.
-                if ((((int)(IntPtr)User32.GetWindowLongPtr(hWndBest, -16)) & 0x08000000) == 0x08000000)
+                if ((((int)User32.GetWindowLongPtr(hWndBest, (int)Native.GETWINDOWLONG.GWL_STYLE)) & 0x08000000) == 0x08000000)
                 {
                     StringBuilder className = new StringBuilder(256);
                     User32.GetClassName(hWndBest, className, 256);
                     if (className.ToString() == "Intermediate D3D Window")
                     {
-                        IntPtr h_temp = User32.GetWindow(hWndBest, 3);
-                        if (h_temp != IntPtr.Zero)
-                            hWndBest = h_temp;
+                        IntPtr hPrevWnd = User32.GetWindow(hWndBest, 3);
+                        if (hPrevWnd != IntPtr.Zero)
+                            hWndBest = hPrevWnd;
                     }
                 }
 
                 _currentHandle = hWndBest;
                 // The main window is the root owner. If the plain top-level ancestor differs and
                 // is itself a direct child of the desktop, that top-level window is used instead.
-                _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+                _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
-                IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, 2);
+                IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRoot);
                 if (toplevel_handle != _mainWindowHandle)
                 {
                     var lstWindows = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
@@ -237,8 +237,8 @@ namespace ServerPlugins
                 {
                     while (handle != IntPtr.Zero && handle != _mainWindowHandle)
                     {
-                        IntPtr toplevel = User32.GetParent(handle);
-                        if (toplevel == IntPtr.Zero)
+                        IntPtr parent = User32.GetParent(handle);
+                        if (parent == IntPtr.Zero)
                             break;
 
                         User32.RECT rectCurr = new User32.RECT();
@@ -248,7 +248,7 @@ namespace ServerPlugins
                             _accLocation = new Rect(rectCurr.left, rectCurr.top, rectCurr.Width, rectCurr.Height);
                             break;
                         }
-                        handle = toplevel;
+                        handle = parent;
                     }
                 }
 
@@ -279,9 +279,9 @@ namespace ServerPlugins
 
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
-            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, 2);
+            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRoot);
             if (toplevel_handle != _mainWindowHandle)
             {
                 var lstWindows = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
@@ -312,9 +312,9 @@ namespace ServerPlugins
         {
             _regionRect = Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRootOwner);
 
-            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, 2);
+            IntPtr toplevel_handle = User32.GetAncestor(_currentHandle, (uint)AncestorFlags.GetRoot);
             if (toplevel_handle != _mainWindowHandle)
             {
                 var lstWindows = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
@@ -529,7 +529,7 @@ namespace ServerPlugins
                     {
                         AutomationElement element = AutomationElement.FromHandle(_currentHandle);
 
-                        var person = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem);
+                        var listItemCondition = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ListItem);
                         object patternObj;
                         // Expanding and then collapsing before the search lets controls that
                         // create their items on expansion expose them. The control is always left
@@ -540,7 +540,7 @@ namespace ServerPlugins
                             epPattern.Expand();
                             epPattern.Collapse();
 
-                            AutomationElementCollection aae_items = element.FindAll(TreeScope.Subtree, person);
+                            AutomationElementCollection aae_items = element.FindAll(TreeScope.Subtree, listItemCondition);
                             for (int i = 0; i < aae_items.Count; i++)
                                 itemArray.Add(aae_items[i].Current.Name);
                         }
@@ -553,7 +553,7 @@ namespace ServerPlugins
                             AutomationElement element_parent = TreeWalker.ControlViewWalker.GetParent(element);
                             if (element.Current.ControlType == ControlType.List)
                             {
-                                AutomationElementCollection aae_items_direct_children = element.FindAll(TreeScope.Children, person);
+                                AutomationElementCollection aae_items_direct_children = element.FindAll(TreeScope.Children, listItemCondition);
                                 for (int i = 0; i < aae_items_direct_children.Count; i++)
                                     itemArray.Add(aae_items_direct_children[i].Current.Name);
                             }
@@ -569,7 +569,7 @@ namespace ServerPlugins
                                         element_container = element_parent.FindFirst(TreeScope.Children, tmp_cond);
                                     }
 
-                                    AutomationElementCollection aae_items_parent_children = element_container.FindAll(TreeScope.Children, person);
+                                    AutomationElementCollection aae_items_parent_children = element_container.FindAll(TreeScope.Children, listItemCondition);
                                     for (int i = 0; i < aae_items_parent_children.Count; i++)
                                         itemArray.Add(aae_items_parent_children[i].Current.Name);
                                 }
@@ -867,7 +867,7 @@ namespace ServerPlugins
                 // One budget of 50 steps covers both climbs below. A deep accessible chain
                 // therefore leaves fewer steps for the window chain, and with the budget spent
                 // only the current window is added.
-                int max_depth = 50;
+                int max_depth = MAX_TREE_DEEPTH;
 
                 // Add Ancestors for current ctrl
                 SystemAccessibleObject acc = _accObject;
@@ -922,16 +922,16 @@ namespace ServerPlugins
                     IntPtr handle = _currentHandle;
                     while (max_depth-- > 0)
                     {
-                        IntPtr toplevel = User32.GetParent(handle);
-                        if (toplevel == IntPtr.Zero || toplevel == User32.GetDesktopWindow())
+                        IntPtr parent = User32.GetParent(handle);
+                        if (parent == IntPtr.Zero || parent == User32.GetDesktopWindow())
                             break;
 
                         if (handle == _mainWindowHandle)
                             break;
 
-                        lstAncestors.Add(new DesktopObject(toplevel));
+                        lstAncestors.Add(new DesktopObject(parent));
 
-                        handle = toplevel;
+                        handle = parent;
                     }
                 }
                 catch (Exception)
@@ -1004,9 +1004,8 @@ namespace ServerPlugins
                 jObj.Add("handle", "0x" + Convert.ToString((int)_currentHandle, 16));
                 jObj.Add("app", _processName);
                 jObj.Add("app_path", ApplicationPath);
-                // -16 and -20 read the window style and the extended style.
-                jObj.Add("style", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, -16), 16));
-                jObj.Add("exstyle", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, -20), 16));
+                jObj.Add("style", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, (int)Native.GETWINDOWLONG.GWL_STYLE), 16));
+                jObj.Add("exstyle", "0x" + Convert.ToString((long)User32.GetWindowLongPtr(_currentHandle, (int)Native.GETWINDOWLONG.GWL_EXSTYLE), 16));
                 jObj.Add("pid", _processId);
                 if (_accObject != null)
                 {
