@@ -269,7 +269,7 @@ namespace WebBrowserPlugin
         /// </summary>
         public void PrepareEventHandler(string req, MessageProcess msgproc, EventWaitHandle wait)
         {
-            EventHandler delctArr = new EventHandler((sender, evt) => {
+            EventHandler handler = new EventHandler((sender, evt) => {
                 if (evt is MessageEventArgs)
                 {
                     MessageEventArgs me = evt as MessageEventArgs;
@@ -288,7 +288,7 @@ namespace WebBrowserPlugin
                 catch (Exception ye) { }
             });
 
-            AddMessageHandler(req, delctArr);
+            AddMessageHandler(req, handler);
         }
 
         /// <summary>
@@ -815,8 +815,7 @@ namespace WebBrowserPlugin
                     var retcode = jobj.Value<int>("retCode");
                     if (retcode == 1)
                     {
-                        var tmpVal = jobj.Value<string>("attrValue");
-                        attrVal = tmpVal;
+                        attrVal = jobj.Value<string>("attrValue");
                     }
                 }
             };
@@ -1141,15 +1140,15 @@ namespace WebBrowserPlugin
         /// <summary>
         /// An object token causes a single lookup. An array is walked as a chain in which each
         /// element is looked up inside the one found before it, and the walk stops at the first
-        /// null or empty id. _eles ends up holding the last id found, or that empty result.
+        /// null or empty id. elementId ends up holding the last id found, or that empty result.
         /// </summary>
-        public void AnalysisJToken(UiElementParser _valids, int tabId, ref string _eles)
+        public void AnalysisJToken(UiElementParser parser, int tabId, ref string elementId)
         {
-            var _curToken = _valids.GetHtmlToken();
+            var _curToken = parser.GetHtmlToken();
             if (_curToken.Type == JTokenType.Object)
             {
                 var _curDic = (JObject)_curToken;
-                _eles = GetElementId(tabId, _curDic["tagName"].ToString(), _curDic["attrMap"] as JToken, _curDic.Value<int>("index"), -1);
+                elementId = GetElementId(tabId, _curDic["tagName"].ToString(), _curDic["attrMap"], _curDic.Value<int>("index"), -1);
             }
             else if (_curToken.Type == JTokenType.Array)
             {
@@ -1157,19 +1156,19 @@ namespace WebBrowserPlugin
                 string parentId = "";
                 foreach (JObject _curItem in _curList)
                 {
-                    string str1 = (string)_curItem["tag"];
-                    int inum = 1;
+                    string tag = (string)_curItem["tag"];
+                    int index = 1;
                     if (_curItem.ContainsKey("idx"))
                     {
                         // "idx" is 0-based, so one is added to get the 1-based index the host
                         // expects. For example idx 2 gives index 3. Without "idx" the index is 1.
-                        inum = (int)_curItem["idx"] + 1;
+                        index = (int)_curItem["idx"] + 1;
                     }
-                    JObject it2 = (JObject)_curItem.DeepClone();
-                    it2.Remove("idx");
-                    parentId = GetElementId(tabId, str1, it2, inum, -1, parentId);
-                    _eles = parentId;
-                    if (string.IsNullOrEmpty(_eles))
+                    JObject attrs = (JObject)_curItem.DeepClone();
+                    attrs.Remove("idx");
+                    parentId = GetElementId(tabId, tag, attrs, index, -1, parentId);
+                    elementId = parentId;
+                    if (string.IsNullOrEmpty(elementId))
                     {
                         break;
                     }

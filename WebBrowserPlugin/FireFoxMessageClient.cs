@@ -38,7 +38,7 @@ namespace WebBrowserPlugin
         public static bool IsFireFoxRunning()
         {
             IPGlobalProperties properties = IPGlobalProperties.GetIPGlobalProperties();
-            TcpConnectionInformation[] tab = properties.GetActiveTcpConnections();
+            TcpConnectionInformation[] connections = properties.GetActiveTcpConnections();
 
             EndPoint[] listenendpoints = properties.GetActiveTcpListeners();
             foreach( var endpoint in listenendpoints)
@@ -49,7 +49,7 @@ namespace WebBrowserPlugin
                 }
             }
 
-            foreach (TcpConnectionInformation tcp in tab)
+            foreach (TcpConnectionInformation tcp in connections)
             {
                 if(tcp.LocalEndPoint.Port == NamedSharePort<FirefoxHost>.Port)
                 {
@@ -694,8 +694,7 @@ namespace WebBrowserPlugin
                     int retCode = jobject.Value<int>("retCode");
                     if(retCode == 1)
                     {
-                        string _attrVal = jobject.Value<string>("attrValue");
-                        attrVal = _attrVal;
+                        attrVal = jobject.Value<string>("attrValue");
                     }
                 }
             };
@@ -937,13 +936,13 @@ namespace WebBrowserPlugin
         /// is a chain from outermost to innermost, and each step is searched inside the element
         /// found by the step before.
         /// </summary>
-        public void AnalysisJToken(UiElementParser _valids, int tabId, ref string _eles)
+        public void AnalysisJToken(UiElementParser parser, int tabId, ref string elementId)
         {
-            JToken token = _valids.GetHtmlToken();
+            JToken token = parser.GetHtmlToken();
             if (token.Type == JTokenType.Object)
             {
                 JObject obj = (JObject)token;
-                _eles = GetElementId(tabId, obj["tagName"].ToString(), obj["attrMap"], obj.Value<int>("index"));
+                elementId = GetElementId(tabId, obj["tagName"].ToString(), obj["attrMap"], obj.Value<int>("index"));
             }
             else if (token.Type == JTokenType.Array)
             {
@@ -952,7 +951,7 @@ namespace WebBrowserPlugin
                 string parentId = "";
                 foreach (JObject obj in arr)
                 {
-                    string _tabId = (string)obj["tag"];
+                    string tag = (string)obj["tag"];
                     int _index = 1;
                     if (obj.ContainsKey("idx"))
                     {
@@ -964,9 +963,9 @@ namespace WebBrowserPlugin
                     // to match, and a later pass over the same path still finds it.
                     JObject attrs = (JObject)obj.DeepClone();
                     attrs.Remove("idx");
-                    parentId = GetElementId(tabId, _tabId, attrs, _index, -1, parentId);
-                    _eles = parentId;
-                    // The chain stops at the first step that fails. _eles then holds that step's
+                    parentId = GetElementId(tabId, tag, attrs, _index, -1, parentId);
+                    elementId = parentId;
+                    // The chain stops at the first step that fails. elementId then holds that step's
                     // null or empty result, not a partial id.
                     if (string.IsNullOrEmpty(parentId)) break;
                 }
