@@ -943,10 +943,10 @@ namespace WebBrowserPlugin
                     else
                     {
                         //不等待页面加载
-                        Task tes = new Task(new Action(() => {
+                        Task task = new Task(new Action(() => {
                             mainClient.Navigation(iActiveTabId, sURL);
                         }));
-                        tes.Start();
+                        task.Start();
                     }
 
                     #endregion
@@ -1250,7 +1250,7 @@ namespace WebBrowserPlugin
             {
                 // bsuc is assigned but never checked. Success is judged only from the code
                 // delivered through the callback.
-                bsuc = HttpFileDownload.DeownloadFile((string)sFile, (string)sURL, nt);
+                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
             });
 
             t.Start();
@@ -1316,7 +1316,7 @@ namespace WebBrowserPlugin
                         Thread.Sleep(500);
                     } while (rootDocment == "" && retry>0);
 
-                    return (string)mainClient.GetElementAttr(iActiveTabId, rootDocment, "outerhtml");
+                    return mainClient.GetElementAttr(iActiveTabId, rootDocment, "outerhtml");
                 }
                 sErrInfo = sGetActiveTabIdFailed;
             }
@@ -1361,7 +1361,7 @@ namespace WebBrowserPlugin
                         Thread.Sleep(500);
                     } while (rootDocment == "" && retry > 0);
 
-                    return (string)mainClient.GetElementAttr(iActiveTabId, rootDocment, "url");
+                    return mainClient.GetElementAttr(iActiveTabId, rootDocment, "url");
                 }
                 sErrInfo = sGetActiveTabIdFailed;
             }
@@ -1395,7 +1395,7 @@ namespace WebBrowserPlugin
                 {
                     // The title is read with an empty element id, so, unlike the html, url and
                     // cookie reads, no root-document lookup is needed.
-                    return (string)mainClient.GetElementAttr(iActiveTabId, "", "title");
+                    return mainClient.GetElementAttr(iActiveTabId, "", "title");
                 }
                 sErrInfo = sGetActiveTabIdFailed;
             }
@@ -1442,7 +1442,7 @@ namespace WebBrowserPlugin
 
                     // A root document that is still "" after the retries is passed as is. A null
                     // result is reported as a cookie failure, while an empty string yields "{}".
-                    string outCookie = mainClient.GetElementAttr(iActiveTabId, rootDocment, "cookie") as string;
+                    string outCookie = mainClient.GetElementAttr(iActiveTabId, rootDocment, "cookie");
 
                     if (outCookie != null)
                     {
