@@ -124,12 +124,12 @@ namespace WebBrowserPlugin
                 {
                     try
                     {
-                        object ver = null;
-                        if (RegistryHelp.GetRegQueryValue(keys.ElementAt(i), subKeys.ElementAt(i), paths.ElementAt(i), out ver))
+                        object regValue = null;
+                        if (RegistryHelp.GetRegQueryValue(keys.ElementAt(i), subKeys.ElementAt(i), paths.ElementAt(i), out regValue))
                         {
-                            if (ver is string)
+                            if (regValue is string)
                             {
-                                string browserPathname = ver as string;
+                                string browserPathname = regValue as string;
                                 if (browserPathname != null)
                                 {
                                     Process pro = new Process();
@@ -849,7 +849,7 @@ namespace WebBrowserPlugin
                                 if (elementToken.HasValues)
                                 {
                                     // UIElement
-                                    string outhtml = null;
+                                    string elementId = null;
                                     UiElementParser element = null;
                                     UiElementParser parser = new UiElementParser(sElement);
                                     // If the parser finds no HTML selector, element stays null, so
@@ -876,26 +876,26 @@ namespace WebBrowserPlugin
                                             break;
                                         }
 
-                                        if (element != null && outhtml == null)
+                                        if (element != null && elementId == null)
                                         {
-                                            mainClient.AnalysisJToken(element, iTabId, ref outhtml);
+                                            mainClient.AnalysisJToken(element, iTabId, ref elementId);
                                             if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                             {
                                                 break;
                                             }
                                         }
                                         System.Threading.Thread.Sleep(250); // 1/4s
-                                        if (outhtml != null && !String.IsNullOrEmpty(outhtml))
+                                        if (elementId != null && !String.IsNullOrEmpty(elementId))
                                         {
                                             break;
                                         }
-                                        // outhtml is reset each round, so the element is queried
+                                        // elementId is reset each round, so the element is queried
                                         // again on every pass until it returns non-empty text.
-                                        outhtml = null;
+                                        elementId = null;
                                     }
 
                                     //OK
-                                    if ((outhtml != null) && (!String.IsNullOrEmpty(outhtml)))
+                                    if ((elementId != null) && (!String.IsNullOrEmpty(elementId)))
                                     {
                                         return 1;
                                     }
@@ -912,7 +912,7 @@ namespace WebBrowserPlugin
                                 if ((jsonToken != null) && (jsonToken.Count != 0))
                                 {
                                     // Entries without an HTML selector stay null and are never
-                                    // queried. Their outhtml slot stays null, which keeps waitall
+                                    // queried. Their elementIds slot stays null, which keeps waitall
                                     // true until the timeout.
                                     UiElementParser[] elements = new UiElementParser[jsonToken.Count];
                                     for (int i = 0; i < jsonToken.Count; i++)
@@ -929,7 +929,7 @@ namespace WebBrowserPlugin
                                         }
                                     }
 
-                                    string[] outhtml = new string[jsonToken.Count];
+                                    string[] elementIds = new string[jsonToken.Count];
                                     bool waitall;//是否需要继续等待未返回数组(任一符合条件退出等待->fase 全部符合才退出等待->true)
                                     do
                                     {
@@ -949,9 +949,9 @@ namespace WebBrowserPlugin
                                             // Each entry is queried until it returns any non-null
                                             // result. An empty string counts as answered here but
                                             // not as found below.
-                                            if (elements[i] != null && outhtml[i] == null)
+                                            if (elements[i] != null && elementIds[i] == null)
                                             {
-                                                mainClient.AnalysisJToken(elements[i], iTabId, ref outhtml[i]);
+                                                mainClient.AnalysisJToken(elements[i], iTabId, ref elementIds[i]);
                                                 if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                                 {
                                                     break;
@@ -965,7 +965,7 @@ namespace WebBrowserPlugin
                                         waitall = false;
                                         for (int i = 0; i < jsonToken.Count; i++)
                                         {
-                                            if (outhtml[i] == null)
+                                            if (elementIds[i] == null)
                                             {
                                                 waitall = true;
                                                 break;
@@ -978,7 +978,7 @@ namespace WebBrowserPlugin
 
                                     for (int i = 0; i < jsonToken.Count; i++)
                                     {
-                                        if (!String.IsNullOrEmpty(outhtml[i]))
+                                        if (!String.IsNullOrEmpty(elementIds[i]))
                                         {
                                             return i + 1;
                                         }
@@ -1088,7 +1088,7 @@ namespace WebBrowserPlugin
                             if (elementToken.HasValues)
                             {
                                 // UIElement
-                                string outhtml = null;
+                                string elementId = null;
                                 UiElementParser element = null;
                                 UiElementParser parser = new UiElementParser(sElement);
                                 if (parser.GetHtmlToken() == null)
@@ -1112,24 +1112,24 @@ namespace WebBrowserPlugin
                                         break;
                                     }
 
-                                    if (element != null && outhtml == null)
+                                    if (element != null && elementId == null)
                                     {
-                                        mainClient.AnalysisJToken(element, iTabId, ref outhtml);
+                                        mainClient.AnalysisJToken(element, iTabId, ref elementId);
                                         if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                         {
                                             break;
                                         }
                                     }
                                     System.Threading.Thread.Sleep(250); // 1/4s
-                                    if (outhtml != null && !String.IsNullOrEmpty(outhtml))
+                                    if (elementId != null && !String.IsNullOrEmpty(elementId))
                                     {
                                         break;
                                     }
-                                    outhtml = null;
+                                    elementId = null;
                                 }
 
                                 //OK
-                                if ((outhtml != null) && (!String.IsNullOrEmpty(outhtml)))
+                                if ((elementId != null) && (!String.IsNullOrEmpty(elementId)))
                                 {
                                     return 1;
                                 }
@@ -1161,7 +1161,7 @@ namespace WebBrowserPlugin
                                     }
                                 }
 
-                                string[] outhtml = new string[jsonToken.Count];
+                                string[] elementIds = new string[jsonToken.Count];
                                 bool waitall;//是否需要继续等待未返回数组(任一符合条件退出等待->fase 全部符合才退出等待->true)
                                 do
                                 {
@@ -1178,9 +1178,9 @@ namespace WebBrowserPlugin
 
                                     for (int i = 0; i < jsonToken.Count; i++)
                                     {
-                                        if (elements[i] != null && String.IsNullOrEmpty(outhtml[i]))
+                                        if (elements[i] != null && String.IsNullOrEmpty(elementIds[i]))
                                         {
-                                            mainClient.AnalysisJToken(elements[i], iTabId, ref outhtml[i]);
+                                            mainClient.AnalysisJToken(elements[i], iTabId, ref elementIds[i]);
                                             if ((System.DateTime.Now.Subtract(start).TotalMilliseconds) > (double)iTimeOut)
                                             {
                                                 break;
@@ -1193,7 +1193,7 @@ namespace WebBrowserPlugin
                                     waitall = true;
                                     for (int i = 0; i < jsonToken.Count; i++)
                                     {
-                                        if (!String.IsNullOrEmpty(outhtml[i]))
+                                        if (!String.IsNullOrEmpty(elementIds[i]))
                                         {
                                             waitall = false;
                                             break;
@@ -1206,7 +1206,7 @@ namespace WebBrowserPlugin
 
                                 for (int i = 0; i < jsonToken.Count; i++)
                                 {
-                                    if (!String.IsNullOrEmpty(outhtml[i]))
+                                    if (!String.IsNullOrEmpty(elementIds[i]))
                                     {
                                         return i + 1;
                                     }
@@ -1609,15 +1609,15 @@ namespace WebBrowserPlugin
                     try
                     {
                         // 浏览器截屏
-                        int iZoom = (int)(((float)dpix / 96) * 100);
+                        int iZoom = (int)((dpix / 96) * 100);
                         double dZoom = iZoom;
 
-                        int hBrowserWnd = mainClient.GetWindowId(iTabId);
+                        int iWindowId = mainClient.GetWindowId(iTabId);
                         //强制刷新TAB 信息
                         for (int i = 0; i < 3; ++i)
                         {
                             mainClient.ActiveTab(iTabId);
-                            mainClient.SetWindowFocused(hBrowserWnd, true);
+                            mainClient.SetWindowFocused(iWindowId, true);
                             Thread.Sleep(250);
                         }
      
@@ -1627,16 +1627,16 @@ namespace WebBrowserPlugin
                         //恢复不可见的主窗口
                         foreach (var item in wnds)
                         {
-                            // Only windows whose style has the 0x10000000 bit set are brought to
+                            // Only windows whose style has the WS_VISIBLE bit set are brought to
                             // the front. The other Firefox windows of this class are left where
                             // they are.
-                            if ((NativeMethods.GetWindowLong(item, NativeMethods.GWL.GWL_STYLE) & 0x10000000) == 0x10000000)
+                            if ((NativeMethods.GetWindowLong(item, NativeMethods.GWL.GWL_STYLE) & NativeMethods.WS_VISIBLE) == NativeMethods.WS_VISIBLE)
                             {
                                 WindowHelper.SetForegroundWindow(item);
                             }
                         }
                         mainClient.ActiveTab(iTabId);
-                        mainClient.SetWindowFocused(hBrowserWnd, true);
+                        mainClient.SetWindowFocused(iWindowId, true);
 
                         // 取得前台窗口句柄
                         IntPtr hWnd = NativeMethods.GetForegroundWindow();
@@ -1669,7 +1669,7 @@ namespace WebBrowserPlugin
                         Rect rectBounds = (Rect)objBoundingRect;
 
                         // 计算DPI比率
-                        int iDpix = (int)ScreenDPI.DpiX;
+                        int iDpix = ScreenDPI.DpiX;
                         int iRectLeft = (int)rectBounds.Left;
                         // Window bounds from UI Automation are in physical pixels; dividing by the
                         // screen DPI over 96 converts them to 96-DPI units. At 144 DPI a left edge
@@ -1704,16 +1704,15 @@ namespace WebBrowserPlugin
                         else
                         {
                             // 字符转json对象
-                            String s_rect = rect;
-                            JObject o_rect = JObject.Parse(s_rect);
+                            JObject o_rect = JObject.Parse(rect);
                             if (o_rect != null)
                             {
                                 if (o_rect.HasValues)
                                 {
-                                    int x = (int)o_rect.Value<int>("x");
-                                    int y = (int)o_rect.Value<int>("y");
-                                    int w = (int)o_rect.Value<int>("width");
-                                    int h = (int)o_rect.Value<int>("height");
+                                    int x = o_rect.Value<int>("x");
+                                    int y = o_rect.Value<int>("y");
+                                    int w = o_rect.Value<int>("width");
+                                    int h = o_rect.Value<int>("height");
 
                                     // Negative values are rejected before zero is checked, so
                                     // width 0 with x -1 still fails.
