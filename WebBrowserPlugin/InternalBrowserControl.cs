@@ -1236,7 +1236,7 @@ namespace WebBrowserPlugin
                         // dpi is fixed at 96, so zoom is always 100 here. That makes every "* zoom
                         // / 100.0 + 0.5" step below a round-to-nearest of an unchanged value, e.g.
                         // (200 * 100) / 100.0 + 0.5 = 200.5, which becomes 200.
-                        double zoom = (double)(((int)(dpi / 96.0 * 100)) * 1.0);
+                        double zoom = ((int)(dpi / 96.0 * 100)) * 1.0;
                         int window = mainClient.GetWindowId(tabId);
 
                         // Activating the tab and focusing its window is repeated with short
@@ -1258,7 +1258,7 @@ namespace WebBrowserPlugin
                         {
                             // 0x10000000 is WS_VISIBLE. Only visible browser windows are pushed to
                             // the foreground.
-                            if ((NativeMethods.GetWindowLong(chwnd, NativeMethods.GWL.GWL_STYLE) & 0x10000000) == 0x10000000)
+                            if ((NativeMethods.GetWindowLong(chwnd, NativeMethods.GWL.GWL_STYLE) & NativeMethods.WS_VISIBLE) == NativeMethods.WS_VISIBLE)
                             {
                                 WindowHelper.SetForegroundWindow(chwnd);
                             }
@@ -1300,19 +1300,19 @@ namespace WebBrowserPlugin
                         // Bounds from UI Automation are in physical pixels. Scaling by 96 /
                         // screenDpi converts them to 96-DPI units, e.g. 300 px at 144 DPI gives
                         // 300 * 96 / 144 = 200. Integer division truncates before the zoom step.
-                        left = (int)(left * 96 / screenDpi);
+                        left = left * 96 / screenDpi;
                         left = (int)((left* zoom)/100.0 + 0.5);
 
                         int top = (int)(browserRect.Top);
-                        top = (int)(top * 96 / screenDpi);
+                        top = top * 96 / screenDpi;
                         top = (int)((top * zoom) / 100.0 + 0.5);
 
                         int right = (int)(browserRect.Right);
-                        right = (int)(right * 96 / screenDpi);
+                        right = right * 96 / screenDpi;
                         right = (int)((right * zoom) / 100.0 + 0.5);
 
                         int bottom = (int)(browserRect.Bottom);
-                        bottom = (int)(bottom * 96 / screenDpi);
+                        bottom = bottom * 96 / screenDpi;
                         bottom = (int)((bottom * zoom) / 100.0 + 0.5);
 
                         WindowHelper.SetForegroundWindow(handle);
@@ -1480,17 +1480,17 @@ namespace WebBrowserPlugin
                     // 0,0. A missing key defaults only that axis to 0.
                     try
                     {
-                        JObject cookieMap = JObject.Parse(scroll);
-                        if (cookieMap != null && cookieMap.HasValues)
+                        JObject scrollMap = JObject.Parse(scroll);
+                        if (scrollMap != null && scrollMap.HasValues)
                         {
-                            if (cookieMap.ContainsKey("ScrollLeft"))
+                            if (scrollMap.ContainsKey("ScrollLeft"))
                             {
-                                scrollLeft = cookieMap.Value<int>("ScrollLeft");
+                                scrollLeft = scrollMap.Value<int>("ScrollLeft");
                             }
 
-                            if (cookieMap.ContainsKey("ScrollTop"))
+                            if (scrollMap.ContainsKey("ScrollTop"))
                             {
-                                scrollTop = cookieMap.Value<int>("ScrollTop");
+                                scrollTop = scrollMap.Value<int>("ScrollTop");
                             }
                         }
                     }
