@@ -35,15 +35,15 @@ namespace WebBrowserPlugin
 
                 var accessobj = SystemAccessibleObject.FromWindow((IntPtr)targetElem.Current.NativeWindowHandle, AccessibleObjectID.OBJID_WINDOW);
 
-                object obj;
-                Guid SID_SWebBrowserApp = typeof(mshtml.IHTMLWindow2).GUID;
-                var accessX = accessobj.IAccessible as IServiceProvider;
-                accessX.QueryService(ref SID_SWebBrowserApp, ref SID_SWebBrowserApp, out obj);
-                var doc = (mshtml.IHTMLWindow2)obj;
-                var serviceProv = doc as IServiceProvider;
-                object obj2 = null;
-                serviceProv.QueryService(ref HtmlElementHelper.IID_IWebBrowserApp, ref HtmlElementHelper.IID_IWebBrowser2, out obj2);
-                return (IWebBrowser2)obj2;
+                object windowObject;
+                Guid IID_IHTMLWindow2 = typeof(mshtml.IHTMLWindow2).GUID;
+                var accessibleProvider = accessobj.IAccessible as IServiceProvider;
+                accessibleProvider.QueryService(ref IID_IHTMLWindow2, ref IID_IHTMLWindow2, out windowObject);
+                var htmlWindow = (mshtml.IHTMLWindow2)windowObject;
+                var serviceProv = htmlWindow as IServiceProvider;
+                object browserObject = null;
+                serviceProv.QueryService(ref HtmlElementHelper.IID_IWebBrowserApp, ref HtmlElementHelper.IID_IWebBrowser2, out browserObject);
+                return (IWebBrowser2)browserObject;
             }
             catch (Exception e)
             {
@@ -140,24 +140,24 @@ namespace WebBrowserPlugin
                         AutomationElementCollection tabcollections = tab.FindAll(TreeScope.Children, Condition.TrueCondition);
                         if (tabcollections != null)
                         {
-                            foreach (AutomationElement c in tabcollections)
+                            foreach (AutomationElement tabItem in tabcollections)
                             {
                                 //点击新标签页获取IWebBrowser2，如果点击无效（不能获取IWebBrowser2）则换标签点击。
-                                string name = c.Current.Name;
+                                string name = tabItem.Current.Name;
                                 // The "new tab" button's name ends in "(Ctrl+T)". Invoking it
                                 // would open a tab instead of selecting one, so it is skipped.
                                 if (name != null && name.EndsWith("(Ctrl+T)"))
                                 {
                                     continue;
                                 }
-                                object o = null;
-                                if (c.TryGetCurrentPattern(InvokePattern.Pattern, out o))
+                                object pattern = null;
+                                if (tabItem.TryGetCurrentPattern(InvokePattern.Pattern, out pattern))
                                 {
                                     //测试发现有时新开Tab的时候不能打开URL
                                     //原因是操作过快，如果点击过一次发现没有成功，增加到点击最大次数为止
                                     for (int cc = 24; cc > 0; cc--)
                                     {
-                                        ((InvokePattern)o).Invoke();
+                                        ((InvokePattern)pattern).Invoke();
                                         Thread.Sleep(150);
                                         // The interface is taken from the top-level frame, so it
                                         // reflects whichever tab is active after the click.
@@ -647,7 +647,7 @@ namespace WebBrowserPlugin
                             bDetected[cc] = false;
                         }
                         UiElementAuto ugaDetectElement = new UiElementAuto();
-                        bool bAllDetected = false;
+                        bool bAnyMissing = false;
                         do
                         {
                             if (NativeMethods.IsStop())
@@ -667,19 +667,19 @@ namespace WebBrowserPlugin
                                     bDetected[cc] = ugaDetectElement.Exists(arrPara[cc].ToString(), null);
                                 }
                             }
-                            // Despite its name, bAllDetected is true while some item is still
+                            // bAnyMissing is true while some item is still
                             // missing; it drives the loop.
-                            bAllDetected = false;
+                            bAnyMissing = false;
                             for (int cc = 0; cc < bDetected.Length; cc++)
                             {
                                 if (!bDetected[cc])
                                 {
-                                    bAllDetected = true;
+                                    bAnyMissing = true;
                                     break;
                                 }
                             }
                             Thread.Sleep(250);
-                        } while (bAllDetected);
+                        } while (bAnyMissing);
                         for (int cc = 0; cc < bDetected.Length; cc++)
                         {
                             if (bDetected[cc])
@@ -811,7 +811,7 @@ namespace WebBrowserPlugin
                             bDetected[cc] = false;
                         }
                         UiElementAuto ugaDetectElement = new UiElementAuto();
-                        bool bAllDetected = false;
+                        bool bAnyMissing = false;
                         do
                         {
                             if (NativeMethods.IsStop())
@@ -831,17 +831,17 @@ namespace WebBrowserPlugin
                                     bDetected[cc] = ugaDetectElement.Exists(arrPara[cc].ToString(), null);
                                 }
                             }
-                            bAllDetected = false;
+                            bAnyMissing = false;
                             for (int cc = 0; cc < bDetected.Length; cc++)
                             {
                                 if (!bDetected[cc])
                                 {
-                                    bAllDetected = true;
+                                    bAnyMissing = true;
                                     break;
                                 }
                             }
                             Thread.Sleep(250);
-                        } while (bAllDetected);
+                        } while (bAnyMissing);
                         for (int cc = 0; cc < bDetected.Length; cc++)
                         {
                             if (!bDetected[cc])
@@ -1029,11 +1029,11 @@ namespace WebBrowserPlugin
                     }
                     foreach (KeyValuePair<String, JToken> kv in cookies)
                     {
-                        String klalue1 = (kv.Key);
+                        String key = (kv.Key);
                         // JToken.ToString on a string value returns it unquoted; objects or arrays
                         // would be written as JSON text.
-                        String alue1 = ((kv.Value).ToString());
-                        doc.cookie = klalue1 + "=" + alue1;
+                        String value = ((kv.Value).ToString());
+                        doc.cookie = key + "=" + value;
                     }
                     return;
                 }
