@@ -774,16 +774,16 @@ namespace WebBrowserPlugin
 
                                     UiElementParser uieProp = null;
 
-                                    UiElementParser uieProp2 = new UiElementParser(sElement);
+                                    UiElementParser parser = new UiElementParser(sElement);
                                     // An element description with no HTML token is never searched,
                                     // so the loop runs until the deadline and returns 0.
-                                    if (uieProp2.GetHtmlToken() == null)
+                                    if (parser.GetHtmlToken() == null)
                                     {
                                         uieProp = null;
                                     }
                                     else
                                     {
-                                        uieProp = uieProp2;
+                                        uieProp = parser;
                                     }
 
                                     while (true)
@@ -853,8 +853,8 @@ namespace WebBrowserPlugin
 
                                     for (int i = 0; i < jsArray.Count; i++)
                                     {
-                                        var uip2 = new UiElementParser(jsArray[i].ToString());
-                                        if (uip2.GetHtmlToken() == null)
+                                        var parser = new UiElementParser(jsArray[i].ToString());
+                                        if (parser.GetHtmlToken() == null)
                                         {
                                             // A description with no HTML token gets a null parser,
                                             // so its slot can never be filled. In that case the
@@ -863,7 +863,7 @@ namespace WebBrowserPlugin
                                         }
                                         else
                                         {
-                                            aUieProps[i] = uip2;
+                                            aUieProps[i] = parser;
                                         }
                                     }
 
@@ -1051,14 +1051,14 @@ namespace WebBrowserPlugin
 
                                 UiElementParser uieProp = null;
 
-                                UiElementParser uieProp2 = new UiElementParser(sElement);
-                                if (uieProp2.GetHtmlToken() == null)
+                                UiElementParser parser = new UiElementParser(sElement);
+                                if (parser.GetHtmlToken() == null)
                                 {
                                     uieProp = null;
                                 }
                                 else
                                 {
-                                    uieProp = uieProp2;
+                                    uieProp = parser;
                                 }
 
                                 while (true)
@@ -1126,14 +1126,14 @@ namespace WebBrowserPlugin
 
                                 for (int i = 0; i < jsArray.Count; i++)
                                 {
-                                    var uip2 = new UiElementParser(jsArray[i].ToString());
-                                    if (uip2.GetHtmlToken() == null)
+                                    var parser = new UiElementParser(jsArray[i].ToString());
+                                    if (parser.GetHtmlToken() == null)
                                     {
                                         aUieProps[i] = null;
                                     }
                                     else
                                     {
-                                        aUieProps[i] = uip2;
+                                        aUieProps[i] = parser;
                                     }
                                 }
 

@@ -1510,11 +1510,11 @@ namespace WebBrowserPlugin
                                 // call per cookie. Values are written with JToken.ToString, so
                                 // strings go through without quotes, and objects or arrays go
                                 // through as their JSON text.
-                                IEnumerator<KeyValuePair<string, JToken>> kvp = obj.GetEnumerator();
-                                while (kvp.MoveNext())
+                                IEnumerator<KeyValuePair<string, JToken>> enumerator = obj.GetEnumerator();
+                                while (enumerator.MoveNext())
                                 {
-                                    string k = kvp.Current.Key;
-                                    string v = kvp.Current.Value.ToString();
+                                    string k = enumerator.Current.Key;
+                                    string v = enumerator.Current.Value.ToString();
                                     mainClient.SetElementAttr(iTabId, "", "cookie", k + "=" + v);
                                 }
                             }
@@ -1838,10 +1838,10 @@ namespace WebBrowserPlugin
                         y = Convert.ToInt32(retToken.Value);
                     }
 
-                    JObject txtsetValue = new JObject();
-                    txtsetValue["ScrollLeft"] = x;
-                    txtsetValue["ScrollTop"] = y;
-                    return txtsetValue.ToString();
+                    JObject scroll = new JObject();
+                    scroll["ScrollLeft"] = x;
+                    scroll["ScrollTop"] = y;
+                    return scroll.ToString();
                 }
                 else
                 {

@@ -1121,13 +1121,13 @@ namespace WebBrowserPlugin
                                     {
                                         throw new Exception(Plugin.GetString("WebBrowser/EltaRen/", "GetUIAutoElementFailed"));
                                     }
-                                    Object o = tgelement.GetCurrentPropertyValue(System.Windows.Automation.AutomationElement.BoundingRectangleProperty);
-                                    if (o == System.Windows.Automation.AutomationElement.NotSupported)
+                                    Object boundsValue = tgelement.GetCurrentPropertyValue(System.Windows.Automation.AutomationElement.BoundingRectangleProperty);
+                                    if (boundsValue == System.Windows.Automation.AutomationElement.NotSupported)
                                     {
                                         throw new Exception(Plugin.GetString("WebBrowser/EltaRen/", "GetUIAutoElementRectFailed"));
                                     }
                                     /*矩形区域大小是按照设备独立坐标值来判定的*/
-                                    System.Windows.Rect rectElem = (System.Windows.Rect)o;
+                                    System.Windows.Rect rectElem = (System.Windows.Rect)boundsValue;
 
                                     // Bounds are truncated to whole pixels and then scaled by
                                     // 96/DPI. At 144 DPI a left edge of 300 becomes 300*96/144 =

@@ -568,15 +568,15 @@ namespace WebBrowserPlugin
                                 {
                                     string strEleId = null;
                                     UiElementParser ep = null;
-                                    UiElementParser p = new UiElementParser(sElement);
+                                    UiElementParser parser = new UiElementParser(sElement);
 
-                                    if (p.GetHtmlToken() == null)
+                                    if (parser.GetHtmlToken() == null)
                                     {
                                         ep = null;
                                     }
                                     else
                                     {
-                                        ep = p;
+                                        ep = parser;
                                     }
 
                                     do
@@ -793,15 +793,15 @@ namespace WebBrowserPlugin
                             {
                                 string strEleId = null;
                                 UiElementParser ep = null;
-                                UiElementParser p = new UiElementParser(sElement);
+                                UiElementParser parser = new UiElementParser(sElement);
 
-                                if (p.GetHtmlToken() == null)
+                                if (parser.GetHtmlToken() == null)
                                 {
                                     ep = null;
                                 }
                                 else
                                 {
-                                    ep = p;
+                                    ep = parser;
                                 }
 
                                 do
