@@ -6,7 +6,7 @@ namespace WebBrowserPlugin
 {
     /// <summary>
     /// Sends each line to the log listener on this machine's UDP port 8889, as the text-capture
-    /// helper (013) logs.
+    /// helper (GetWordProxy) logs.
     /// </summary>
     static class UdpLog
     {

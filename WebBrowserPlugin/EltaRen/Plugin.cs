@@ -2,7 +2,7 @@ namespace EltaRen
 {
     /// <summary>
     /// The engine's string table as this plugin looks it up: a key under a prefix such as
-    /// "WebBrowser/EltaRen/", through 006's binding to LuaApi.dll.
+    /// "WebBrowser/EltaRen/", through EltaRen's API binding to LuaApi.dll.
     /// </summary>
     public class Plugin
     {
