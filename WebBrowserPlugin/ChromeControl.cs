@@ -774,16 +774,16 @@ namespace WebBrowserPlugin
 
                                     UiElementParser uieProp = null;
 
-                                    UiElementParser uieProp2 = new UiElementParser(sElement);
+                                    UiElementParser parser = new UiElementParser(sElement);
                                     // An element description with no HTML token is never searched,
                                     // so the loop runs until the deadline and returns 0.
-                                    if (uieProp2.GetHtmlToken() == null)
+                                    if (parser.GetHtmlToken() == null)
                                     {
                                         uieProp = null;
                                     }
                                     else
                                     {
-                                        uieProp = uieProp2;
+                                        uieProp = parser;
                                     }
 
                                     while (true)
@@ -853,8 +853,8 @@ namespace WebBrowserPlugin
 
                                     for (int i = 0; i < jsArray.Count; i++)
                                     {
-                                        var uip2 = new UiElementParser(jsArray[i].ToString());
-                                        if (uip2.GetHtmlToken() == null)
+                                        var parser = new UiElementParser(jsArray[i].ToString());
+                                        if (parser.GetHtmlToken() == null)
                                         {
                                             // A description with no HTML token gets a null parser,
                                             // so its slot can never be filled. In that case the
@@ -863,7 +863,7 @@ namespace WebBrowserPlugin
                                         }
                                         else
                                         {
-                                            aUieProps[i] = uip2;
+                                            aUieProps[i] = parser;
                                         }
                                     }
 
@@ -943,10 +943,10 @@ namespace WebBrowserPlugin
                     else
                     {
                         //不等待页面加载
-                        Task tes = new Task(new Action(() => {
+                        Task task = new Task(new Action(() => {
                             mainClient.Navigation(iActiveTabId, sURL);
                         }));
-                        tes.Start();
+                        task.Start();
                     }
 
                     #endregion
@@ -1051,14 +1051,14 @@ namespace WebBrowserPlugin
 
                                 UiElementParser uieProp = null;
 
-                                UiElementParser uieProp2 = new UiElementParser(sElement);
-                                if (uieProp2.GetHtmlToken() == null)
+                                UiElementParser parser = new UiElementParser(sElement);
+                                if (parser.GetHtmlToken() == null)
                                 {
                                     uieProp = null;
                                 }
                                 else
                                 {
-                                    uieProp = uieProp2;
+                                    uieProp = parser;
                                 }
 
                                 while (true)
@@ -1126,14 +1126,14 @@ namespace WebBrowserPlugin
 
                                 for (int i = 0; i < jsArray.Count; i++)
                                 {
-                                    var uip2 = new UiElementParser(jsArray[i].ToString());
-                                    if (uip2.GetHtmlToken() == null)
+                                    var parser = new UiElementParser(jsArray[i].ToString());
+                                    if (parser.GetHtmlToken() == null)
                                     {
                                         aUieProps[i] = null;
                                     }
                                     else
                                     {
-                                        aUieProps[i] = uip2;
+                                        aUieProps[i] = parser;
                                     }
                                 }
 
@@ -1250,7 +1250,7 @@ namespace WebBrowserPlugin
             {
                 // bsuc is assigned but never checked. Success is judged only from the code
                 // delivered through the callback.
-                bsuc = HttpFileDownload.DeownloadFile((string)sFile, (string)sURL, nt);
+                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
             });
 
             t.Start();
@@ -1316,7 +1316,7 @@ namespace WebBrowserPlugin
                         Thread.Sleep(500);
                     } while (rootDocment == "" && retry>0);
 
-                    return (string)mainClient.GetElementAttr(iActiveTabId, rootDocment, "outerhtml");
+                    return mainClient.GetElementAttr(iActiveTabId, rootDocment, "outerhtml");
                 }
                 sErrInfo = sGetActiveTabIdFailed;
             }
@@ -1361,7 +1361,7 @@ namespace WebBrowserPlugin
                         Thread.Sleep(500);
                     } while (rootDocment == "" && retry > 0);
 
-                    return (string)mainClient.GetElementAttr(iActiveTabId, rootDocment, "url");
+                    return mainClient.GetElementAttr(iActiveTabId, rootDocment, "url");
                 }
                 sErrInfo = sGetActiveTabIdFailed;
             }
@@ -1395,7 +1395,7 @@ namespace WebBrowserPlugin
                 {
                     // The title is read with an empty element id, so, unlike the html, url and
                     // cookie reads, no root-document lookup is needed.
-                    return (string)mainClient.GetElementAttr(iActiveTabId, "", "title");
+                    return mainClient.GetElementAttr(iActiveTabId, "", "title");
                 }
                 sErrInfo = sGetActiveTabIdFailed;
             }
@@ -1442,7 +1442,7 @@ namespace WebBrowserPlugin
 
                     // A root document that is still "" after the retries is passed as is. A null
                     // result is reported as a cookie failure, while an empty string yields "{}".
-                    string outCookie = mainClient.GetElementAttr(iActiveTabId, rootDocment, "cookie") as string;
+                    string outCookie = mainClient.GetElementAttr(iActiveTabId, rootDocment, "cookie");
 
                     if (outCookie != null)
                     {
