@@ -23,7 +23,7 @@ namespace UIRobotCore
     }
 
     /// <summary>
-    /// Client of the text-capture helper GetWordProxy.exe (013), started from this assembly's
+    /// Client of the text-capture helper GetWordProxy.exe, started from this assembly's
     /// folder with the handles of two anonymous pipes, outgoing first, as IBM_NotesProxy.exe is.
     /// A frame is a 4-byte little-endian header, the length OR 0x5F000000, then that many bytes
     /// of UTF-8 JSON. A helper that has exited is started again; one that does not answer within

@@ -8,7 +8,7 @@ using System.Threading;
 namespace Tests.IBMNotes
 {
     /// <summary>
-    /// A SimplePipeRpc client (007's, or 010's GetWordObject) joined to a server thread of this
+    /// A SimplePipeRpc client (IBM_Notes', or UIRobotCore's GetWordObject) joined to a server thread of this
     /// process over an anonymous pipe pair, as a helper process can't be started with them on
     /// Mono. A timeout kills the stand-by process in place of the helper.
     /// </summary>

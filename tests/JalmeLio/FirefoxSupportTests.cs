@@ -13,7 +13,7 @@ namespace Tests.JalmeLio
 {
     /// <summary>
     /// The Firefox support module loaded as the callers load it, from support/firefox/config.json
-    /// through 006's SupportDotNetModule, against NorraVio started for Firefox; the test plays the
+    /// through EltaRen's SupportDotNetModule, against NorraVio started for Firefox; the test plays the
     /// extension on the host's stdin/stdout.
     /// </summary>
     [Collection("NorraVio for Firefox")]

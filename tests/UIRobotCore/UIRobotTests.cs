@@ -13,7 +13,7 @@ namespace Tests.UIRobotCore
     public class UIRobotTests
     {
         /// <summary>
-        /// The value is made by 014's Utils.Encrypt, keyed by the selector that was recorded with
+        /// The value is made by ServerPlugins' Utils.Encrypt, keyed by the selector that was recorded with
         /// it; html's title and url are left out of the key on both sides. Without a selector both
         /// sides take the shared key.
         /// </summary>
